@@ -13,15 +13,6 @@ namespace LobbyWarden
     /// </summary>
     internal partial class HostMenu : MonoBehaviour
     {
-        /// <summary>Where a setting lives, so a search result can take you here instead of just printing a name.</summary>
-        internal struct Found
-        {
-            public string Tab;      // the top-level tab to open
-            public string Sub;      // the sub-tab inside it, when there is one
-            public string Label;    // the setting's own name
-            public string What;     // one-line description, shown beside the name
-        }
-
         /// <summary>Upgrades tab: give or take upgrades for the chosen players, the upgrade
         /// rules, and a cap for every upgrade grouped the way the game groups them.</summary>
         void DrawUpgrades()

@@ -166,7 +166,7 @@ namespace LobbyWarden
         }
 
         // A bare tick box with no label in a 30 x 30 cell.
-        bool Tick22(bool on)
+        bool Tick(bool on)
         {
             Rect r = GUILayoutUtility.GetRect(30f, 30f, GUILayout.Width(30f), GUILayout.Height(30f));
             bool hover = GUI.enabled && r.Contains(Event.current.mousePosition);

@@ -339,7 +339,7 @@ namespace LobbyWarden
                 PlayerRow(p, me);
             }
             if (Moderation.Bans.Count > 0)
-                Card("Banned players (" + Moderation.Bans.Count + ")", ed);
+                Card("Banned players (" + Moderation.Bans.Count + ")", DrawBanList);
         }
 
         /// <summary>

@@ -328,7 +328,7 @@ namespace LobbyWarden
                 // is neither counted nor moved.
                 if (p == null || !Game.IsDead(p) || !Actions.Revive(p)) continue;
                 done++;
-                Guard.Ignore(p);
+                Guard.Ignore(p, 10f);
                 // 0 revives in place. 3 needs a local avatar and never moves you onto yourself.
                 if (_reviveAt == 1) Actions.ToTruck(p);
                 else if (_reviveAt == 2) Actions.ToExtraction(p, SelectedEx());
