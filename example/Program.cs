@@ -31,7 +31,7 @@ static class Program
             if (p.Length == 3) Chainloader.AddForeign(p[0], p[1], p[2]);
             else Console.WriteLine("--mod wants GUID:NAME:VERSION, got " + m);
         }
-        Chainloader.Start(typeof(LobbyWarden.HostMenu).Assembly, data);
+        Chainloader.Start(System.Reflection.Assembly.Load("LobbyWarden"), data);
         GameWorld.NewGame(seed, "Host", "76561190000000001", !guest);
         if (guest)
         {

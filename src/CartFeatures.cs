@@ -279,6 +279,66 @@ namespace LobbyWarden
             Try(h, typeof(ExtractionPoint), "DestroyTheFirstPhysObjectsInHaulList", "PayPre", null);
             // The counted value is paid before either haul-list destroy runs.
             Try(h, typeof(ExtractionPoint), "DestroyAllPhysObjectsInHaulList", "PayPre", null);
+            // a pocket cart keeps its load in the inventory slot
+            Try(h, typeof(PhysGrabCart), "PocketSet", "PocketPre", "PocketPost");
+            // hauler caps
+            Try(h, typeof(ItemVehicle), "CanStore", "HaulerPre", null);
+        }
+
+        private static readonly Dictionary<int, List<PhysGrabObject>> _pocketLoad = new Dictionary<int, List<PhysGrabObject>>();
+
+        // Into a slot with CartPocket on: the load is put away with the cart instead of being left behind.
+        internal static void PocketPre(PhysGrabCart __instance, bool inSlot)
+        {
+            try
+            {
+                if (!inSlot || __instance == null || !Cfg.CartPocket.Value || !Game.IsHost()) return;
+                List<PhysGrabObject> load = __instance.itemsInCart.Where(o => o != null).ToList();
+                foreach (PhysGrabObject o in load) o.gameObject.SetActive(false);
+                _pocketLoad[__instance.GetInstanceID()] = load;
+                if (load.Count > 0) Plugin.Log.LogInfo("[CART] pocketed a cart with " + load.Count + " thing(s) in it");
+            }
+            catch (Exception e) { Plugin.Log.LogWarning("[CART] pocket: " + e.Message); }
+        }
+
+        // Out of the slot: what was put away comes back out in the cart, even if the switch went off meanwhile.
+        internal static void PocketPost(PhysGrabCart __instance, bool inSlot)
+        {
+            try
+            {
+                if (inSlot || __instance == null || !_pocketLoad.TryGetValue(__instance.GetInstanceID(), out List<PhysGrabObject> load)) return;
+                _pocketLoad.Remove(__instance.GetInstanceID());
+                Vector3 at = __instance.transform.position;
+                for (int i = 0; i < load.Count; i++)
+                {
+                    if (load[i] == null) continue;
+                    load[i].gameObject.SetActive(true);
+                    // side by side, inside the cart
+                    load[i].Teleport(at + new Vector3((i % 3 - 1) * 0.25f, 0.2f, (i / 3 % 3 - 1) * 0.25f), Quaternion.identity);
+                }
+            }
+            catch (Exception e) { Plugin.Log.LogWarning("[CART] unpocket: " + e.Message); }
+        }
+
+        // Hauler caps: the value cap (K = thousands, 0 = none) counts always; with "no cap" on, the valuables
+        // the mode picks skip the vehicle's own limits (big ones are what the valuables filter calls big).
+        internal static bool HaulerPre(ItemVehicle __instance, ValuableObject v, ref bool __result)
+        {
+            try
+            {
+                if (__instance == null || v == null || !Game.IsHost()) return true;
+                int maxK = Cfg.HaulerMaxK.Value;
+                float total = __instance.stored.Where(s => s != null).Sum(s => s.dollarValueCurrent) + v.dollarValueCurrent;
+                if (maxK > 0 && total > maxK * 1000f) { __result = false; return false; }
+                if (!Cfg.HaulerUnlimited.Value) return true;
+                bool big = v.volumeType > ValuableObject.Volume.Medium;
+                string mode = Cfg.HaulerMode.Value;
+                // Small only: big loot keeps the vehicle's own limits. Big only: small loot is refused.
+                if (mode == "SmallOnly" && big) return true;
+                __result = mode == "All" || mode == "SmallOnly" || big;
+                return false;
+            }
+            catch { return true; }
         }
 
         // add the haul bonus on top of the current haul and its goal

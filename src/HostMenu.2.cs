@@ -126,7 +126,7 @@ namespace LobbyWarden
         }
 
         // Add or remove a player's id in a saved-id set (false when the player has no id).
-        static bool SetIn(HashSet<string> set, PlayerAvatar p, bool on)
+        internal static bool SetIn(HashSet<string> set, PlayerAvatar p, bool on)
         {
             string id = Extras.SteamId(p);
 

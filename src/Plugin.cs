@@ -64,6 +64,27 @@ namespace LobbyWarden
         /// Each access builds a new array.
         /// </summary>
         internal static ConfigEntry<bool>[] Unbreakables => new[] { UnbValuables, UnbOrbs, UnbWeapons, UnbCarts, UnbCrates };
+
+        // The Extras groups in the order of Unbreakables.
+        static readonly string[] UnbGroups = { "Valuables", "Orbs", "Weapons", "Carts", "Crates" };
+        static float _unbAt;
+
+        /// <summary>The rules' own periodic work (Powers.Tick calls it every frame).</summary>
+        internal static void Tick()
+        {
+            Perf.Tune();
+            // "Never breaks" renews the game's own indestructible flag 4 times a second for 0.5 s, so it
+            // lapses soon after a switch goes off.
+            if (!Game.IsHost() || Time.unscaledTime - _unbAt < 0.25f) return;
+            _unbAt = Time.unscaledTime;
+            try
+            {
+                ConfigEntry<bool>[] on = Unbreakables;
+                for (int i = 0; i < on.Length; i++)
+                    if (on[i].Value) foreach (PhysGrabObject pgo in Extras.FindGroup(UnbGroups[i])) if (pgo != null) pgo.OverrideIndestructible(0.5f);
+            }
+            catch (Exception e) { Plugin.Log.LogWarning("[RULES] never breaks: " + e.Message); }
+        }
     }
 
     internal static class Powers
@@ -145,6 +166,7 @@ namespace LobbyWarden
 
         internal static void Tick()
         {
+            Rules.Tick();
             try
             {
                 PlayerController p = PlayerController.instance;
@@ -225,6 +247,67 @@ namespace LobbyWarden
             _n = 0;
             _worst = 0f;
         }
+
+        static float[] _physWas;
+        static readonly HashSet<Rigidbody> _slept = new HashSet<Rigidbody>();
+        static float _sleepAt;
+
+        /// <summary>
+        /// PhysicsTuning puts the Cfg values on Unity's physics settings while on, and the values it found
+        /// back when it goes off; then SleepDistant.
+        /// </summary>
+        internal static void Tune()
+        {
+            try
+            {
+                if (Rules.PhysicsTuning.Value)
+                {
+                    if (_physWas == null) _physWas = new[] { Physics.sleepThreshold, Time.maximumDeltaTime, Physics.defaultSolverIterations, Physics.defaultSolverVelocityIterations, Time.fixedDeltaTime };
+                    Physics.sleepThreshold = Cfg.PhysSleepThreshold.Value;
+                    Time.maximumDeltaTime = Cfg.PhysMaxDeltaTime.Value;
+                    Physics.defaultSolverIterations = Cfg.PhysSolverIterations.Value;
+                    Physics.defaultSolverVelocityIterations = Cfg.PhysSolverVelocityIterations.Value;
+                    Time.fixedDeltaTime = 1f / Mathf.Max(1f, Cfg.PhysTickRate.Value);
+                }
+                else if (_physWas != null)
+                {
+                    Physics.sleepThreshold = _physWas[0];
+                    Time.maximumDeltaTime = _physWas[1];
+                    Physics.defaultSolverIterations = (int)_physWas[2];
+                    Physics.defaultSolverVelocityIterations = (int)_physWas[3];
+                    Time.fixedDeltaTime = _physWas[4];
+                    _physWas = null;
+                }
+            }
+            catch (Exception e) { Plugin.Log.LogWarning("[PERF] physics settings: " + e.Message); }
+            try { SleepFar(); }
+            catch (Exception e) { Plugin.Log.LogWarning("[PERF] sleep far loot: " + e.Message); }
+        }
+
+        // Host, in a level: valuables farther than PhysSleepDistance from every player sleep, twice a second
+        // checked. They wake when a player comes near, or all at once when the rule goes off.
+        static void SleepFar()
+        {
+            if (!Rules.SleepDistant.Value || !Game.IsHost() || !Game.InLevel())
+            {
+                foreach (Rigidbody rb in _slept) if (rb != null) rb.WakeUp();
+                _slept.Clear();
+                return;
+            }
+            if (Time.unscaledTime - _sleepAt < 0.5f) return;
+            _sleepAt = Time.unscaledTime;
+            _slept.RemoveWhere(rb => rb == null);
+            float d2 = Cfg.PhysSleepDistance.Value * Cfg.PhysSleepDistance.Value;
+            List<Vector3> players = Game.Players().Where(p => p != null).Select(p => p.transform.position).ToList();
+            foreach (PhysGrabObject pgo in Game.FindValuables(0))
+            {
+                Rigidbody rb = pgo.rb != null ? pgo.rb : pgo.GetComponent<Rigidbody>();
+                if (rb == null) continue;
+                Vector3 at = pgo.transform.position;
+                if (players.All(p => (p - at).sqrMagnitude > d2)) { if (!rb.IsSleeping()) rb.Sleep(); _slept.Add(rb); }
+                else if (_slept.Remove(rb)) rb.WakeUp();
+            }
+        }
     }
 
     internal static class RulePatches
@@ -246,6 +329,9 @@ namespace LobbyWarden
             Patch(h, typeof(PlayerController), "FixedUpdate", null, "FlyPostProxy");
             Patch(h, typeof(EnemyHealth), "Hurt", "OneShotPreProxy", null);
             Patch(h, typeof(PlayerTumble), "TumbleSet", "TumbleSetPre", null);
+            Patch(h, typeof(ChargingStation), "Update", null, "ChargerPost");
+            Patch(h, typeof(LevelGenerator), "GenerateDone", null, "LevelDonePost");
+            Patch(h, typeof(EnemyDirector), "Update", "RespawnPre", null);
             Plugin.Log.LogInfo("Rule patches: ok=" + _ok + " failed=" + _failed);
         }
 
@@ -423,6 +509,54 @@ namespace LobbyWarden
                     __instance.batteryDrain = o[0]; __instance.batteryDrainFullBar = o[1] > 0.5f; __instance.batteryDrainFullBars = (int)o[2];
                     _gunOrig.Remove(id);
                 }
+            }
+            catch { }
+        }
+
+        static float _healDue;
+
+        internal static void ChargerPost(ChargingStation __instance)
+        {
+            try
+            {
+                if (__instance == null || !Game.IsHost()) return;
+                if (Rules.ChargeInfinite.Value && __instance.charge < __instance.chargeMax) __instance.charge = __instance.chargeMax;
+                if (!Rules.ChargeHeal.Value) return;
+                // Whole points only: the fraction waits for the next frames (5 HP/s is a point every 0.2 s).
+                _healDue += Cfg.ChargeHealRate.Value * Time.deltaTime;
+                int hp = (int)_healDue;
+                if (hp < 1) return;
+                _healDue -= hp;
+                float r = Cfg.ChargeHealRadius.Value;
+                foreach (PlayerAvatar p in Game.Players())
+                    if (p != null && !Game.IsDead(p) && p.playerHealth != null && (p.transform.position - __instance.transform.position).sqrMagnitude <= r * r)
+                        p.playerHealth.HealOther(hp, true);
+            }
+            catch (Exception e) { Plugin.Log.LogWarning("[RULES] charging station: " + e.Message); }
+        }
+
+        // "Call when a level generates": the upgrades lying around.
+        internal static void LevelDonePost()
+        {
+            try
+            {
+                if (!Rules.UpgradesOnMap.Value || !Game.IsHost()) return;
+                int n = Rules.UpgradesPerLevel.Value;
+                if (Cfg.MapUpgradesRandom.Value) n = UnityEngine.Random.Range(1, n + 1);
+                Plugin.Log.LogInfo("[RULES] " + Spawner.ScatterUpgrades(n) + " upgrade(s) lying around this level");
+            }
+            catch (Exception e) { Plugin.Log.LogWarning("[RULES] upgrades on the map: " + e.Message); }
+        }
+
+        // The despawned monsters' timers run RespawnSpeed times as fast; the game itself takes off one deltaTime.
+        internal static void RespawnPre(EnemyDirector __instance)
+        {
+            try
+            {
+                float s = Rules.RespawnSpeed.Value;
+                if (s <= 1.01f || __instance == null || __instance.spawnIdlePauseTimer > 0f || !Game.IsHost()) return;
+                foreach (EnemyParent ep in __instance.enemiesSpawned)
+                    if (ep != null && !ep.Spawned) ep.DespawnedTimer -= Time.deltaTime * (s - 1f);
             }
             catch { }
         }

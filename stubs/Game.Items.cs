@@ -135,8 +135,8 @@ public partial class ItemEquippable : MonoBehaviour
 
     public PlayerAvatar GetOwnerPlayerAvatar()
     {
-        var gd = GameDirector.instance;
-        return gd == null || ownerPlayerId == 0 ? null : gd.PlayerList.FirstOrDefault(p => p != null && p.photonView != null && p.photonView.ViewID == ownerPlayerId);
+        // Any live avatar: one whose player just left is still there until the end of the frame.
+        return ownerPlayerId == 0 ? null : Object.FindObjectsByType<PlayerAvatar>(FindObjectsSortMode.None).FirstOrDefault(p => p.photonView != null && p.photonView.ViewID == ownerPlayerId);
     }
 
     public void RPC_UpdateItemState(int state, int spot, int ownerId, PhotonMessageInfo info)
@@ -149,6 +149,6 @@ public partial class ItemEquippable : MonoBehaviour
     {
         if (!IsEquipped()) return;
         var o = GetOwnerPlayerAvatar();
-        if (o != null) transform.position = o.transform.position + Vector3.up * 0.5f;
+        if (o != null && GameDirector.instance != null && GameDirector.instance.PlayerList.Contains(o)) transform.position = o.transform.position + Vector3.up * 0.5f;
     }
 }

@@ -11,7 +11,7 @@ using UnityEngine;
 using Object = UnityEngine.Object;
 using Random = System.Random;
 
-public static class GameWorld
+public static partial class GameWorld
 {
     static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>();
     static readonly List<PrefabRef> Valuables = new List<PrefabRef>();
@@ -156,6 +156,7 @@ public static class GameWorld
             s.transform.SetParent(go.transform, false);
             s.AddComponent<ValueScreen>();
         });
+        MakeRuleAssets();
         _lobby = ScriptableObject.CreateInstance<Level>(); _lobby.name = "Lobby";
         _shop = ScriptableObject.CreateInstance<Level>(); _shop.name = "Shop";
         for (int i = 0; i < LevelNames.Length; i++)
@@ -232,6 +233,7 @@ public static class GameWorld
         var truck = Thing("Truck", Vector3.zero);
         for (int i = 0; i < 4; i++) Thing("Truck Point " + (i + 1), new Vector3(i * 1.2f - 1.8f, 0f, 0f)).AddComponent<LevelPoint>().Truck = true;
         Thing("Room Truck", Vector3.zero).AddComponent<RoomVolume>();
+        Thing("Charging Station", new Vector3(0f, 0f, -1f)).AddComponent<ChargingStation>();
         var players = PhotonNetwork.PlayerList;
         for (int i = 0; i < players.Length; i++) SpawnAvatar(players[i], i);
         gd.currentState = GameDirector.gameState.Main;
@@ -298,6 +300,7 @@ public static class GameWorld
             var go = Spawn(setup.spawnObjects[0].Prefab.name, at);
             go.GetComponentInChildren<Enemy>().EnemyTeleported(at + new Vector3(0f, 0f, 2f));
         }
+        Thing("Level Generator", Vector3.zero).AddComponent<LevelGenerator>().GenerateDone();
     }
 
     // An avatar for a player in the room, at the truck slot.
@@ -365,6 +368,7 @@ public static class GameWorld
                   + " screen $" + (c.GetComponentInChildren<ValueScreen>()?.valueShown ?? 0));
         foreach (var ep in Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None))
             r.Add("extraction: " + ep.name + " " + ep.currentState + " haul $" + ep.haulCurrent + " goal $" + ep.haulGoal + " at " + P(ep.transform.position));
+        RuleState(r);
         var items = Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None);
         if (items.Length > 0) r.Add("items: " + string.Join(", ", items.Select(i => i.name
             + (i.GetComponent<ItemEquippable>() is ItemEquippable q && q.IsEquipped() ? " [held by " + q.GetOwnerPlayerAvatar()?.playerName + "]" : ""))));

@@ -8,13 +8,12 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public static class Time
+    public static partial class Time
     {
         public static float time => (float)Engine._time;
         public static float unscaledTime => (float)Engine._unscaled;
         public static float deltaTime => Engine.DeltaTime;
         public static float unscaledDeltaTime => Engine.DeltaTime;
-        public static float fixedDeltaTime => Engine.DeltaTime;
         public static int frameCount => Engine._frame;
     }
 
@@ -22,7 +21,7 @@ namespace UnityEngine
     {
         public const float DeltaTime = 1f / 60f;
         public static bool LegacyInputDisabled;
-        internal static double _time, _unscaled;
+        internal static double _time, _unscaled, _fixedAcc;
         internal static int _frame;
         internal static readonly List<Object> PendingDestroy = new List<Object>();
         static readonly List<MonoBehaviour> _behaviours = new List<MonoBehaviour>();
@@ -51,9 +50,14 @@ namespace UnityEngine
                     b._started = true;
                     if (Message(b, "Start") is IEnumerator e) StartCoroutine(b, e);
                 }
-            Call("FixedUpdate");
-            foreach (var rb in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
-                if (!rb.isKinematic) rb.transform.position += rb.linearVelocity * DeltaTime;
+            // Fixed steps of Time.fixedDeltaTime (one a frame by default); a sleeping body stays put.
+            _fixedAcc = Math.Min(_fixedAcc + DeltaTime, Time.maximumDeltaTime);
+            for (float step = Time.fixedDeltaTime; _fixedAcc >= step - 1e-6; _fixedAcc -= step)
+            {
+                Call("FixedUpdate");
+                foreach (var rb in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
+                    if (!rb.isKinematic && !rb.IsSleeping()) rb.transform.position += rb.linearVelocity * step;
+            }
             Call("Update");
             RunCoroutines();
             Call("LateUpdate");

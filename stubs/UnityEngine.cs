@@ -239,8 +239,14 @@ namespace UnityEngine
     {
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public Vector3 linearVelocity { get; set; }
+        Vector3 _velocity;
+        bool _sleeping;
+        // Setting a velocity wakes the body, as in Unity.
+        public Vector3 linearVelocity { get => _velocity; set { _velocity = value; if (value != Vector3.zero) _sleeping = false; } }
         public Vector3 angularVelocity { get; set; }
+        public void Sleep() { _sleeping = true; _velocity = angularVelocity = Vector3.zero; }
+        public void WakeUp() => _sleeping = false;
+        public bool IsSleeping() => _sleeping;
         public Vector3 position { get => transform.position; set => transform.position = value; }
     }
 

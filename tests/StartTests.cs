@@ -1,0 +1,165 @@
+// The start (binds, patches, menu), settings in the .cfg, the fly/noclip/delete keys, and Game's rules.
+using System.IO;
+using System.Linq;
+using BepInEx;
+using LobbyWarden;
+using UnityEngine;
+
+namespace Tests
+{
+    public class StartTests
+    {
+        static string CfgFile() => File.ReadAllText(Path.Combine(Paths.ConfigPath, "lobbywarden.cfg"));
+        static PlayerAvatar Avatar(string name) => Game.Players().First(p => Game.NameOf(p) == name);
+
+        [Fact]
+        public void J84_StartBindsPatchesAndAddsTheMenu()
+        {
+            H.NewWorld();
+            Assert.Contains(H.StartLog, l => l.Contains("Rule patches: ok=") && l.EndsWith(" failed=0"));
+            Assert.Contains(H.StartLog, l => l.EndsWith("Lobby Warden 2.4.5 loaded"));
+            Assert.NotNull(Plugin.Instance.GetComponent<HostMenu>());
+            Assert.NotNull(Plugin.Instance.GetComponent<FeatureRunner>());
+            string cfg = CfgFile();
+            Assert.Contains("[Window]", cfg);
+            Assert.Contains("MenuKey = " + Plugin.MenuKey.Value, cfg);
+        }
+
+        [Fact]
+        public void J1_MenuKeyOpensAndCloses()
+        {
+            H.NewWorld();
+            Assert.NotEqual(KeyCode.None, Plugin.MenuKey.Value);
+            H.Key(Plugin.MenuKey.Value);
+            Assert.True(HostMenu.IsOpen);
+            Assert.Contains(Plugin.MenuKey.Value + " = close", H.Screen());
+            H.Key(Plugin.MenuKey.Value);
+            Assert.False(HostMenu.IsOpen);
+        }
+
+        [Fact]
+        public void J4_ThemePickIsWrittenToTheCfg()
+        {
+            H.NewWorld();
+            H.OpenMenu();
+            H.Click("SETTINGS");
+            H.Click("Neon");
+            try { Assert.Equal("Neon", Cfg.Theme.Value); Assert.Contains("Theme = Neon", CfgFile()); }
+            finally { Cfg.Theme.Value = "Violet"; }
+            Assert.Contains("Theme = Violet", CfgFile());
+        }
+
+        [Fact]
+        public void J13_FlyAndNoclipKeys()
+        {
+            H.NewWorld();
+            Rules.FlyKey.Value = KeyCode.G; Rules.NoclipKey.Value = KeyCode.N;
+            try
+            {
+                H.Key(KeyCode.G);
+                Assert.True(Powers.Fly);
+                float y = Game.Me().transform.position.y;
+                Engine.HoldKey(KeyCode.Space); H.Frames(30); Engine.ReleaseKey(KeyCode.Space);
+                Assert.True(Game.Me().transform.position.y > y + 1f);
+                H.Key(KeyCode.N);
+                Assert.True(Powers.Noclip);
+                Assert.False(PlayerController.instance.col.enabled);
+                H.Key(KeyCode.G);
+                Assert.False(Powers.Fly || Powers.Noclip);
+                Assert.True(PlayerController.instance.col.enabled);
+            }
+            finally { Rules.FlyKey.Value = KeyCode.None; Rules.NoclipKey.Value = KeyCode.None; Powers.ForceOff(); }
+        }
+
+        [Fact]
+        public void J55_DeleteKeyRemovesWhatILookAt()
+        {
+            H.NewWorld();
+            Rules.DeleteKey.Value = KeyCode.Delete;
+            try
+            {
+                var loot = Game.FindValuables(0)[0];
+                PhysGrabber.instance.currentlyLookingAtPhysGrabObject = loot;
+                H.Key(KeyCode.Delete);
+                Assert.True(loot == null);
+                Assert.Contains(H.Log, l => l.Contains("Deleted "));
+            }
+            finally { Rules.DeleteKey.Value = KeyCode.None; }
+        }
+
+        [Fact]
+        public void HotkeysDoNothingForAGuest()
+        {
+            H.NewWorld(guest: true);
+            Rules.FlyKey.Value = KeyCode.G;
+            try { H.Key(KeyCode.G); Assert.False(Powers.Fly); }
+            finally { Rules.FlyKey.Value = KeyCode.None; }
+        }
+
+        [Fact]
+        public void J82_GuestSelfTeleport()
+        {
+            H.NewWorld(guest: true);
+            H.OpenMenu();
+            H.Click("GUEST");
+            Assert.False(Game.GuestToTruck());
+            Assert.Contains("teleport myself", Game.LastError);
+            H.Click("Allow me to teleport myself");
+            try
+            {
+                Assert.True(Cfg.GuestSelfTeleport.Value);
+                H.Click("Me to the truck");
+                Assert.Contains("Moved to the truck", H.Screen());
+                Assert.True(Game.TruckSpot(out var truck, out _));
+                Assert.True(Vector3.Distance(Game.Me().transform.position, truck) < 0.5f);
+                H.Click("Go to");
+                var boss = Avatar("Boss").transform.position;
+                Assert.True(Vector3.Distance(Game.Me().transform.position, boss) < 1.5f);
+                Assert.False(Game.GuestToPlayer(null));
+                // A guest moves only himself.
+                Assert.False(Game.TeleportPlayer(Avatar("Boss"), Vector3.zero, Quaternion.identity, "bring", true));
+                Assert.Contains("only the host", Game.LastError);
+            }
+            finally { Cfg.GuestSelfTeleport.Value = false; }
+        }
+
+        [Fact]
+        public void HostTeleportsARemotePlayerButNotADeadOne()
+        {
+            H.NewWorld();
+            H.Join("Bob", "76561190000000003");
+            var bob = Avatar("Bob");
+            var to = new Vector3(5f, 0f, 12f);
+            Cfg.TeleportAutoStand.Value = true;
+            try
+            {
+                Assert.True(Game.TeleportPlayer(bob, to, Quaternion.identity, "bring", true));
+                Assert.True(bob.tumble.isTumbling);
+                H.Frames(60);
+                Assert.True(Vector3.Distance(bob.transform.position, to) < 0.5f);
+                Assert.False(bob.tumble.isTumbling);
+            }
+            finally { Cfg.TeleportAutoStand.Value = false; }
+            bob.playerHealth.Hurt(1000);
+            Assert.False(Game.TeleportPlayer(bob, Vector3.zero, Quaternion.identity, "bring", true));
+            Assert.Contains("dead", Game.LastError);
+            Assert.False(Game.TeleportPlayer(null, Vector3.zero, Quaternion.identity, "bring", true));
+        }
+
+        [Fact]
+        public void LevelsAndGoToLevel()
+        {
+            H.NewWorld();
+            Assert.True(Game.InLevel());
+            var levels = Game.Levels();
+            Assert.Equal(new[] { "Levels", "Shops", "Other" }, levels.Select(l => l.Group).Distinct());
+            Assert.DoesNotContain(levels, l => l.Label.StartsWith("Level - "));
+            var lobby = levels.First(l => l.Group == "Other");
+            Assert.True(Game.GoToLevel(lobby.Level));
+            H.Frames(3);
+            Assert.Equal(lobby.Level, RunManager.instance.levelCurrent);
+            Assert.False(Game.InLevel());
+            Assert.False(Game.GoToLevel(null));
+        }
+    }
+}
