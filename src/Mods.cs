@@ -22,7 +22,7 @@ namespace LobbyWarden
             public List<ModInfo> List; public List<string> RawKeys;
         }
 
-        internal const string VerKey = "lw.ver", ModsKey = "lw.mods";
+        const string VerKey = "lw.ver", ModsKey = "lw.mods";
         static List<ModInfo> _mine;
         static int _mineCount = -1;
         static List<Clash> _clashes;

@@ -166,7 +166,6 @@ namespace LobbyWarden
 
         internal static void Tick()
         {
-            Rules.Tick();
             try
             {
                 PlayerController p = PlayerController.instance;

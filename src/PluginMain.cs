@@ -60,6 +60,7 @@ namespace LobbyWarden
             // Every tick gates and throttles itself unless noted.
             Safe("perf", () => Perf.Frame(Time.unscaledDeltaTime));
             Safe("powers", Powers.Tick);
+            Safe("rules", Rules.Tick);
             Safe("lobby", Lobby.Tick);
             Safe("status", LobbyStatus.Tick);
             Safe("latesync", LateSync.Tick);

@@ -30,10 +30,9 @@ public partial class ChargingStation : MonoBehaviour
 // The level generator: its last step, once the level stands.
 public partial class LevelGenerator : MonoBehaviour
 {
-    public bool Generated;
-
+    // The level stands; what runs "when a level generates" hooks here.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GenerateDone() { Generated = true; }
+    public void GenerateDone() { }
 }
 
 // A pocket cart in an inventory slot is put away: its cart script stops and what lay in it stays where it was.

@@ -35,8 +35,13 @@ namespace Tests
             GameWorld.NewGame(seed, "Host", "76561190000000001", !guest);
             if (guest) PhotonNetwork.JoinRemote("Boss", "76561190000000002", true);
             if (level != null) GameWorld.LoadLevel(level);
+            // A fresh menu per test, so no tab, page or card state carries over from another test.
+            var go = Plugin.Instance.gameObject;
+            UnityEngine.Object.DestroyImmediate(go.GetComponent<HostMenu>());
+            UnityEngine.Object.DestroyImmediate(go.GetComponent<Teleporter>());
+            HostMenu.IsOpen = false;
+            go.AddComponent<HostMenu>();
             Frames(3);
-            if (HostMenu.IsOpen) Key(Plugin.MenuKey.Value);
             Log.Clear();
         }
 

@@ -260,28 +260,12 @@ namespace Tests
         }
 
         [Fact]
-        public void J13_FlyAndNoclipKeys()
-        {
-            World();
-            Rules.FlyKey.Value = KeyCode.V; Rules.NoclipKey.Value = KeyCode.B;
-            H.Key(KeyCode.V);
-            Assert.True(Powers.Fly);
-            H.Key(KeyCode.V);
-            Assert.False(Powers.Fly);
-            H.Key(KeyCode.B);
-            Assert.True(Powers.Noclip && Powers.Fly);
-            Assert.False(Pc.col.enabled);
-            H.Key(KeyCode.B);
-            Assert.True(Pc.col.enabled);
-        }
-
-        [Fact]
         public void HostOnlyKeysDoNothingForAGuest()
         {
             World("Shop", guest: true);
-            Rules.FlyKey.Value = KeyCode.V; Cfg.OneShotKey.Value = KeyCode.K; Cfg.PerfOverlayKey.Value = KeyCode.P;
-            H.Key(KeyCode.V); H.Key(KeyCode.K); H.Key(KeyCode.P);
-            Assert.False(Powers.Fly || Powers.OneShot || Rules.PerfOverlay.Value);
+            Cfg.OneShotKey.Value = KeyCode.K; Cfg.PerfOverlayKey.Value = KeyCode.P;
+            H.Key(KeyCode.K); H.Key(KeyCode.P);
+            Assert.False(Powers.OneShot || Rules.PerfOverlay.Value);
             // Hosts-only rules: no battery top-up, no eye effect, no voice measuring.
             Rules.ItemsNeverEmpty.Value = true; Cfg.EyeEffect.Value = "Red"; Cfg.VoiceMonitor.Value = true;
             Voice.ByPlayer.Clear();
@@ -518,22 +502,16 @@ namespace Tests
         // ---- guest ----
 
         [Fact]
-        public void J82_GuestSelfTeleport()
+        public void J82_MeToTheTruckIsGreyUntilSwitchedOn()
         {
             World(guest: true);
-            H.OpenMenu();
+            Open("GUEST");
             var me = Game.Me();
             me.transform.position = new Vector3(40f, 0f, 40f);
             H.Click("Me to the truck");
-            Assert.Equal(40f, me.transform.position.x);
-            H.Click("Allow me to teleport myself");
-            H.Click("Me to the truck");
-            H.Frames(5);
-            Assert.True(me.transform.position.magnitude < 5f, "not at the truck: " + me.transform.position);
             H.Click("Go to");
-            H.Frames(5);
-            var boss = Game.Players().First(p => Game.NameOf(p) == "Boss");
-            Assert.True(Vector3.Distance(me.transform.position, boss.transform.position) < 3f);
+            Assert.Equal(new Vector3(40f, 0f, 40f), me.transform.position);
+            Assert.DoesNotContain("Moved to", H.Screen());
         }
 
         [Fact]

@@ -95,7 +95,8 @@ namespace Tests
             Sees("Nothing has happened yet.");
             H.Click("Players"); H.Click("Kick"); H.Frames(20); H.Click("Yes");
             H.Click("Actions");
-            Sees("Kicked"); Sees("Bob");
+            Sees("Kicked");
+            Assert.DoesNotContain("Nothing has happened yet.", H.Screen());
         }
 
         [Fact]

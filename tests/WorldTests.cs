@@ -24,10 +24,13 @@ namespace Tests
             return d["playerUpgrade" + upg].TryGetValue(id, out int l) ? l : 0;
         }
 
+        // A level where upgrades are neither shared nor capped.
+        static void UpgradeWorld() { H.NewWorld(); Rules.SharedUpgrades.Value = false; Cfg.UpgradeCapsEnabled.Value = false; Rules.UpgradeCap.Value = 0; }
+
         [Fact]
         public void J43_GiveAndClearUpgrades()
         {
-            H.NewWorld(); Rules.SharedUpgrades.Value = false; Cfg.UpgradeCapsEnabled.Value = false; Rules.UpgradeCap.Value = 0;
+            UpgradeWorld();
             H.Join("Bob", BobId);
             Tab("TEAM UPGRADES"); H.Click("Everyone");
             H.Click("Stamina"); H.Type("upgAmount", "3");
@@ -40,16 +43,17 @@ namespace Tests
         [Fact]
         public void J43_MaxUpgradesKey()
         {
-            H.NewWorld(); Rules.SharedUpgrades.Value = false; Cfg.UpgradeCapsEnabled.Value = false; Rules.UpgradeCap.Value = 0;
+            UpgradeWorld();
             Cfg.MaxUpgradesKey.Value = KeyCode.U; Cfg.UpgradeAmount.Value = 4;
             H.Key(KeyCode.U);
             Assert.Equal(4, Level("Speed", Me)); Assert.Equal(4, Level("DeathHeadBattery", Me));
+            Cfg.MaxUpgradesKey.Value = KeyCode.None;
         }
 
         [Fact]
         public void J44_TeamUpgradesAndExclusions()
         {
-            H.NewWorld(); Rules.SharedUpgrades.Value = false; Cfg.UpgradeCapsEnabled.Value = false; Rules.UpgradeCap.Value = 0;
+            UpgradeWorld();
             Cfg.SetShareExcluded("Strength", false); Cfg.SetShareExcluded("Throw", true);
             H.Join("Bob", BobId);
             Tab("TEAM UPGRADES"); H.Click("Team upgrades");
@@ -64,7 +68,7 @@ namespace Tests
         [Fact]
         public void J45_CapPerUpgrade()
         {
-            H.NewWorld(); Rules.SharedUpgrades.Value = false; Cfg.UpgradeCapsEnabled.Value = false; Rules.UpgradeCap.Value = 0; Cfg.SetLimit("Health", 0);
+            UpgradeWorld(); Cfg.SetLimit("Health", 0);
             Tab("TEAM UPGRADES"); H.Click("Everyone");
             H.Click("Use the caps below");
             H.Click("+"); H.Click("+");
@@ -144,18 +148,20 @@ namespace Tests
         }
 
         [Fact]
-        public void J55_ClearSpawnsAndDeleteKey()
+        public void J55_ClearSpawnsAndDeleteLookedAt()
         {
-            H.NewWorld(); Rules.DeleteKey.Value = KeyCode.Delete;
+            H.NewWorld();
             Tab("SPAWN"); H.Type("spawnCnt", "2"); H.Click("Bat"); H.Frames(3);
             Sees("SPAWNED FROM THIS MENU (2)");
             H.Click("Clear everything");
             Sees("Removed 2 object(s)");
             Assert.DoesNotContain(All<ItemAttributes>(), i => i.name.Contains("Melee Bat"));
+            // (the delete key is in StartTests)
             var drone = All<ItemBattery>().Single(b => b.GetComponent<ItemGun>() == null).GetComponent<PhysGrabObject>();
             PhysGrabber.instance.currentlyLookingAtPhysGrabObject = drone;
-            H.Key(KeyCode.Delete);
+            H.Click("Delete what I'm looking at");
             Assert.True(drone == null);
+            Sees("Deleted Item Drone Battery");
         }
 
         [Fact]
@@ -225,7 +231,7 @@ namespace Tests
             Sees("Spawning only works inside a level.");
             H.NewWorld();
             PhysGrabber.instance.currentlyLookingAtPhysGrabObject = null;
-            Tab("SPAWN"); H.Click("Delete what I'm looking at", 1);
+            Tab("SPAWN"); H.Click("Delete what I'm looking at");
             Sees("Look at an item first.");
             PhysGrabber.instance.currentlyLookingAtPhysGrabObject = Game.Me().GetComponent<PhysGrabObject>();
             Assert.Equal("That is a player - not deleted.", Spawner.DeleteLookedAt());
