@@ -44,6 +44,7 @@ namespace LobbyWarden
 
         private static void Add(string id, string name, string why)
         {
+            if (_ignore.TryGetValue(id, out float until) && Time.unscaledTime < until) return;
             // Flags merge when the Id matches and the old reason starts with the new reason's
             // first word. For example, every "running '…'" for one player shares a single entry,
             // its count rising and its reason replaced by the latest.

@@ -201,6 +201,9 @@ namespace Photon.Pun
             if (localIsMaster) _room.Master = LocalPlayer;
         }
 
+        /// The local player leaves the room (host side: the connection dropped).
+        public static void LeaveRoom() => _room = null;
+
         public static Player JoinRemote(string name, string steamId, bool isMaster = false)
         {
             if (_room == null) throw new InvalidOperationException("JoinRemote: no room (call NewRoom first)");

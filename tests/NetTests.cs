@@ -110,6 +110,18 @@ namespace Tests
         }
 
         [Fact]
+        public void PropertyWritesOutsideARoomAreRefused()
+        {
+            World(guest: true);
+            PhotonNetwork.SetRemoteProp(PhotonNetwork.MasterClient, "lw.perm", Me + "=AV");
+            H.Frames(40);
+            PhotonNetwork.LeaveRoom();
+            Assert.Null(Mods.NewProps());
+            Assert.False(Mods.SetLocalProps(new ExitGames.Client.Photon.Hashtable { ["lw.req"] = "x" }));
+            Assert.False(Perms.Request(0, "", -1));
+        }
+
+        [Fact]
         public void J83_GuestSendsRequest()
         {
             World(guest: true);
