@@ -32,7 +32,7 @@ static class Program
             else Console.WriteLine("--mod wants GUID:NAME:VERSION, got " + m);
         }
         Chainloader.Start(System.Reflection.Assembly.Load("LobbyWarden"), data);
-        GameWorld.NewGame(seed, "Host", "76561190000000001", !guest);
+        GameWorld.NewGame(seed, guest ? "Guest" : "Host", "76561190000000001", !guest);
         if (guest)
         {
             PhotonNetwork.JoinRemote("Host", "76561190000000002", true);

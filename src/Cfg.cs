@@ -112,7 +112,7 @@ namespace LobbyWarden
             PerfOverlaySize = F("Performance", "PerfOverlaySize", 1f, 0.7f, 3f, "Size of the performance overlay.");
 
             MapPickSticky = B("Round", "MapPickSticky", "Keep the map pick for every level.");
-            FillMoney = c.Bind("Round", "FillMoney", 100, "Money the fill puts in, in thousands.");
+            FillMoney = c.Bind("Round", "FillMoney", 100000, "Dollars the fill adds to the extraction.");
             FillCrateTypes = c.Bind("Round", "FillCrateTypes", "", "Comma list of crate rarities the fill uses.");
             FillCratesPerType = I("Round", "FillCratesPerType", 2, 0, 50, "Crates per rarity.");
             FillHeight = F("Round", "FillHeight", 3f, 0.5f, 30f, "Stack height (m).");

@@ -48,7 +48,6 @@ namespace LobbyWarden
             RulePatches.Apply(h);
             CartPatches.Apply(h);
             FeaturePatches.Apply(h);
-            // (patch entry points of later classes go here)
 
             gameObject.AddComponent<HostMenu>();
             gameObject.AddComponent<FeatureRunner>();

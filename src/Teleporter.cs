@@ -120,7 +120,7 @@ namespace LobbyWarden
                 var cart = FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None)
                     .OrderBy(c => (c.transform.position - me.transform.position).sqrMagnitude).FirstOrDefault();
                 if (cart == null) { Status = "No cart here."; return null; }
-                return i => Near(cart.transform.position + Vector3.up * 0.4f, 0.3f);
+                return i => Near(cart.transform.position, 0.3f);
             }
             if (n == 2)
             {

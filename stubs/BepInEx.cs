@@ -30,7 +30,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Paths
@@ -41,7 +40,6 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
 
@@ -49,10 +47,6 @@ namespace BepInEx
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException("Plugin type " + GetType().FullName + " has no [BepInPlugin]");
-            // The chainloader lists the plugin before creating it; share that entry.
-            if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info)) info = new PluginInfo { Metadata = meta };
-            info.Instance = this;
-            Info = info;
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath ?? "config", meta.GUID + ".cfg"), false, meta);
         }
@@ -119,7 +113,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Write("Warning", data);
         public void LogMessage(object data) => Write("Message", data);
         public void LogInfo(object data) => Write("Info   ", data);
-        public void LogDebug(object data) => Write("Debug  ", data);
 
         void Write(string level, object data)
         {
@@ -301,7 +294,6 @@ namespace BepInEx.Configuration
 
         public ICollection<ConfigDefinition> Keys => _entries.Select(e => e.Definition).ToList();
         public ConfigEntryBase this[ConfigDefinition key] => _byDef[key];
-        public bool ContainsKey(ConfigDefinition key) => _byDef.ContainsKey(key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -345,7 +337,6 @@ namespace BepInEx.Configuration
             finally { _loading = false; }
         }
 
-        /// Writes the whole file.
         public void Save()
         {
             var sb = new StringBuilder();

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
 
-public enum EnemyState { None, Spawn, Roaming, Investigate, ChaseBegin, Chase, ChaseSlow, ChaseEnd, Sneak, Stunned, Despawn }
+public enum EnemyState { Roaming, Investigate, ChaseBegin, Chase, ChaseSlow, ChaseEnd, Sneak, Despawn }
 
 public partial class EnemySetup : ScriptableObject
 {
@@ -171,7 +171,6 @@ public partial class EnemyHealth : MonoBehaviour
 {
     public int health = 100;
     public int healthMax = 100;
-    public bool dead;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hurt(int _damage, Vector3 _hurtDirection)

@@ -18,7 +18,6 @@ public partial class Item : ScriptableObject
 {
     public SemiFunc.itemType itemType;
     public PrefabRef prefab;
-    public int value;
 }
 
 public partial class ItemAttributes : MonoBehaviour
@@ -46,7 +45,6 @@ public partial class ItemGun : MonoBehaviour
     public int batteryDrainFullBars = 1;
     public float range = 15f;
     public HurtCollider hurtCollider;
-    public int shots;
 
     // A trigger pull: spends battery (a fixed drain, or whole bars of 20), then fires at the nearest monster in range.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -72,7 +70,6 @@ public partial class ItemGun : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShootBulletRPC(Vector3 _endPosition, bool _hit)
     {
-        shots++;
         if (hurtCollider == null) return;
         hurtCollider.transform.position = _endPosition;
         hurtCollider.activeTimer = 0.1f;

@@ -29,7 +29,6 @@ public partial class ValuableObject : MonoBehaviour
     public enum Volume { Tiny, Small, Medium, Big, Wide, Tall, VeryTall }
     public Volume volumeType;
     public ValueRange valuePreset;
-    public float dollarValueOriginal;
     public float dollarValueCurrent;
     public bool dollarValueSet;
 
@@ -37,8 +36,7 @@ public partial class ValuableObject : MonoBehaviour
     public void DollarValueSetLogic()
     {
         if (dollarValueSet || valuePreset == null) return;
-        dollarValueOriginal = Mathf.Round(Random.Range(valuePreset.valueMin, valuePreset.valueMax) / 100f) * 100f;
-        dollarValueCurrent = dollarValueOriginal;
+        dollarValueCurrent = Mathf.Round(Random.Range(valuePreset.valueMin, valuePreset.valueMax) / 100f) * 100f;
         dollarValueSet = true;
     }
 
@@ -178,7 +176,7 @@ public partial class ExtractionPoint : MonoBehaviour
         {
             DestroyAllPhysObjectsInHaulList();
             currentState = State.Complete;
-            if (rd != null && rd.extractionPointActive == this) { rd.extractionPointActive = null; rd.extractionPointsCompleted++; }
+            if (rd != null && rd.extractionPointActive == this) rd.extractionPointActive = null;
         }
     }
 
@@ -212,11 +210,8 @@ public partial class LevelPoint : MonoBehaviour
 // A door's hinge: destroying it breaks the door off.
 public partial class PhysGrabHinge : MonoBehaviour
 {
-    public bool broken;
-
     public void DestroyHinge()
     {
-        broken = true;
         Debug.Log("[game] " + name + " broke off");
         Destroy(this);
     }
@@ -268,7 +263,7 @@ public partial class CosmeticShopMachine : MonoBehaviour
 
 public partial class ValuableDirector : MonoBehaviour
 {
-    public class CosmeticWorldObjectSetup { public SemiFunc.Rarity rarity; public PrefabRef prefab; }
+    public class CosmeticWorldObjectSetup { public PrefabRef prefab; }
     public static ValuableDirector instance;
     public List<CosmeticWorldObjectSetup> cosmeticWorldObjectSetups = new List<CosmeticWorldObjectSetup>();
 

@@ -12,15 +12,11 @@ using UnityEngine;
 
 public partial class SemiFunc
 {
-    public enum itemType { drone, orb, cart, item_upgrade, player_upgrade, power_crystal, grenade, melee, healthPack, gun, tracker, mine, pocket_cart, tool, item_gun_shockwave, item_vehicle }
+    public enum itemType { drone, orb, cart, item_upgrade, player_upgrade, power_crystal, grenade, melee, healthPack, gun, mine, pocket_cart, item_gun_shockwave, item_vehicle }
     public enum Rarity { Common, Uncommon, Rare, Epic }
 
     public static bool IsMultiplayer() => GameManager.instance != null && GameManager.instance.gameMode == 1;
-    public static bool IsMasterClient() => IsMultiplayer() && PhotonNetwork.IsMasterClient;
-    public static bool IsMasterClientOrSingleplayer() => !IsMultiplayer() || PhotonNetwork.IsMasterClient;
     public static bool RunIsShop() => RunManager.instance != null && RunManager.instance.levelCurrent != null && RunManager.instance.levelCurrent == RunManager.instance.levelShop;
-    public static bool RunIsLobby() => RunManager.instance != null && RunManager.instance.levelCurrent != null && RunManager.instance.levelCurrent == RunManager.instance.levelLobby;
-    public static bool RunIsLevel() => RunManager.instance != null && RunManager.instance.levels.Contains(RunManager.instance.levelCurrent);
 
     // The run's cash, in thousands.
     public static void StatSetRunCurrency(int value) { if (StatsManager.instance != null) StatsManager.instance.runStats["currency"] = value; }
@@ -55,7 +51,7 @@ public partial class SemiFunc
 
 public partial class RunManager : MonoBehaviour
 {
-    public enum ChangeLevelType { Normal, RunLevel, Tutorial, LobbyMenu, MainMenu, Shop }
+    public enum ChangeLevelType { Normal, Shop }
     public static RunManager instance;
     public Level levelCurrent;
     public List<Level> levels = new List<Level>();
@@ -72,7 +68,6 @@ public partial class RunManager : MonoBehaviour
         if (_completedLevel && inLevel) SemiFunc.StatSetRunLevel(levelsCompleted + 1);
         if (_levelFailed) levelCurrent = levelLobby;
         else if (_changeLevelType == ChangeLevelType.Shop) levelCurrent = levelShop;
-        else if (_changeLevelType == ChangeLevelType.LobbyMenu) levelCurrent = levelLobby;
         else if (inLevel) levelCurrent = levelShop;
         else if (levelCurrent == levelShop) levelCurrent = levelLobby;
         else SetRunLevel();
@@ -99,7 +94,7 @@ public partial class RunManager : MonoBehaviour
 
 public partial class GameDirector : MonoBehaviour
 {
-    public enum gameState { Load, Start, Main, Outro, End, Menu }
+    public enum gameState { Load, Main, Menu }
     public static GameDirector instance;
     public gameState currentState = gameState.Load;
     public List<PlayerAvatar> PlayerList = new List<PlayerAvatar>();
@@ -125,7 +120,6 @@ public partial class StatsManager : MonoBehaviour
     public Dictionary<string, Item> itemDictionary = new Dictionary<string, Item>();
     public Dictionary<string, int> runStats = new Dictionary<string, int> { ["level"] = 0, ["currency"] = 0 };
     public List<GameManager.LobbyTypes> savedLobbyTypes = new List<GameManager.LobbyTypes> { GameManager.LobbyTypes.Private };
-    public string savedRun;
     public int saves;
     Dictionary<string, Dictionary<string, int>> dictionaryOfDictionaries = new Dictionary<string, Dictionary<string, int>>();
 
@@ -139,12 +133,10 @@ public partial class StatsManager : MonoBehaviour
 
     internal Dictionary<string, int> Upgrade(string key) => dictionaryOfDictionaries["playerUpgrade" + key];
 
-    // Writes the run (cash, level, upgrades) to the save.
+    // Writes the run to the save; here only counted.
     public void SaveFileSave()
     {
         saves++;
-        savedRun = string.Join(";", runStats.Select(kv => kv.Key + "=" + kv.Value))
-            + ";" + string.Join(";", dictionaryOfDictionaries.SelectMany(d => d.Value.Select(kv => d.Key + "." + kv.Key + "=" + kv.Value)));
     }
 }
 
@@ -224,12 +216,10 @@ public partial class RoundDirector : MonoBehaviour
     public static RoundDirector instance;
     public ExtractionPoint extractionPointActive;
     public int extractionHaulGoal;
-    public int extractionPointsCompleted;
     private int currentHaul;
     private int currentHaulMax;
 
     internal int Haul => currentHaul;
-    internal int HaulMax => currentHaulMax;
 
     void Awake() { instance = this; }
 
@@ -269,11 +259,10 @@ public partial class NetworkManager : MonoBehaviour
 public partial class CurrencyUI : MonoBehaviour
 {
     public static CurrencyUI instance;
-    public int shownCurrency;
 
     void Awake() { instance = this; }
 
-    public void FetchCurrency() { shownCurrency = SemiFunc.StatGetRunCurrency(); }
+    public void FetchCurrency() { }
 }
 
 // Server names shown in the lobby.

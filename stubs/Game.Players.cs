@@ -16,20 +16,18 @@ public partial class PlayerAvatar : MonoBehaviour
     public string playerName;
     public bool isLocal;
     public bool deadSet;
-    public bool isDisabled;
 
     // Death: the body is disabled and a grabbable head drops where it fell.
     public void PlayerDeath(int enemyIndex)
     {
         if (deadSet) return;
-        deadSet = true; isDisabled = true;
+        deadSet = true;
         if (tumble != null) tumble.isTumbling = false;
         var go = new GameObject("Death Head " + playerName);
         go.transform.position = transform.position + Vector3.up * 0.5f;
         go.AddComponent<Rigidbody>();
         go.AddComponent<PhysGrabObject>();
         playerDeathHead = go.AddComponent<PlayerDeathHead>();
-        playerDeathHead.playerAvatar = this;
         Debug.Log("[game] " + playerName + " died");
     }
 
@@ -43,7 +41,7 @@ public partial class PlayerAvatar : MonoBehaviour
             Destroy(playerDeathHead.gameObject);
         }
         playerDeathHead = null;
-        deadSet = false; isDisabled = false;
+        deadSet = false;
         playerHealth.health = Mathf.Max(1, playerHealth.maxHealth / 4);
         Debug.Log("[game] " + playerName + " revived");
     }
@@ -104,7 +102,6 @@ public partial class PlayerVoiceChat : MonoBehaviour
 
 public partial class PlayerDeathHead : MonoBehaviour
 {
-    public PlayerAvatar playerAvatar;
 }
 
 // The local player's body.

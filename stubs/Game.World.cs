@@ -63,7 +63,7 @@ public static partial class GameWorld
         ed.enemiesDifficulty1 = Enemies.Take(2).ToArray(); ed.enemiesDifficulty2 = Enemies.Skip(2).Take(2).ToArray(); ed.enemiesDifficulty3 = Enemies.Skip(4).ToArray();
         m.AddComponent<RoundDirector>();
         var vd = m.AddComponent<ValuableDirector>();
-        for (int i = 0; i < Crates.Count; i++) vd.cosmeticWorldObjectSetups.Add(new ValuableDirector.CosmeticWorldObjectSetup { rarity = (SemiFunc.Rarity)i, prefab = Crates[i] });
+        for (int i = 0; i < Crates.Count; i++) vd.cosmeticWorldObjectSetups.Add(new ValuableDirector.CosmeticWorldObjectSetup { prefab = Crates[i] });
         m.AddComponent<PunManager>();
         m.AddComponent<NetworkManager>();
         var dd = m.AddComponent<DataDirector>(); dd.networkServerName = dd.networkJoinServerName = PhotonNetwork.CurrentRoom.Name;
@@ -228,7 +228,7 @@ public static partial class GameWorld
         var rd = RoundDirector.instance;
         gd.PlayerList.Clear();
         ed.enemiesSpawned.Clear();
-        rd.extractionPointActive = null; rd.extractionPointsCompleted = 0; rd.extractionHaulGoal = 0;
+        rd.extractionPointActive = null; rd.extractionHaulGoal = 0;
         // The truck: where everybody starts.
         var truck = Thing("Truck", Vector3.zero);
         for (int i = 0; i < 4; i++) Thing("Truck Point " + (i + 1), new Vector3(i * 1.2f - 1.8f, 0f, 0f)).AddComponent<LevelPoint>().Truck = true;

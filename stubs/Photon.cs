@@ -30,8 +30,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
@@ -102,8 +101,6 @@ namespace Photon.Pun
         public int ViewID { get; set; }
         /// The player who owns the object; null for room (scene) objects, which the master controls.
         public Player Owner { get; set; }
-        public bool IsMine => !PhotonNetwork.InRoom || (Owner == null ? PhotonNetwork.IsMasterClient : Owner.IsLocal);
-        public object[] InstantiationData { get; set; }
 
         void Awake() { if (ViewID == 0) ViewID = NextId(); }
         internal static int NextId() => ++_lastId;
@@ -181,8 +178,6 @@ namespace Photon.Pun
         public static Player MasterClient => _room?.Master;
         /// The players in the room, by actor number.
         public static Player[] PlayerList => _room == null ? new Player[0] : _room.Players.OrderBy(p => p.ActorNumber).ToArray();
-        /// Milliseconds, from the engine's clock so runs repeat.
-        public static int ServerTimestamp => unchecked((int)(long)(Time.unscaledTime * 1000.0));
 
         // ---- host side ----
         public static event Action<Player> PlayerEntered, PlayerLeft;
@@ -207,6 +202,12 @@ namespace Photon.Pun
         public static Player JoinRemote(string name, string steamId, bool isMaster = false)
         {
             if (_room == null) throw new InvalidOperationException("JoinRemote: no room (call NewRoom first)");
+            // As the server does: a closed or full room takes nobody.
+            if (!_room.IsOpen || (_room.MaxPlayers > 0 && _room.PlayerCount >= _room.MaxPlayers))
+            {
+                Console.WriteLine("[Photon] " + name + " can't join: the room is " + (_room.IsOpen ? "full" : "closed"));
+                return null;
+            }
             var p = new Player(++_lastActor, name, steamId, false);
             _room.Players.Add(p);
             if (isMaster || _room.Master == null) _room.Master = p;
@@ -258,7 +259,7 @@ namespace Photon.Pun
             if (prefab == null) { Console.WriteLine("[Photon] error: no prefab at '" + prefabName + "'"); return null; }
             var go = UnityEngine.Object.Instantiate(prefab, position, rotation);
             var pv = go.GetComponent<PhotonView>();
-            if (pv != null) { pv.ViewID = PhotonView.NextId(); pv.Owner = null; pv.InstantiationData = data; }
+            if (pv != null) { pv.ViewID = PhotonView.NextId(); pv.Owner = null; }
             if (PlayerList.Any(p => !p.IsLocal)) Send("Instantiate " + prefabName + " -> Others (" + ShowArgs(data ?? Array.Empty<object>()) + ")");
             return go;
         }

@@ -45,8 +45,5 @@ namespace Steamworks
             Get(steamIDLobby).Joinable = bLobbyJoinable;
             return true;
         }
-
-        /// Host side (for `state`): whether the lobby can be joined.
-        public static bool IsJoinable(CSteamID steamIDLobby) => steamIDLobby.m_SteamID != 0 && Get(steamIDLobby).Joinable;
     }
 }

@@ -39,7 +39,9 @@ namespace UnityEngine
             foreach (var e in q) { Pass(e.t, e.p, e.scope, callAll); Pass(EventType.Layout, Away, 0, callAll); }
             _items = new List<Item>(); _btns.Clear();
             Pass(EventType.Repaint, Away, 0, callAll);
-            foreach (var it in _items) it.mark = Mark(it);
+            // A button with no text over it (a bare tick box) is listed as "o", so it can be clicked too.
+            _items.RemoveAll(b => b.text == null && b.k == K.Text && _items.Any(i => i.text != null && i.k == K.Text && i.scope == b.scope && b.sr.Contains(i.sr.center)));
+            foreach (var it in _items) { it.text ??= "o"; it.mark = Mark(it); }
             _shown = _items;
         }
 
@@ -147,7 +149,7 @@ namespace UnityEngine
         {
             string label = null;
             if (k == K.Field || k == K.Slider)
-                label = _items.LastOrDefault(i => i.k == K.Text && i.scope == _sc.key)?.text ?? "";
+                label = _items.LastOrDefault(i => i.k == K.Text && i.text != null && i.scope == _sc.key)?.text ?? "";
             _items.Add(new Item { k = k, text = text, label = label, sr = ToScreen(r), scope = _sc.key, scale = Sx });
         }
 
@@ -178,6 +180,7 @@ namespace UnityEngine
             if (e.type == EventType.Repaint)
             {
                 DrawText(r, text);
+                if (string.IsNullOrEmpty(text)) _items.Add(new Item { k = K.Text, sr = ToScreen(r), scope = _sc.key, scale = Sx });
                 _btns.Add(new Btn { sr = ToScreen(r), scope = _sc.key, on = GUI.enabled });
             }
             else if (e.type == EventType.MouseDown && GUI.enabled && r.Contains(e.mousePosition))

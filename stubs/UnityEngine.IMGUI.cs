@@ -15,17 +15,15 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; }
     }
 
-    // Keeps only its size: nothing is ever rendered.
+    // Nothing is ever rendered: pixels and size are dropped.
     public class Texture2D : Texture
     {
         static Texture2D _white;
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
         public static Texture2D whiteTexture => _white ??= new Texture2D(4, 4) { hideFlags = HideFlags.HideAndDontSave };
         public void SetPixel(int x, int y, Color color) { }

@@ -45,12 +45,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
             => Live.OfType<T>().Where(o => !o._destroyed && (o is Component c ? c.gameObject != null && c.gameObject.activeInHierarchy : o is GameObject g && g.activeInHierarchy)).ToArray();
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            var t = (original as Component)?.transform ?? (original as GameObject)?.transform;
-            return Instantiate(original, t.position, t.rotation);
-        }
-
         // Clones the whole GameObject (a Component clones its GameObject): components' fields copied shallowly,
         // references into the cloned hierarchy remapped; Awake runs on the clone's components afterwards.
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -107,10 +101,8 @@ namespace UnityEngine
         internal bool _activeSelf = true, _keep, _prefab;
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; transform = new Transform(); transform._go = this; _components.Add(transform); }
 
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !_prefab && !_destroyed && (transform._parent == null || transform._parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { _activeSelf = value; if (activeInHierarchy) AwakeTree(); }
@@ -161,7 +153,6 @@ namespace UnityEngine
         public Transform transform => _go?.transform;
         public override string name { get => _go?.name; set { if (_go != null) _go.name = value; } }
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public T[] GetComponents<T>() => _go.GetComponents<T>();
         public T GetComponentInParent<T>(bool includeInactive = false) => _go.GetComponentInParent<T>(includeInactive);
         public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);
@@ -170,7 +161,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && _go != null && _go.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -179,7 +169,6 @@ namespace UnityEngine
         internal int _addedFrame = Time.frameCount;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 
     public class ScriptableObject : Object
@@ -201,8 +190,6 @@ namespace UnityEngine
         internal Quaternion _localRot = Quaternion.identity;
 
         static Quaternion Inv(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
-        public Vector3 localPosition { get => _localPos; set => _localPos = value; }
-        public Quaternion localRotation { get => _localRot; set => _localRot = value; }
         public Vector3 position
         {
             get => _parent == null ? _localPos : _parent.position + _parent.rotation * _localPos;
@@ -215,11 +202,7 @@ namespace UnityEngine
         }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
-        public Transform parent { get => _parent; set => SetParent(value); }
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
             Vector3 pos = position; Quaternion rot = rotation;
@@ -297,7 +280,5 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
     }
 }
