@@ -190,12 +190,18 @@ namespace LobbyWarden
                 if (!_diedAt.TryGetValue(key, out float t)) { _diedAt[key] = now; continue; }
                 if (now - t < Cfg.AutoReviveDelay.Value || !Revive(p)) continue;
                 _diedAt.Remove(key);
-                // The same places as the menu's "Revive at" (HostMenu.ReviveAllAt).
-                if (at == 1) ToTruck(p);
-                else if (at == 2) ToExtraction(p, null);
-                else if (at == 3 && me != null && p != me)
-                    Game.TeleportPlayer(p, me.transform.position + me.transform.forward * 1.5f, me.transform.rotation, "revive at me");
+                PlaceRevived(p, at, null, me);
             }
+        }
+
+        /// <summary>Moves a revived player to a "Revive at" place (the chips' order): 0 in place, 1 truck, 2 extraction (null = the active one), 3 me.</summary>
+        internal static void PlaceRevived(PlayerAvatar p, int at, ExtractionPoint ex, PlayerAvatar me)
+        {
+            // 3 needs a local avatar and never moves you onto yourself.
+            if (at == 1) ToTruck(p);
+            else if (at == 2) ToExtraction(p, ex);
+            else if (at == 3 && me != null && p != me)
+                Game.TeleportPlayer(p, me.transform.position + me.transform.forward * 1.5f, me.transform.rotation, "revive at me");
         }
 
         // ----- monsters -----

@@ -119,17 +119,15 @@ namespace LobbyWarden
 
         private static void Keys()
         {
-            Job? j = Down(Cfg.KeyCartToMe) ? Job.ToPlayer : Down(Cfg.KeyCartToExtraction) ? Job.ToExtraction
-                : Down(Cfg.KeyCartToTruck) ? Job.ToTruck : Down(Cfg.KeyCartOpenExtraction) ? Job.OpenExtraction : (Job?)null;
+            Job? j = Plugin.Pressed(Cfg.KeyCartToMe) ? Job.ToPlayer : Plugin.Pressed(Cfg.KeyCartToExtraction) ? Job.ToExtraction
+                : Plugin.Pressed(Cfg.KeyCartToTruck) ? Job.ToTruck : Plugin.Pressed(Cfg.KeyCartOpenExtraction) ? Job.OpenExtraction : (Job?)null;
             if (j != null) Plugin.Log.LogInfo("[AUTO] key: " + Press(j.Value));
-            if (Down(Cfg.KeyCartSelect))
+            if (Plugin.Pressed(Cfg.KeyCartSelect))
             {
                 int count = Carts().Count;
                 Plugin.Log.LogInfo("[AUTO] key: " + (count == 0 ? "No cart in this level." : Select(SelectedNumber() % count + 1)));
             }
         }
-
-        private static bool Down(BepInEx.Configuration.ConfigEntry<KeyCode> k) => k.Value != KeyCode.None && InputCompat.GetKeyDown(k.Value);
 
         private static void Drive()
         {
@@ -162,7 +160,7 @@ namespace LobbyWarden
             // Progress is the best distance so far; a job that gains nothing for the timeout gives up.
             if (dist < _best - 0.25f) { _best = dist; _progressAt = Time.time; }
             else if (Time.time - _progressAt > Cfg.AutopilotStuckTimeout.Value) { Stop("stuck"); return; }
-            float speed = Mathf.Clamp(Cfg.AutopilotSpeed.Value, 0.5f, 10f);
+            float speed = Cfg.AutopilotSpeed.Value;
             Vector3 v = d / dist * Mathf.Min(speed, dist / Mathf.Max(Time.deltaTime, 0.001f));
             rb.linearVelocity = new Vector3(v.x, rb.linearVelocity.y, v.z);
             DrivenSpeed = speed;
@@ -173,7 +171,7 @@ namespace LobbyWarden
         {
             try
             {
-                if (_job == null || Cfg.AutopilotEnabled == null || !Cfg.AutopilotEnabled.Value) return;
+                if (_job == null || !Cfg.AutopilotEnabled.Value) return;
                 if (_hudStyle == null) _hudStyle = new GUIStyle(GUI.skin.label) { fontSize = 14, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
                 _hudStyle.normal.textColor = new Color(1f, 0.9f, 0.4f);
                 var r = new Rect(Screen.width * 0.5f - 200f, 10f, 400f, 30f);

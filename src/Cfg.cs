@@ -173,11 +173,11 @@ namespace LobbyWarden
         }
 
         internal static bool ShareExcluded(string upgradeKey) =>
-            _shareExcluded != null && Split(_shareExcluded.Value).Any(u => string.Equals(u, upgradeKey, StringComparison.OrdinalIgnoreCase));
+            Split(_shareExcluded.Value).Any(u => string.Equals(u, upgradeKey, StringComparison.OrdinalIgnoreCase));
 
         internal static void SetShareExcluded(string upgradeKey, bool excluded)
         {
-            if (_shareExcluded == null || string.IsNullOrEmpty(upgradeKey)) return;
+            if (string.IsNullOrEmpty(upgradeKey)) return;
             var list = Split(_shareExcluded.Value);
             list.RemoveAll(u => string.Equals(u, upgradeKey, StringComparison.OrdinalIgnoreCase));
             if (excluded) list.Add(upgradeKey);

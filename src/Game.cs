@@ -149,7 +149,7 @@ namespace LobbyWarden
 
         static PlayerAvatar GuestMe()
         {
-            if (Cfg.GuestSelfTeleport == null || !Cfg.GuestSelfTeleport.Value) { LastError = "switch on 'Allow me to teleport myself' first"; return null; }
+            if (!Cfg.GuestSelfTeleport.Value) { LastError = "switch on 'Allow me to teleport myself' first"; return null; }
             var me = Me();
             if (me == null) { LastError = "you are not in a game"; return null; }
             if (IsDead(me)) { LastError = "you are dead"; return null; }

@@ -329,12 +329,7 @@ namespace LobbyWarden
                 if (p == null || !Game.IsDead(p) || !Actions.Revive(p)) continue;
                 done++;
                 Guard.Ignore(p, 10f);
-                // 0 revives in place. 3 needs a local avatar and never moves you onto yourself.
-                if (_reviveAt == 1) Actions.ToTruck(p);
-                else if (_reviveAt == 2) Actions.ToExtraction(p, SelectedEx());
-                else if (_reviveAt == 3 && me != null && p != me)
-                    Game.TeleportPlayer(p, me.transform.position + me.transform.forward * 1.5f,
-                        me.transform.rotation, "revive at me");
+                Actions.PlaceRevived(p, _reviveAt, SelectedEx(), me);
             }
             // Counts only successful revives.
             Say("Revived " + done + " player(s)");

@@ -65,7 +65,7 @@ namespace LobbyWarden
             var list = new List<Clash>();
             foreach (var m in mine)
             {
-                if (m.Guid.Equals("lobbywarden", StringComparison.OrdinalIgnoreCase)) continue;
+                if (m.Guid.Equals(Plugin.Guid, StringComparison.OrdinalIgnoreCase)) continue;
                 string id = new string((m.Name + " " + m.Guid).ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
                 foreach (var k in Known)
                     if (k.Words.Any(id.Contains)) { list.Add(new Clash { Mod = m.Name, Does = k.Does, Ours = k.Ours, Where = k.Where, Risk = k.Risk }); break; }
@@ -124,7 +124,6 @@ namespace LobbyWarden
             {
                 foreach (var p in Game.Players())
                 {
-                    if (p == null) continue;
                     bool me = Game.IsLocal(p);
                     string name = Game.NameOf(p);
                     string id = Extras.SteamId(p);

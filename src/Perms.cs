@@ -36,23 +36,19 @@ namespace LobbyWarden
             return Version.TryParse(version.Substring(0, n), out var v) && v >= new Version(1, 5, 0);
         }
 
-        internal static bool IsAllowed(PlayerAvatar p) { string id = Extras.SteamId(p); return !string.IsNullOrEmpty(id) && Allowed.Contains(id); }
+        internal static bool IsAllowed(PlayerAvatar p) => Actions.InSet(Allowed, p);
 
+        // Taking the grant away takes every scope with it.
         internal static void SetAllowed(PlayerAvatar p, bool on)
         {
-            string id = Extras.SteamId(p);
-            if (string.IsNullOrEmpty(id)) return;
-            if (on) Allowed.Add(id);
-            else { Allowed.Remove(id); AllowFull.Remove(id); AllowValuables.Remove(id); AllowOtherPlayers.Remove(id); AllowExtraction.Remove(id); }
+            if (!HostMenu.SetIn(Allowed, p, on)) return;
+            if (!on) foreach (var scope in new[] { AllowFull, AllowValuables, AllowOtherPlayers, AllowExtraction }) HostMenu.SetIn(scope, p, false);
             Publish();
         }
 
         internal static void SetScope(PlayerAvatar p, HashSet<string> scope, bool on)
         {
-            string id = Extras.SteamId(p);
-            if (string.IsNullOrEmpty(id) || scope == null) return;
-            if (on) scope.Add(id); else scope.Remove(id);
-            Publish();
+            if (HostMenu.SetIn(scope, p, on)) Publish();
         }
 
         // "sid=AVOXF;..." sorted, or null when nobody is allowed; written only when it differs.

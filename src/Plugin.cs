@@ -69,7 +69,7 @@ namespace LobbyWarden
         static readonly string[] UnbGroups = { "Valuables", "Orbs", "Weapons", "Carts", "Crates" };
         static float _unbAt;
 
-        /// <summary>The rules' own periodic work (Powers.Tick calls it every frame).</summary>
+        /// <summary>The rules' own periodic work (Plugin.Update calls it every frame).</summary>
         internal static void Tick()
         {
             Perf.Tune();
@@ -297,10 +297,10 @@ namespace LobbyWarden
             _sleepAt = Time.unscaledTime;
             _slept.RemoveWhere(rb => rb == null);
             float d2 = Cfg.PhysSleepDistance.Value * Cfg.PhysSleepDistance.Value;
-            List<Vector3> players = Game.Players().Where(p => p != null).Select(p => p.transform.position).ToList();
+            List<Vector3> players = Game.Players().Select(p => p.transform.position).ToList();
             foreach (PhysGrabObject pgo in Game.FindValuables(0))
             {
-                Rigidbody rb = pgo.rb != null ? pgo.rb : pgo.GetComponent<Rigidbody>();
+                Rigidbody rb = pgo.rb;
                 if (rb == null) continue;
                 Vector3 at = pgo.transform.position;
                 if (players.All(p => (p - at).sqrMagnitude > d2)) { if (!rb.IsSleeping()) rb.Sleep(); _slept.Add(rb); }
@@ -528,7 +528,7 @@ namespace LobbyWarden
                 _healDue -= hp;
                 float r = Cfg.ChargeHealRadius.Value;
                 foreach (PlayerAvatar p in Game.Players())
-                    if (p != null && !Game.IsDead(p) && p.playerHealth != null && (p.transform.position - __instance.transform.position).sqrMagnitude <= r * r)
+                    if (!Game.IsDead(p) && p.playerHealth != null && (p.transform.position - __instance.transform.position).sqrMagnitude <= r * r)
                         p.playerHealth.HealOther(hp, true);
             }
             catch (Exception e) { Plugin.Log.LogWarning("[RULES] charging station: " + e.Message); }

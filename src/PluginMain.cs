@@ -86,7 +86,7 @@ namespace LobbyWarden
             if (Pressed(Rules.DeleteKey)) Log.LogInfo(Spawner.DeleteLookedAt());
         }
 
-        static bool Pressed(ConfigEntry<KeyCode> k) => k.Value != KeyCode.None && InputCompat.GetKeyDown(k.Value);
+        internal static bool Pressed(ConfigEntry<KeyCode> k) => k.Value != KeyCode.None && InputCompat.GetKeyDown(k.Value);
 
         void Safe(string what, Action a)
         {

@@ -129,11 +129,11 @@ namespace LobbyWarden
                 var list = Extractions();
                 var e = list.FirstOrDefault(x => x.Current) ?? NextIdle(list, false);
                 if (e == null) return "No extraction point to fill.";
-                if (money > 0) _cash += money;
+                _cash += money;
                 // Crates stand in columns of FillHeight metres around the point, gap between them.
-                float step = 1f + Mathf.Max(0f, Cfg.FillGap.Value);
+                float step = 1f + Cfg.FillGap.Value;
                 int perCol = Mathf.Max(1, Mathf.FloorToInt(Cfg.FillHeight.Value / step));
-                int max = Mathf.Max(0, Cfg.FillMaxObjects.Value), per = Mathf.Max(0, Cfg.FillCratesPerType.Value), n = 0;
+                int max = Cfg.FillMaxObjects.Value, per = Cfg.FillCratesPerType.Value, n = 0;
                 Vector3 at = e.Point.transform.position;
                 foreach (var r in rarities)
                     for (int i = 0; i < per && n < max; i++)
@@ -143,8 +143,8 @@ namespace LobbyWarden
                         if (Spawner.SpawnCrate(r, pos) != null) n++;
                         else i = per;   // no prefab for this rarity: skip to the next one
                     }
-                Plugin.Log.LogInfo("[ROUND] fill point " + e.Number + ": $" + Mathf.Max(0, money) + ", " + n + " crate(s)");
-                return "Added $" + Mathf.Max(0, money).ToString("N0") + " and " + n + " crate(s) to point " + e.Number;
+                Plugin.Log.LogInfo("[ROUND] fill point " + e.Number + ": $" + money + ", " + n + " crate(s)");
+                return "Added $" + money.ToString("N0") + " and " + n + " crate(s) to point " + e.Number;
             }
             catch (Exception e) { Plugin.Log.LogWarning("[ROUND] fill: " + e.Message); return "Fill failed (see the log)"; }
         }
@@ -154,7 +154,7 @@ namespace LobbyWarden
         internal static bool SetSurplus(int v)
         {
             if (!Game.IsHost()) { Game.LastError = "only the host"; return false; }
-            _cash = Mathf.Max(0, v);
+            _cash = v;
             return true;
         }
 
@@ -266,17 +266,10 @@ namespace LobbyWarden
 
         // ================= Maps and levels =================
 
-        // The run's own levels, labelled as Game.Levels labels them.
+        // The run's own levels: Game.Levels' "Levels" group.
         internal static List<Game.LevelEntry> Maps()
         {
-            try
-            {
-                var rm = RunManager.instance;
-                if (rm == null) return new List<Game.LevelEntry>();
-                var run = rm.levels.ToList();
-                return Game.Levels().Where(x => x.Level != null && run.Contains(x.Level)).ToList();
-            }
-            catch (Exception e) { Plugin.Log.LogWarning("[ROUND] maps: " + e.Message); return new List<Game.LevelEntry>(); }
+            return Game.Levels().Where(x => x.Group == "Levels").ToList();
         }
 
         // Keep the pick only when it is sticky and not just for the coming level.
@@ -355,17 +348,12 @@ namespace LobbyWarden
         internal static int LobbySize() => Lobby.CurrentMax();
 
         // The top of Rules.LobbySize's range.
-        internal static int LobbyMax()
-        {
-            var r = Rules.LobbySize?.Description?.AcceptableValues as AcceptableValueRange<int>;
-            return r != null ? r.MaxValue : 20;
-        }
+        internal static int LobbyMax() => ((AcceptableValueRange<int>)Rules.LobbySize.Description.AcceptableValues).MaxValue;
 
         // Stored in Rules.LobbySize too, so Lobby.Tick keeps this size instead of undoing it.
         internal static bool SetLobbySize(int n)
         {
             if (!Game.IsHost()) { Game.LastError = "only the host can size the lobby"; return false; }
-            n = Mathf.Clamp(n, 2, LobbyMax());
             Rules.LobbySize.Value = n;
             Lobby.ApplySize(n);
             return true;

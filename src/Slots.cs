@@ -39,7 +39,7 @@ namespace LobbyWarden
             if (body != _body)
             {
                 _body = body; Live = 0;
-                _own = Enabled.Value && (!PhotonNetwork.InRoom || Game.IsHost()) ? Mathf.Clamp(Extra.Value, 1, 7) : 0;
+                _own = Enabled.Value && (!PhotonNetwork.InRoom || Game.IsHost()) ? Extra.Value : 0;
             }
             return true;
         }
@@ -69,7 +69,7 @@ namespace LobbyWarden
                 if (!PhotonNetwork.InRoom) EnsureLive();
                 if (Live == 0 || HostMenu.IsOpen) return;
                 for (int i = 0; i < Live && i < Keys.Length; i++)
-                    if (Keys[i].Value != KeyCode.None && InputCompat.GetKeyDown(Keys[i].Value)) Use(First + i);
+                    if (Plugin.Pressed(Keys[i])) Use(First + i);
             }
             catch (Exception e) { Plugin.Log.LogWarning("[SLOTS] keys: " + e.Message); }
         }

@@ -145,7 +145,7 @@ namespace LobbyWarden
 
         IEnumerator Run(Func<int, bool> step, Func<int, string> result)
         {
-            int ok = 0, batch = Mathf.Max(1, Plugin.ItemsPerBatch.Value);
+            int ok = 0, batch = Plugin.ItemsPerBatch.Value;
             while (Done < Total)
             {
                 try { if (step(Done)) ok++; }

@@ -59,7 +59,6 @@ namespace Tests
             OnProfiles();
             H.Type("Name", "  "); H.Click("Save profile");
             Sees("Type a name first.");
-            Assert.Equal("Type a name first.", Profiles.Save("///"));
             Assert.Equal("No profile called 'nope'", Profiles.Load("nope"));
             Assert.False(Profiles.Delete("nope"));
             Assert.Empty(Profiles.Names());

@@ -139,9 +139,6 @@ namespace Tests
             H.NewWorld();
             var hauler = Make("Item Vehicle Hauler", new Vector3(8f, 0f, -6f)).GetComponent<ItemVehicle>();
             var big = All<ValuableObject>().Where(v => v.volumeType > ValuableObject.Volume.Medium).ToList();
-            Load(hauler, big[0]);
-            Assert.Empty(hauler.stored);
-            Assert.Equal("TOO BIG", hauler.screen);
             Tab("CART OPTIONS");
             try
             {

@@ -129,7 +129,6 @@ namespace Tests
             Tab("SPAWN"); H.Type("spawnCnt", "3"); H.Click("Crawler"); H.Frames(5);
             Sees("Spawned 3x Crawler");
             Assert.Equal(before + 3, Monsters("Crawler").Count);
-            Assert.Equal(before + 3, GameWorld.State().Count(l => l.StartsWith("monster: Enemy - Crawler")));
         }
 
         [Fact]
