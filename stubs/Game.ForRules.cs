@@ -110,6 +110,8 @@ public static partial class GameWorld
 
     static void RuleState(List<string> r)
     {
+        r.Add("physics: sleep threshold " + Physics.sleepThreshold + ", solver " + Physics.defaultSolverIterations + "/" + Physics.defaultSolverVelocityIterations
+              + ", fixed step " + Time.fixedDeltaTime.ToString("0.0000") + ", max catch-up " + Time.maximumDeltaTime.ToString("0.000"));
         foreach (var c in Object.FindObjectsByType<ChargingStation>(FindObjectsSortMode.None))
             r.Add("charging station: charge " + c.charge.ToString("0") + "/" + c.chargeMax.ToString("0") + " at " + P(c.transform.position));
         foreach (var h in Object.FindObjectsByType<ItemVehicle>(FindObjectsSortMode.None))

@@ -362,7 +362,11 @@ public static partial class GameWorld
                   + (e != null ? " at " + P(e.transform.position) : ""));
         }
         foreach (var v in Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None))
-            r.Add("valuable: " + v.name + " " + v.volumeType + " $" + v.dollarValueCurrent + " at " + P(v.transform.position));
+        {
+            var pgo = v.GetComponent<PhysGrabObject>();
+            r.Add("valuable: " + v.name + " " + v.volumeType + " $" + v.dollarValueCurrent + " at " + P(v.transform.position)
+                  + (pgo != null && pgo.Indestructible ? " unbreakable" : "") + (pgo?.rb != null && pgo.rb.IsSleeping() ? " asleep" : ""));
+        }
         foreach (var c in Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None))
             r.Add("cart: " + c.name + " at " + P(c.transform.position) + " items " + c.itemsInCart.Count(x => x != null) + " value $" + c.haulCurrent
                   + " screen $" + (c.GetComponentInChildren<ValueScreen>()?.valueShown ?? 0));
