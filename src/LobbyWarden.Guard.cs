@@ -44,7 +44,6 @@ namespace LobbyWarden
 
         private static void Add(string id, string name, string why)
         {
-            if (_ignore.TryGetValue(id, out float until) && Time.unscaledTime < until) return;
             // Flags merge when the Id matches and the old reason starts with the new reason's
             // first word. For example, every "running '…'" for one player shares a single entry,
             // its count rising and its reason replaced by the latest.
@@ -73,6 +72,7 @@ namespace LobbyWarden
                 foreach (var m in Mods.All())
                 {
                     if (m == null || m.IsMe) continue;
+                    if (_ignore.TryGetValue(m.Id, out float until) && Time.unscaledTime < until) continue;
                     // This set is per player and is not emptied by Clear. A mod already reported
                     // is not flagged again after a Clear.
                     if (!_flaggedMods.TryGetValue(m.Id, out var done)) { done = new HashSet<string>(); _flaggedMods[m.Id] = done; }

@@ -97,7 +97,8 @@ internal static class PlayerPowers
     {
         try
         {
-            if (!Game.IsHost() || (NoTumble.Count == 0 && CartSafe.Count == 0)) return;
+            if (!Game.IsHost()) return;
+            if (NoTumble.Count == 0 && CartSafe.Count == 0) { _lastHp.Clear(); return; }
             if (Time.unscaledTime - _lastSafe < 0.2f) return;
             _lastSafe = Time.unscaledTime;
 

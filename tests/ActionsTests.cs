@@ -146,6 +146,19 @@ namespace Tests
         }
 
         [Fact]
+        public void CartCantHitForgetsOldHealthWhenNobodyHasIt()
+        {
+            World("PLAYERS");
+            Ann.transform.position = Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None)[0].transform.position + Vector3.right;
+            H.Click("Cart can't hit"); H.Frames(30);
+            H.Click("Cart can't hit");
+            Ann.playerHealth.HurtOther(45, Vector3.zero, false, -1);
+            H.Frames(30);
+            H.Click("Cart can't hit"); H.Frames(30);
+            Assert.Equal(55, Ann.playerHealth.health);
+        }
+
+        [Fact]
         public void RepeatKill()
         {
             World("PLAYERS");

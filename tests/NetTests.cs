@@ -230,6 +230,23 @@ namespace Tests
         }
 
         [Fact]
+        public void AntiCheatFlagsARevivedPlayerOnceTheIgnoreTimeIsUp()
+        {
+            World();
+            Guard.Flags.Clear();
+            var bob = Bob();
+            PhotonNetwork.SetRemoteProp(bob, "lw.mods", "Flyhack Pro\t1.0.0\tcom.someone.sh");
+            H.OpenMenu(); H.Click("PLAYERS"); H.Click("People"); H.Click("Everyone");
+            H.Click("Kill"); H.Click("Revive everyone there");
+            H.Click("Cheat flags"); H.Click("Anti-cheat");
+            H.Frames(300);
+            Assert.DoesNotContain(Guard.Flags, f => f.Player == "Bob");
+            H.Frames(500);
+            Assert.Contains(Guard.Flags, f => f.Player == "Bob" && f.Why == "running 'Flyhack Pro'");
+            Rules.Anticheat.Value = false;
+        }
+
+        [Fact]
         public void J74_ShareMyModList()
         {
             World();
