@@ -1,5 +1,5 @@
 // The host's part: does what BepInEx, Unity and the player's hands do, reading one typed command a line
-// from standard input. Usage: dotnet run --project example -- [DATA_FOLDER] [--guest] [--mod GUID:NAME:VERSION]...
+// from standard input. Usage: dotnet run --project example -- [DATA_FOLDER] [--guest] [--new-input] [--mod GUID:NAME:VERSION]...
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,12 +14,13 @@ static class Program
     static int Main(string[] args)
     {
         string data = "run";
-        bool guest = false;
+        bool guest = false, newInput = false;
         int seed = 1;
         var mods = new List<string>();
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--guest") guest = true;
+            else if (args[i] == "--new-input") newInput = true;
             else if (args[i] == "--mod" && i + 1 < args.Length) mods.Add(args[++i]);
             else if (args[i] == "--seed" && i + 1 < args.Length) seed = int.Parse(args[++i]);
             else data = args[i];
@@ -31,6 +32,8 @@ static class Program
             if (p.Length == 3) Chainloader.AddForeign(p[0], p[1], p[2]);
             else Console.WriteLine("--mod wants GUID:NAME:VERSION, got " + m);
         }
+        // A game that uses only the new Input System: the legacy Input throws from the start.
+        Engine.LegacyInputDisabled = newInput;
         Chainloader.Start(System.Reflection.Assembly.Load("LobbyWarden"), data);
         GameWorld.NewGame(seed, guest ? "Guest" : "Host", "76561190000000001", !guest);
         if (guest)
@@ -78,6 +81,14 @@ static class Program
                 PhotonNetwork.SetRemoteProp(PlayerNamed(Arg(1)), kv[0], kv.Length > 1 ? Value(kv[1]) : null);
                 Engine.Frames(2); break;
             case "level": GameWorld.LoadLevel(Arg(1)); Engine.Frames(2); break;
+            case "grab":
+                var held = Hands.Grab(a.Count > 1 ? a[1] : null);
+                Console.WriteLine(held != null ? "holding " + held.name + " at " + held.transform.position : "hands empty");
+                Engine.Frames(2); break;
+            case "use": Console.WriteLine(Hands.Use()); Engine.Frames(2); break;
+            case "hit": Console.WriteLine(Hands.Hit(Arg(1), int.Parse(Arg(2)))); Engine.Frames(2); break;
+            case "voice": Hands.Voice(Arg(1), float.Parse(Arg(2), System.Globalization.CultureInfo.InvariantCulture)); Engine.Frames(2); break;
+            case "master": PhotonNetwork.MoveMaster(PlayerNamed(Arg(1))); Engine.Frames(2); break;
             default: Console.WriteLine("unknown command: " + a[0]); break;
         }
     }

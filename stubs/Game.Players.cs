@@ -90,6 +90,8 @@ public partial class PlayerTumble : MonoBehaviour
     public void TumbleSet(bool _isTumbling, bool _playerInput, bool _hurt)
     {
         if (playerAvatar != null && playerAvatar.deadSet) return;
+        // The local player stays on its feet while its controller's no-tumble switch is on.
+        if (_isTumbling && playerAvatar != null && playerAvatar.isLocal && PlayerController.instance != null && PlayerController.instance.DebugNoTumble) return;
         isTumbling = _isTumbling;
     }
 }

@@ -354,6 +354,11 @@ public static partial class GameWorld
                   + (a.deadSet && a.playerDeathHead != null ? " head at " + P(a.playerDeathHead.transform.position) : "")
                   + " upgrades {" + string.Join(", ", ups.Select(x => x.u + " " + x.Item2)) + "}");
         }
+        var pc = PlayerController.instance;
+        if (pc != null)
+            r.Add("me: endless stamina " + (pc.DebugEnergy ? "on" : "off") + ", no tumbling " + (pc.DebugNoTumble ? "on" : "off")
+                  + ", eyes " + (pc.playerAvatarScript != null ? pc.playerAvatarScript.playerHealth.eyeOverride.ToString() : "-"));
+        r.Add("game: runs in background " + (Application.runInBackground ? "yes" : "no") + ", saves in lobbies " + string.Join("/", StatsManager.instance.savedLobbyTypes));
         foreach (var ep in EnemyDirector.instance.enemiesSpawned.Where(x => x != null))
         {
             var e = ep.Enemy; var h = e != null ? e.GetComponent<EnemyHealth>() : null;
@@ -375,6 +380,7 @@ public static partial class GameWorld
         RuleState(r);
         var items = Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None);
         if (items.Length > 0) r.Add("items: " + string.Join(", ", items.Select(i => i.name
+            + (i.GetComponent<ItemBattery>() is ItemBattery b ? " (battery " + b.batteryLife.ToString("0") + ")" : "")
             + (i.GetComponent<ItemEquippable>() is ItemEquippable q && q.IsEquipped() ? " [held by " + q.GetOwnerPlayerAvatar()?.playerName + "]" : ""))));
         int doors = Object.FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None).Length;
         var rooms = Object.FindObjectsByType<RoomVolume>(FindObjectsSortMode.None);

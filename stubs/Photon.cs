@@ -1,6 +1,6 @@
 // Stand-in for Photon PUN 2 (Photon.Pun, Photon.Realtime, ExitGames.Client.Photon): one process, one room.
 // The local machine runs for real; other players exist only as Player records driven from the host side
-// (NewRoom / JoinRemote / LeaveRemote / SetRemoteProp). Anything meant for another machine is logged as sent.
+// (NewRoom / JoinRemote / LeaveRemote / SetRemoteProp / MoveMaster). Anything meant for another machine is logged as sent.
 using System;
 using IEnumerable = System.Collections.IEnumerable;
 using IDictionary = System.Collections.IDictionary;
@@ -221,6 +221,12 @@ namespace Photon.Pun
             if (_room == null || p == null || p.IsLocal || !_room.Players.Remove(p)) return;
             if (_room.Master == p) _room.Master = _room.Players.OrderBy(x => x.ActorNumber).FirstOrDefault();
             PlayerLeft?.Invoke(p);
+        }
+
+        /// The room's master client moves to this player, as when the master hands it over.
+        public static void MoveMaster(Player p)
+        {
+            if (_room != null && p != null && _room.Players.Contains(p)) _room.Master = p;
         }
 
         /// A remote player's own copy of the plugin sets one of its properties (null deletes).

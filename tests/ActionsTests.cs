@@ -141,7 +141,7 @@ namespace Tests
             World("PLAYERS");
             H.Click("Cart can't hit");
             Assert.Contains(Ann.steamID, PlayerPowers.CartSafe);
-            Ann.tumble.TumbleSet(true, false, true);
+            Hands.Hit("Ann", 10);
             Assert.False(Ann.tumble.isTumbling);
         }
 
@@ -152,7 +152,7 @@ namespace Tests
             Ann.transform.position = Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None)[0].transform.position + Vector3.right;
             H.Click("Cart can't hit"); H.Frames(30);
             H.Click("Cart can't hit");
-            Ann.playerHealth.HurtOther(45, Vector3.zero, false, -1);
+            Hands.Hit("Ann", 45);
             H.Frames(30);
             H.Click("Cart can't hit"); H.Frames(30);
             Assert.Equal(55, Ann.playerHealth.health);
@@ -261,12 +261,12 @@ namespace Tests
             Cfg.TeleportShield.Value = true; Cfg.TeleportShieldSeconds.Value = 2f;
             H.Click("Bring valuables to me");
             Wait();
-            var v = Game.FindValuables(0).First();
+            var v = Game.FindValuables(0).OrderBy(x => Vector3.Distance(x.transform.position, Game.Me().transform.position)).First();
             var hit = v.GetComponent<PhysGrabObjectImpactDetector>();
-            hit.Impact(1000f);
+            Hands.Hit(v.name, 1000);
             Assert.False(hit.destroyed);
             H.Frames(150);
-            hit.Impact(1000f);
+            Hands.Hit(v.name, 1000);
             Assert.True(hit.destroyed);
         }
 

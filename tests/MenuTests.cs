@@ -13,7 +13,9 @@ namespace Tests
         static void Sees(string text) => Assert.True(H.Screen().Contains(text), "not on screen: " + text + "\n" + H.Screen());
         static PlayerController Pc => PlayerController.instance;
         static int Cash => SemiFunc.StatGetRunCurrency();
-        static EnemyHealth Monster() => EnemyDirector.instance.enemiesSpawned.First(e => e != null && e.Spawned).Enemy.GetComponent<EnemyHealth>();
+        // The spawned monster nearest to the host, the one a hit by its name lands on.
+        static EnemyParent Monster() => EnemyDirector.instance.enemiesSpawned.Where(e => e != null && e.Spawned)
+            .OrderBy(e => Vector3.Distance(e.Enemy.transform.position, Game.Me().transform.position)).First();
 
         // A new world with the powers off and the settings these tests touch at their defaults.
         static void World(string level = "Level 1", bool guest = false)
@@ -205,7 +207,7 @@ namespace Tests
             Open("HOME");
             H.Click("No tumbling");
             Assert.True(Pc.DebugNoTumble);
-            Game.Me().tumble.isTumbling = true; H.Frames(2);
+            Hands.Hit("Host", 10); H.Frames(2);
             Assert.False(Game.Me().tumble.isTumbling);
             H.Click("No tumbling");
             Assert.False(Pc.DebugNoTumble);
@@ -218,8 +220,8 @@ namespace Tests
             Open("ME");
             H.Click("Every hit kills");
             var m = Monster();
-            m.Hurt(1, Vector3.zero);
-            Assert.Equal(0, m.health);
+            Hands.Hit(m.name, 1);
+            Assert.Equal(0, m.Enemy.GetComponent<EnemyHealth>().health);
         }
 
         [Fact]
@@ -230,8 +232,8 @@ namespace Tests
             H.Key(KeyCode.K);
             Assert.True(Powers.OneShot);
             H.Key(KeyCode.K);
-            var m = Monster();
-            m.Hurt(1, Vector3.zero);
+            var m = Monster().Enemy.GetComponent<EnemyHealth>();
+            Hands.Hit(Monster().name, 1);
             Assert.Equal(m.healthMax - 1, m.health);
         }
 
@@ -280,7 +282,7 @@ namespace Tests
             Open("HOME");
             H.Click("Endless stamina");
             Assert.True(Pc.DebugEnergy);
-            PhotonNetwork.JoinRemote("Boss", "76561190000000002", true);
+            PhotonNetwork.MoveMaster(H.Join("Boss", "76561190000000002"));
             H.Frames(3);
             Assert.False(Powers.InfStamina);
             Assert.False(Pc.DebugEnergy);
@@ -373,7 +375,7 @@ namespace Tests
             World();
             Voice.ByPlayer.Clear();
             H.Join("Bob", "76561190000000003");
-            Game.Players().First(p => Game.NameOf(p) == "Bob").voiceChat.clipLoudness = 1f;
+            Hands.Voice("Bob", 1f);
             Open("PLAYERS", "Cheat flags");
             H.Click("Measure voice loudness");
             H.Frames(60);

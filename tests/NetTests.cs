@@ -167,15 +167,14 @@ namespace Tests
             {
                 H.NewWorld("Level 2");
                 Assert.Equal(2, Slots.Live);
-                var item = Object.FindObjectsByType<ItemEquippable>(FindObjectsSortMode.None).First();
-                PhysGrabber.instance.grabbedPhysGrabObject = item.GetComponent<PhysGrabObject>();
+                var item = Hands.Grab("Drone Battery").GetComponent<ItemEquippable>();
                 H.Key(KeyCode.Alpha5);
                 Assert.True(item.IsEquipped(), string.Join("\n", H.Log));
                 Assert.Equal(4, item.inventorySpotIndex);
                 H.Key(KeyCode.Alpha5);
                 Assert.False(item.IsEquipped());
                 // A key past the slots there are does nothing.
-                PhysGrabber.instance.grabbedPhysGrabObject = item.GetComponent<PhysGrabObject>();
+                Hands.Grab("Drone Battery");
                 H.Key(KeyCode.Alpha6);
                 Assert.False(item.IsEquipped());
             }

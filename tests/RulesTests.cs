@@ -91,15 +91,17 @@ namespace Tests
             finally { Rules.UpgradesOnMap.Value = false; Cfg.MapUpgradesRandom.Value = false; }
         }
 
-        static void Pocket(PhysGrabCart cart, PlayerAvatar owner, bool inSlot)
+        // The pocket cart into the first extra slot (key 4), or back out of it.
+        static void Pocket(bool inSlot)
         {
-            cart.GetComponent<ItemEquippable>().RPC_UpdateItemState(inSlot ? 2 : 0, 0, inSlot ? owner.photonView.ViewID : 0, new PhotonMessageInfo());
-            H.Frames(2);
+            if (inSlot) Hands.Grab("Cart Pocket");
+            H.Key(KeyCode.Alpha4);
         }
 
         [Fact]
         public void PocketCartKeepsItsLoad()
         {
+            Slots.Enabled.Value = true;
             H.NewWorld();
             var me = Game.Me();
             var cart = Make("Item Cart Pocket", new Vector3(0f, 0f, 8f)).GetComponent<PhysGrabCart>();
@@ -111,24 +113,25 @@ namespace Tests
             try
             {
                 H.Click("Pocket cart");
-                Pocket(cart, me, true);
+                H.Key(Plugin.MenuKey.Value);
+                Pocket(true);
                 Assert.False(vo.gameObject.activeSelf);
                 me.transform.position = new Vector3(6f, 0f, -8f);
                 H.Frames(2);
-                Pocket(cart, me, false);
+                Pocket(false);
                 Assert.True(Vector3.Distance(vo.transform.position, cart.transform.position) < cart.radius);
                 Assert.Contains(vo, cart.itemsInCart);
                 // Off: the load stays where the cart was pocketed.
-                H.Click("Pocket cart");
+                H.OpenMenu(); H.Click("Pocket cart"); H.Key(Plugin.MenuKey.Value);
                 Vector3 left = vo.transform.position;
-                Pocket(cart, me, true);
+                Pocket(true);
                 me.transform.position = new Vector3(-6f, 0f, -8f);
                 H.Frames(2);
-                Pocket(cart, me, false);
+                Pocket(false);
                 Assert.Equal(left, vo.transform.position);
                 Assert.Empty(cart.itemsInCart);
             }
-            finally { Cfg.CartPocket.Value = false; }
+            finally { Cfg.CartPocket.Value = false; Slots.Enabled.Value = false; }
         }
 
         static void Load(ItemVehicle h, ValuableObject v) { v.transform.position = h.transform.position; H.Frames(2); }
@@ -216,21 +219,21 @@ namespace Tests
         public void LootNeverBreaks()
         {
             H.NewWorld();
-            var vo = All<ValuableObject>().Take(2).ToList();
+            var vo = All<ValuableObject>().OrderBy(v => Vector3.Distance(v.transform.position, Game.Me().transform.position)).First();
             Tab("RULES");
             try
             {
                 H.Click("Loot never breaks");
                 H.Frames(30);
-                vo[0].GetComponent<PhysGrabObjectImpactDetector>().Impact(1000f);
+                Hands.Hit(vo.name, 1000);
                 H.Frames(2);
-                Assert.True(vo[0] != null);
+                Assert.True(vo != null);
                 // Off: the flag lapses within half a second, and loot breaks again.
                 H.Click("Loot never breaks");
                 H.Frames(40);
-                vo[1].GetComponent<PhysGrabObjectImpactDetector>().Impact(1000f);
+                Hands.Hit(vo.name, 1000);
                 H.Frames(2);
-                Assert.True(vo[1] == null);
+                Assert.True(vo == null);
             }
             finally { Rules.UnbValuables.Value = false; }
         }

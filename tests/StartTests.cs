@@ -61,8 +61,7 @@ namespace Tests
             Rules.DeleteKey.Value = KeyCode.Delete;
             try
             {
-                var loot = Game.FindValuables(0)[0];
-                PhysGrabber.instance.currentlyLookingAtPhysGrabObject = loot;
+                var loot = Hands.Grab("Valuable");
                 H.Key(KeyCode.Delete);
                 Assert.True(loot == null);
                 Assert.Contains(H.Log, l => l.Contains("Deleted "));

@@ -62,6 +62,10 @@ namespace Tests
             PunManager.instance.UpgradePlayerThrowStrength(BobId, 1);
             Assert.Equal(1, Level("Strength", Me)); Assert.Equal(1, Level("Strength", BobId));
             Assert.Equal(0, Level("Throw", Me));
+            // The host uses a health pickup.
+            Object.Instantiate(StatsManager.instance.itemDictionary["Item Upgrade Player Health"].prefab.Prefab, Vector3.forward, Quaternion.identity);
+            Hands.Grab("Upgrade Player Health"); Hands.Use();
+            Assert.Equal(1, Level("Health", Me)); Assert.Equal(1, Level("Health", BobId));
             Rules.SharedUpgrades.Value = false; Cfg.SetShareExcluded("Throw", false);
         }
 
@@ -156,8 +160,7 @@ namespace Tests
             Sees("Removed 2 object(s)");
             Assert.DoesNotContain(All<ItemAttributes>(), i => i.name.Contains("Melee Bat"));
             // (the delete key is in StartTests)
-            var drone = All<ItemBattery>().Single(b => b.GetComponent<ItemGun>() == null).GetComponent<PhysGrabObject>();
-            PhysGrabber.instance.currentlyLookingAtPhysGrabObject = drone;
+            var drone = Hands.Grab("Drone Battery");
             H.Click("Delete what I'm looking at");
             Assert.True(drone == null);
             Sees("Deleted Item Drone Battery");
@@ -168,8 +171,8 @@ namespace Tests
         {
             H.NewWorld(); Rules.GrenadeChain.Value = false; Cfg.GrenadeChainRadius.Value = 5f; Cfg.GrenadeChainMax.Value = 10;
             Tab("RULES"); H.Click("Grenades set each other off");
-            var g = Grenades();
-            g.TickStart(); H.Frames(400);
+            Grenades();
+            Hands.Grab("Grenade"); Hands.Use(); H.Frames(400);
             Assert.Empty(All<ItemGrenade>());
             Rules.GrenadeChain.Value = false;
         }
@@ -188,7 +191,8 @@ namespace Tests
         public void GrenadeChainBudget()
         {
             H.NewWorld(); Rules.GrenadeChain.Value = true; Cfg.GrenadeChainRadius.Value = 5f; Cfg.GrenadeChainMax.Value = 1;
-            Grenades().TickStart(); H.Frames(400);
+            Grenades();
+            Hands.Grab("Grenade"); Hands.Use(); H.Frames(400);
             Assert.Single(All<ItemGrenade>());
             Rules.GrenadeChain.Value = false;
         }
@@ -201,7 +205,7 @@ namespace Tests
             var gun = All<ItemGun>().Single(x => x.name.Contains("Shotgun"));
             var mon = EnemyDirector.instance.enemiesSpawned.First(e => e.Spawned);
             mon.Enemy.EnemyTeleported(gun.transform.position + gun.transform.forward * 3f);
-            gun.ShootRPC(); H.Frames(3);
+            Hands.Grab("Shotgun"); Hands.Use(); H.Frames(3);
             Assert.False(mon.Spawned);
             Assert.Equal(100f, gun.GetComponent<ItemBattery>().batteryLife);
             Rules.BoomstickOneShot.Value = false; Rules.BoomstickNoBattery.Value = false;
@@ -229,10 +233,10 @@ namespace Tests
             Tab("SPAWN"); H.Click("Crawler"); H.Frames(2);
             Sees("Spawning only works inside a level.");
             H.NewWorld();
-            PhysGrabber.instance.currentlyLookingAtPhysGrabObject = null;
+            Hands.Grab(null);
             Tab("SPAWN"); H.Click("Delete what I'm looking at");
             Sees("Look at an item first.");
-            PhysGrabber.instance.currentlyLookingAtPhysGrabObject = Game.Me().GetComponent<PhysGrabObject>();
+            H.Join("Bob", BobId); Hands.Grab("Bob");
             Assert.Equal("That is a player - not deleted.", Spawner.DeleteLookedAt());
             Assert.False(Extras.Upgrade(Game.Me(), "Wings", 1));
             H.NewWorld(guest: true);
