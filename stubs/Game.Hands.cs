@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 
 public static class Hands
 {
-    static PlayerAvatar Me => GameDirector.instance?.PlayerList.FirstOrDefault(p => p != null && p.isLocal);
+    static PlayerAvatar Me => PlayerController.instance != null ? PlayerController.instance.playerAvatarScript : null;
 
     // The one nearest the local player whose object name contains the name.
     static T Nearest<T>(IEnumerable<T> all, string name) where T : Component
