@@ -105,9 +105,11 @@ internal static class PlayerPowers
             PhysGrabCart[] carts = null;
             foreach (var p in Game.Players())
             {
-                if (p == null || Game.IsDead(p)) continue;
+                if (p == null) continue;
                 var id = Extras.SteamId(p);
                 if (string.IsNullOrEmpty(id)) continue;
+                // A dead player's reading is forgotten too, so a revive is not healed back to it.
+                if (Game.IsDead(p)) { _lastHp.Remove(id); continue; }
                 bool noTumble = NoTumble.Contains(id);
                 bool cart = CartSafe.Contains(id);
                 // Forget the baseline once the player has neither power, so turning one back on

@@ -45,6 +45,7 @@ public partial class ItemGun : MonoBehaviour
     public int batteryDrainFullBars = 1;
     public float range = 15f;
     public HurtCollider hurtCollider;
+    public int bulletEnemyDamage = 25;
 
     // A trigger pull: spends battery (a fixed drain, or whole bars of 20), then fires at the nearest monster in range.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -66,11 +67,12 @@ public partial class ItemGun : MonoBehaviour
         ShootBulletRPC(end, target != null);
     }
 
-    // The bullet: the hurt collider goes to where it landed and hits once.
+    // The bullet: the hurt collider takes the bullet's damage, goes to where it landed and hits once.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShootBulletRPC(Vector3 _endPosition, bool _hit)
     {
         if (hurtCollider == null) return;
+        hurtCollider.enemyDamage = bulletEnemyDamage;
         hurtCollider.transform.position = _endPosition;
         hurtCollider.activeTimer = 0.1f;
         if (EnemyDirector.instance != null) EnemyDirector.instance.SetInvestigate(transform.position, 15f);

@@ -159,6 +159,20 @@ namespace Tests
         }
 
         [Fact]
+        public void CartCantHitLetsARevivedPlayerKeepHerReviveHealth()
+        {
+            World("PLAYERS");
+            Ann.transform.position = Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None)[0].transform.position + Vector3.right;
+            H.Click("Cart can't hit"); H.Frames(30);
+            Hands.Hit("Ann", 100); H.Frames(30);
+            H.Click("Revive"); H.Frames(30);
+            int revived = Ann.playerHealth.health;
+            Assert.InRange(revived, 1, 99);
+            Hands.Hit("Ann", 10); H.Frames(30);
+            Assert.Equal(revived, Ann.playerHealth.health);
+        }
+
+        [Fact]
         public void RepeatKill()
         {
             World("PLAYERS");

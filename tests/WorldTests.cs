@@ -212,6 +212,22 @@ namespace Tests
         }
 
         [Fact]
+        public void BoomstickHitsNormallyOnceItsRuleIsOff()
+        {
+            H.NewWorld(); Rules.BoomstickOneShot.Value = false; Rules.BoomstickNoBattery.Value = false;
+            Tab("RULES"); H.Click("Boomstick kills in one hit");
+            var gun = All<ItemGun>().Single(x => x.name.Contains("Shotgun"));
+            var mons = EnemyDirector.instance.enemiesSpawned.Where(e => e.Spawned).Take(2).ToList();
+            mons[0].Enemy.EnemyTeleported(gun.transform.position + gun.transform.forward * 3f);
+            Hands.Grab("Shotgun"); Hands.Use(); H.Frames(3);
+            Assert.False(mons[0].Spawned);
+            H.Click("Boomstick kills in one hit");
+            mons[1].Enemy.EnemyTeleported(gun.transform.position + gun.transform.forward * 3f);
+            Hands.Use(); H.Frames(3);
+            Assert.Equal(75, mons[1].Enemy.GetComponent<EnemyHealth>().health);
+        }
+
+        [Fact]
         public void J71_LeaversLootGoesToTheTruck()
         {
             H.NewWorld("Lobby"); Cfg.CartReturnLeaver.Value = false;
