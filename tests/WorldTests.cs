@@ -203,28 +203,17 @@ namespace Tests
             H.NewWorld(); Rules.BoomstickOneShot.Value = false; Rules.BoomstickNoBattery.Value = false;
             Tab("RULES"); H.Click("Boomstick kills in one hit"); H.Click("Boomstick never drains");
             var gun = All<ItemGun>().Single(x => x.name.Contains("Shotgun"));
-            var mon = EnemyDirector.instance.enemiesSpawned.First(e => e.Spawned);
-            mon.Enemy.EnemyTeleported(gun.transform.position + gun.transform.forward * 3f);
-            Hands.Grab("Shotgun"); Hands.Use(); H.Frames(3);
-            Assert.False(mon.Spawned);
-            Assert.Equal(100f, gun.GetComponent<ItemBattery>().batteryLife);
-            Rules.BoomstickOneShot.Value = false; Rules.BoomstickNoBattery.Value = false;
-        }
-
-        [Fact]
-        public void BoomstickHitsNormallyOnceItsRuleIsOff()
-        {
-            H.NewWorld(); Rules.BoomstickOneShot.Value = false; Rules.BoomstickNoBattery.Value = false;
-            Tab("RULES"); H.Click("Boomstick kills in one hit");
-            var gun = All<ItemGun>().Single(x => x.name.Contains("Shotgun"));
             var mons = EnemyDirector.instance.enemiesSpawned.Where(e => e.Spawned).Take(2).ToList();
             mons[0].Enemy.EnemyTeleported(gun.transform.position + gun.transform.forward * 3f);
             Hands.Grab("Shotgun"); Hands.Use(); H.Frames(3);
             Assert.False(mons[0].Spawned);
+            Assert.Equal(100f, gun.GetComponent<ItemBattery>().batteryLife);
+            // Off again, the next shot hurts the normal 25.
             H.Click("Boomstick kills in one hit");
             mons[1].Enemy.EnemyTeleported(gun.transform.position + gun.transform.forward * 3f);
             Hands.Use(); H.Frames(3);
             Assert.Equal(75, mons[1].Enemy.GetComponent<EnemyHealth>().health);
+            Rules.BoomstickOneShot.Value = false; Rules.BoomstickNoBattery.Value = false;
         }
 
         [Fact]
