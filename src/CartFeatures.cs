@@ -16,7 +16,7 @@ namespace LobbyWarden
     {
         /// <summary>
         /// Last seen position per cart instance id, used to estimate speed. Entries are removed
-        /// only by the clear when crushing stops running.
+        /// by the clear when crushing stops running, and when a cart is sent back to the truck.
         /// </summary>
         private static readonly Dictionary<int, Vector3> _lastCartPos = new Dictionary<int, Vector3>();
         private static float _lastCrush;
@@ -37,9 +37,10 @@ namespace LobbyWarden
                     if (_lastCartPos.Count > 0) _lastCartPos.Clear();
                     return;
                 }
-                // Runs at most every 0.2 s of unscaled time. Speed below divides by this same 0.2,
-                // so a longer real gap makes the figure run high.
-                if (Time.unscaledTime - _lastCrush < 0.2f) return;
+                // Runs at most every 0.2 s of unscaled time. Speed below divides by the real gap
+                // since the last tick, so a late tick does not make the figure run high.
+                float gap = Time.unscaledTime - _lastCrush;
+                if (gap < 0.2f) return;
                 _lastCrush = Time.unscaledTime;
 
                 PhysGrabCart[] carts = UnityEngine.Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None);
@@ -54,9 +55,9 @@ namespace LobbyWarden
                     Vector3 cp = cart.transform.position;
                     float speed = 0f;
                     Vector3 prev;
-                    // Moving 0.6 m between ticks reads as 0.6 / 0.2 = 3 m/s. A cart seen for the
+                    // Moving 0.6 m in a 0.2 s gap reads as 0.6 / 0.2 = 3 m/s. A cart seen for the
                     // first time reads 0, so it cannot crush by impact on that tick.
-                    if (_lastCartPos.TryGetValue(cid, out prev)) speed = (cp - prev).magnitude / 0.2f;
+                    if (_lastCartPos.TryGetValue(cid, out prev)) speed = (cp - prev).magnitude / gap;
                     _lastCartPos[cid] = cp;
                     // a cart we are driving ourselves physically jumps across the gap
                     // between our ticks, so read its commanded speed too
@@ -176,6 +177,9 @@ namespace LobbyWarden
                     rb.angularVelocity = Vector3.zero;
                 }
                 pgo.Teleport(pos, Quaternion.identity);
+                // A cart's old spot is forgotten, so the jump is not read as speed by the crush tick.
+                PhysGrabCart cart = pgo.GetComponent<PhysGrabCart>();
+                if (cart != null) _lastCartPos.Remove(cart.GetInstanceID());
                 // A 4 s indestructible window. If it fails, the teleport still counts as done.
                 try { pgo.OverrideIndestructible(4f); } catch { }
                 Plugin.Log.LogInfo("[CART] rescued '" + pgo.name + "' back to the truck");

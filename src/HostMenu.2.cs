@@ -497,8 +497,14 @@ namespace LobbyWarden
                 }
                 else
                 {
-                    // A player who is no longer host has the panel closed here.
+                    // A player who is no longer host has the panel closed here, and the game gets
+                    // its cursor back when the main window is closed too.
                     _modPanelOpen = false;  // guests can't use this panel
+                    if (!_open)
+                    {
+                        Cursor.lockState = _prevLock == CursorLockMode.None ? CursorLockMode.Locked : _prevLock;
+                        Cursor.visible = _prevVisible && _prevLock == CursorLockMode.None;
+                    }
                 }
             }
 

@@ -107,8 +107,7 @@ namespace LobbyWarden
                         // 125.
                         cur = Mathf.Max(0, cur + d);
                         _cashText = cur.ToString();
-                        Extras.SetCash(cur);
-                        Say("Cash set to $" + cur + "K");
+                        Say(Extras.SetCash(cur) ? "Cash set to $" + cur + "K" : "Cash not set");
                     }
                 }
                 GUILayout.EndHorizontal();

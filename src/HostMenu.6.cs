@@ -101,6 +101,8 @@ namespace LobbyWarden
                     : "Click an entry to spawn it in front of you (one per frame, no lag). Only inside a level. Hover a monster to see what it does.");
             });
 
+            // "Reload list" was clicked in this pass: the next pass builds the list anew.
+            if (_spawnList == null) return;
             // rebuild what is shown only when the search or the kind changes (not every frame)
             var key = _spawnKind + "|" + _itemCat + "|" + (_search ?? "").Trim().ToLowerInvariant() + "|" + _spawnList.Count;
             // The view is rebuilt only when this key changes. The search is trimmed and lowercased

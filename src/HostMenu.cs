@@ -196,6 +196,8 @@ namespace LobbyWarden
             _tWin = RoundTexture(24, col);
             _tField = RoundTexture(9, Color.Lerp(_th.Bg, Color.black, 0.30f));
             _tCard = RoundTexture(16, _th.Card);
+            // The styles made on demand from the ones below are made again from the new ones.
+            _nameBig = _btnSmall = _togSmall = null;
 
             _cardSt = new GUIStyle(GUI.skin.box)
             {

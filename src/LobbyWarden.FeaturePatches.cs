@@ -60,7 +60,7 @@ namespace LobbyWarden
                         // A finalizer is used rather than a postfix because it runs even when the
                         // method throws. That way the hidden players are always put back.
                         try { h.Patch(m, prefix: new HarmonyMethod(typeof(FeaturePatches), nameof(HideFromBrainPre)), finalizer: new HarmonyMethod(typeof(FeaturePatches), nameof(HideFromBrainFin))); covered++; }
-                        catch { }
+                        catch (Exception e) { Plugin.Log.LogWarning("Patch FAILED: " + t.Name + "." + name + " -> " + e.Message); }
                     }
                 }
                 Plugin.Log.LogInfo("Monster scripts covered by 'Enemies ignore': " + covered);

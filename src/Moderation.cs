@@ -86,12 +86,13 @@ namespace LobbyWarden
                     {
                         // The line format is id|name|ticks. Lines with fewer than two fields or a
                         // blank id are skipped. Missing or unparsable ticks leave 0, which reads
-                        // as permanent.
+                        // as permanent. The ticks are the last field, so a '|' in the name stays
+                        // part of the name.
                         var p = (raw ?? "").Split('|');
                         if (p.Length < 2 || string.IsNullOrWhiteSpace(p[0])) continue;
                         long ex = 0;
-                        if (p.Length >= 3) long.TryParse(p[2], out ex);
-                        Bans.Add(new BanEntry { Id = p[0], Name = p[1], ExpiresUtcTicks = ex });
+                        if (p.Length >= 3) long.TryParse(p[p.Length - 1], out ex);
+                        Bans.Add(new BanEntry { Id = p[0], Name = p.Length >= 3 ? string.Join("|", p, 1, p.Length - 2) : p[1], ExpiresUtcTicks = ex });
                     }
                     // Expired bans are dropped from memory here. The file is not rewritten until
                     // the next save.
@@ -148,10 +149,10 @@ namespace LobbyWarden
                 var by = MeName();
                 History.Add(new HistoryEntry { WhenUtc = DateTime.UtcNow, Action = action, Name = name, Id = id, By = by, Note = note });
                 // The in-memory cap is 500, dropping the oldest entry. The file receives one
-                // appended line per action.
+                // appended line per action; a '|' in a name is written as '/', so no field shifts.
                 if (History.Count > 500) History.RemoveAt(0);
                 Directory.CreateDirectory(FolderPath);
-                File.AppendAllLines(HistoryPath, new[] { DateTime.UtcNow.Ticks + "|" + action + "|" + name + "|" + id + "|" + by + "|" + note });
+                File.AppendAllLines(HistoryPath, new[] { DateTime.UtcNow.Ticks + "|" + action + "|" + (name ?? "").Replace('|', '/') + "|" + id + "|" + by.Replace('|', '/') + "|" + note });
             }
             catch (Exception e)
             {

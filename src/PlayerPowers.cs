@@ -31,15 +31,15 @@ internal static class PlayerPowers
             var list = Game.Get<System.Collections.Generic.List<string>>(d, "debugNoVision", null);
             if (list == null) return;
 
+            // Only names this class puts in the list are recorded, so the next passes know which
+            // names to take back out.
             foreach (var name in EnemiesIgnore)
-                if (!list.Contains(name)) list.Add(name);
+                if (!list.Contains(name)) { list.Add(name); _ownedByUs.Add(name); }
 
             // Drop only names this class added on an earlier pass that have since left
             // EnemiesIgnore. Names put in the list by anything else stay put.
             list.RemoveAll(name => _ownedByUs.Contains(name) && !EnemiesIgnore.Contains(name));
-            _ownedByUs.Clear();
-            // Record this pass's set, so the next pass knows which names to take back out.
-            foreach (var name in EnemiesIgnore) _ownedByUs.Add(name);
+            _ownedByUs.RemoveWhere(name => !EnemiesIgnore.Contains(name));
         }
         catch (Exception ex) { Plugin.Log.LogWarning("[VISION] " + ex.Message); }
     }

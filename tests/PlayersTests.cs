@@ -69,6 +69,14 @@ namespace Tests
             Assert.Contains(H.Log, l => l.Contains("banned player Bob is back - kicked again"));
             H.Join("Carl", CarlId); H.Frames(90);
             Assert.True(InRoom("Carl"));
+            // After a restart a timed ban stays timed, though the name holds the file's separator.
+            Moderation.BanId(CarlId, "Carl|Jr", 7);
+            typeof(Moderation).GetField("_loaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            Moderation.EnsureLoaded();
+            var ban = Moderation.Bans.Single(b => b.Id == CarlId);
+            Assert.False(ban.Forever);
+            Assert.Equal("Carl|Jr", ban.Name);
+            Assert.Equal(CarlId, Moderation.History.Last().Id);
         }
 
         [Fact]

@@ -133,6 +133,12 @@ namespace Tests
             Tab("SPAWN"); H.Type("spawnCnt", "3"); H.Click("Crawler"); H.Frames(5);
             Sees("Spawned 3x Crawler");
             Assert.Equal(before + 3, Monsters("Crawler").Count);
+            // Reload list builds the list anew, and the page does not throw in the pass that empties it.
+            var said = new System.IO.StringWriter(); var was = System.Console.Out;
+            System.Console.SetOut(said);
+            try { H.Click("Reload list"); } finally { System.Console.SetOut(was); }
+            Assert.DoesNotContain("Exception", said.ToString());
+            Sees("Crawler");
         }
 
         [Fact]
