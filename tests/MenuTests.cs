@@ -36,7 +36,7 @@ namespace Tests
         // ---- menu-wide ----
 
         [Fact]
-        public void J2_SearchJumpsToTheSetting()
+        public void SearchJumpsToTheSetting()
         {
             World();
             Open("HOME");
@@ -47,7 +47,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J2_SearchRules()
+        public void SearchRules()
         {
             World();
             Open("HOME");
@@ -65,7 +65,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J3_WindowLayout()
+        public void WindowLayout()
         {
             World();
             Open("SETTINGS", "Menu");
@@ -95,7 +95,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J4_Theme()
+        public void Theme()
         {
             World();
             Open("SETTINGS", "Menu");
@@ -115,7 +115,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J5_Language()
+        public void Language()
         {
             World();
             Open("SETTINGS", "Menu");
@@ -134,7 +134,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_RebindHotkey()
+        public void RebindHotkey()
         {
             World();
             Cfg.GodKey.Value = KeyCode.G;
@@ -147,7 +147,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_RebindRules()
+        public void RebindRules()
         {
             World();
             Cfg.GodKey.Value = KeyCode.G;
@@ -175,7 +175,7 @@ namespace Tests
         // ---- your own powers (Home > You, Me > Cheats) ----
 
         [Fact]
-        public void J9_EndlessStamina()
+        public void EndlessStamina()
         {
             World();
             Open("HOME");
@@ -188,7 +188,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J10_EnemiesIgnoreMe()
+        public void EnemiesIgnoreMe()
         {
             World();
             Open("HOME");
@@ -201,7 +201,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J11_NoTumbling()
+        public void NoTumbling()
         {
             World();
             Open("HOME");
@@ -214,7 +214,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J12_EveryHitKills()
+        public void EveryHitKills()
         {
             World();
             Open("ME");
@@ -225,7 +225,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J12_OneShotKey()
+        public void OneShotKey()
         {
             World();
             Cfg.OneShotKey.Value = KeyCode.K;
@@ -238,7 +238,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J13_FlyAndNoclip()
+        public void FlyAndNoclip()
         {
             World();
             Open("ME");
@@ -276,7 +276,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J85_PowersOffWhenNoLongerHost()
+        public void PowersOffWhenNoLongerHost()
         {
             World();
             Open("HOME");
@@ -292,7 +292,7 @@ namespace Tests
         // ---- the run ----
 
         [Fact]
-        public void J21_SetCash()
+        public void SetCash()
         {
             World();
             Open("HOME");
@@ -303,7 +303,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J21_J22_BadInput()
+        public void CashAndLevelBadInput()
         {
             World();
             Open("HOME");
@@ -326,7 +326,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J22_SetRunLevel()
+        public void SetRunLevel()
         {
             World();
             Open("ME");
@@ -338,7 +338,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J23_BatteriesNeverEmpty()
+        public void BatteriesNeverEmpty()
         {
             World("Shop");
             Open("HOME");
@@ -352,7 +352,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J38_GoToALevel()
+        public void GoToALevel()
         {
             World();
             Open("PLAYERS", "People");
@@ -370,7 +370,7 @@ namespace Tests
         // ---- watching the lobby ----
 
         [Fact]
-        public void J42_VoiceLoudness()
+        public void VoiceLoudness()
         {
             World();
             Voice.ByPlayer.Clear();
@@ -385,7 +385,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J63_LobbyStatusOverlay()
+        public void LobbyStatusOverlay()
         {
             World();
             Open("SETTINGS", "Menu");
@@ -400,7 +400,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J73_PerformanceOverlay()
+        public void PerformanceOverlay()
         {
             World();
             Open("RULES");
@@ -412,7 +412,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J73_OverlayKey()
+        public void OverlayKey()
         {
             World();
             Cfg.PerfOverlayKey.Value = KeyCode.P;
@@ -427,7 +427,7 @@ namespace Tests
         // ---- Me ----
 
         [Fact]
-        public void J75_AboutMe()
+        public void AboutMe()
         {
             World();
             Game.Me().playerHealth.Hurt(30);
@@ -442,7 +442,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J76_EyeEffect()
+        public void EyeEffect()
         {
             World();
             Open("ME");
@@ -458,7 +458,7 @@ namespace Tests
         // ---- Settings ----
 
         [Fact]
-        public void J77_HostAndGameOptions()
+        public void HostAndGameOptions()
         {
             World("Shop");
             Application.runInBackground = false;
@@ -479,7 +479,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J79_EditEverySetting()
+        public void EditEverySetting()
         {
             World();
             Rules.GrenadeChain.Value = false;
@@ -499,7 +499,7 @@ namespace Tests
         // ---- guest ----
 
         [Fact]
-        public void J82_MeToTheTruckIsGreyUntilSwitchedOn()
+        public void MeToTheTruckIsGreyUntilSwitchedOn()
         {
             World(guest: true);
             Open("GUEST");
@@ -512,7 +512,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J87_InputFallback()
+        public void InputFallback()
         {
             World();
             Engine.LegacyInputDisabled = true;

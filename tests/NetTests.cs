@@ -34,7 +34,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J7_ConflictWarning()
+        public void ConflictWarning()
         {
             Chainloader.AddForeign("com.someone.teamupgrades", "Team Upgrades Plus", "1.0.0");
             try
@@ -50,7 +50,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J35_GrantGuest()
+        public void GrantGuest()
         {
             World();
             Bob();
@@ -64,7 +64,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J35_OldVersionCannotBeAllowed()
+        public void OldVersionCannotBeAllowed()
         {
             World();
             Bob("1.4.2");
@@ -74,7 +74,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J83_HostCarriesOutRequestOnce()
+        public void HostCarriesOutRequestOnce()
         {
             World();
             var bob = Bob(); H.Frames(15);
@@ -94,7 +94,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J83_RequestWithoutPermissionOrScopeIsRefused()
+        public void RequestWithoutPermissionOrScopeIsRefused()
         {
             World();
             var bob = Bob(); H.Frames(15);
@@ -122,7 +122,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J83_GuestSendsRequest()
+        public void GuestSendsRequest()
         {
             World(guest: true);
             var boss = PhotonNetwork.MasterClient;
@@ -143,7 +143,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J36_MapSharedWithGuests()
+        public void MapSharedWithGuests()
         {
             World(seed: 7);
             var rooms = Object.FindObjectsByType<RoomVolume>(FindObjectsSortMode.None);
@@ -159,7 +159,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J37_OwnExtraSlots()
+        public void OwnExtraSlots()
         {
             World();
             Slots.Enabled.Value = true; Slots.Extra.Value = 2;
@@ -182,7 +182,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J37_SlotsGrantedToGuest()
+        public void SlotsGrantedToGuest()
         {
             World();
             Bob(); H.OpenMenu(); H.Click("PLAYERS"); H.Click("People");
@@ -199,7 +199,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J40_EachPlayersMods()
+        public void EachPlayersMods()
         {
             World();
             var bob = Bob();
@@ -214,7 +214,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J41_AntiCheatFlagsSharedMod()
+        public void AntiCheatFlagsSharedMod()
         {
             World();
             Guard.Flags.Clear();
@@ -246,7 +246,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J74_ShareMyModList()
+        public void ShareMyModList()
         {
             World();
             H.Frames(70);
@@ -263,7 +263,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J78_ModsOnThisPc()
+        public void ModsOnThisPc()
         {
             H.NewWorld();
             H.OpenMenu(); H.Click("SETTINGS"); H.Click("Mods");

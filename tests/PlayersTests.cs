@@ -26,7 +26,7 @@ namespace Tests
         static void PlayersTab() { H.OpenMenu(); H.Click("PLAYERS"); H.Click("People"); }
 
         [Fact]
-        public void J25_TickAllScopesTheButtons()
+        public void TickAllScopesTheButtons()
         {
             World();
             H.Join("Bob", BobId); H.Join("Carl", CarlId);
@@ -41,7 +41,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J26_KickAsksFirst()
+        public void KickAsksFirst()
         {
             World();
             H.Join("Bob", BobId);
@@ -55,7 +55,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J27_BannedPlayerIsKickedWhenBack()
+        public void BannedPlayerIsKickedWhenBack()
         {
             World();
             H.Join("Bob", BobId);
@@ -80,7 +80,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J28_UnbanFromThePlayersTab()
+        public void UnbanFromThePlayersTab()
         {
             World();
             Moderation.BanId(BobId, "Bob", 0);
@@ -95,7 +95,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J29_HistoryInThePanel()
+        public void HistoryInThePanel()
         {
             World();
             H.Join("Bob", BobId);
@@ -108,7 +108,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J30_PanelKeyOpensAndCloses()
+        public void PanelKeyOpensAndCloses()
         {
             World();
             H.Join("Bob", BobId);

@@ -19,7 +19,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J80_SaveLoadOverwriteDelete()
+        public void SaveLoadOverwriteDelete()
         {
             OnProfiles();
             Rules.UpgradeCap.Value = 5; Powers.SetFly(true);
@@ -42,7 +42,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J80_LiveSwitchesOnlyForTheHost()
+        public void LiveSwitchesOnlyForTheHost()
         {
             OnProfiles();
             Powers.SetFly(true);
@@ -54,7 +54,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J80_UnknownProfileAndEmptyName()
+        public void UnknownProfileAndEmptyName()
         {
             OnProfiles();
             H.Type("Name", "  "); H.Click("Save profile");
@@ -65,7 +65,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J81_StartFresh()
+        public void StartFresh()
         {
             OnProfiles();
             Profiles.AllOff();

@@ -13,7 +13,7 @@ namespace Tests
         static PlayerAvatar Avatar(string name) => Game.Players().First(p => Game.NameOf(p) == name);
 
         [Fact]
-        public void J84_StartBindsPatchesAndAddsTheMenu()
+        public void StartBindsPatchesAndAddsTheMenu()
         {
             H.NewWorld();
             Assert.Contains(H.StartLog, l => l.Contains("Rule patches: ok=") && l.EndsWith(" failed=0"));
@@ -26,7 +26,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J1_MenuKeyOpensAndCloses()
+        public void MenuKeyOpensAndCloses()
         {
             H.NewWorld();
             Assert.NotEqual(KeyCode.None, Plugin.MenuKey.Value);
@@ -38,7 +38,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J13_FlyAndNoclipKeys()
+        public void FlyAndNoclipKeys()
         {
             H.NewWorld();
             Rules.FlyKey.Value = KeyCode.G; Rules.NoclipKey.Value = KeyCode.N;
@@ -55,7 +55,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J55_DeleteKeyRemovesWhatILookAt()
+        public void DeleteKeyRemovesWhatILookAt()
         {
             H.NewWorld();
             Rules.DeleteKey.Value = KeyCode.Delete;
@@ -79,7 +79,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J82_GuestSelfTeleport()
+        public void GuestSelfTeleport()
         {
             H.NewWorld(guest: true);
             H.OpenMenu();

@@ -28,7 +28,7 @@ namespace Tests
         static void UpgradeWorld() { H.NewWorld(); Rules.SharedUpgrades.Value = false; Cfg.UpgradeCapsEnabled.Value = false; Rules.UpgradeCap.Value = 0; }
 
         [Fact]
-        public void J43_GiveAndClearUpgrades()
+        public void GiveAndClearUpgrades()
         {
             UpgradeWorld();
             H.Join("Bob", BobId);
@@ -41,7 +41,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J43_MaxUpgradesKey()
+        public void MaxUpgradesKey()
         {
             UpgradeWorld();
             Cfg.MaxUpgradesKey.Value = KeyCode.U; Cfg.UpgradeAmount.Value = 4;
@@ -51,7 +51,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J44_TeamUpgradesAndExclusions()
+        public void TeamUpgradesAndExclusions()
         {
             UpgradeWorld();
             Cfg.SetShareExcluded("Strength", false); Cfg.SetShareExcluded("Throw", true);
@@ -70,7 +70,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J45_CapPerUpgrade()
+        public void CapPerUpgrade()
         {
             UpgradeWorld(); Cfg.SetLimit("Health", 0);
             Tab("TEAM UPGRADES"); H.Click("Everyone");
@@ -83,7 +83,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J48_MonsterInTheBinDies()
+        public void MonsterInTheBinDies()
         {
             H.NewWorld(); Cfg.CartCrushInside.Value = false; Cfg.CartCrushImpact.Value = false;
             Tab("CART OPTIONS"); H.Click("Monster in the bin dies");
@@ -113,7 +113,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J49_LostCartComesBack()
+        public void LostCartComesBack()
         {
             H.NewWorld(); Cfg.CartRescue.Value = false;
             Tab("CART OPTIONS"); H.Click("Cart recovery");
@@ -126,7 +126,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J53_SpawnMonsters()
+        public void SpawnMonsters()
         {
             H.NewWorld();
             int before = Monsters("Crawler").Count;
@@ -142,7 +142,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J54_SpawnedMonstersStay()
+        public void SpawnedMonstersStay()
         {
             H.NewWorld(); Cfg.EnemiesStay.Value = false;
             var old = Monsters("Wisp");
@@ -157,7 +157,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J55_ClearSpawnsAndDeleteLookedAt()
+        public void ClearSpawnsAndDeleteLookedAt()
         {
             H.NewWorld();
             Tab("SPAWN"); H.Type("spawnCnt", "2"); H.Click("Bat"); H.Frames(3);
@@ -173,7 +173,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J68_GrenadesSetEachOtherOff()
+        public void GrenadesSetEachOtherOff()
         {
             H.NewWorld(); Rules.GrenadeChain.Value = false; Cfg.GrenadeChainRadius.Value = 5f; Cfg.GrenadeChainMax.Value = 10;
             Tab("RULES"); H.Click("Grenades set each other off");
@@ -204,7 +204,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J69_BoomstickOneShotNoDrain()
+        public void BoomstickOneShotNoDrain()
         {
             H.NewWorld(); Rules.BoomstickOneShot.Value = false; Rules.BoomstickNoBattery.Value = false;
             Tab("RULES"); H.Click("Boomstick kills in one hit"); H.Click("Boomstick never drains");
@@ -223,7 +223,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J71_LeaversLootGoesToTheTruck()
+        public void LeaversLootGoesToTheTruck()
         {
             H.NewWorld("Lobby"); Cfg.CartReturnLeaver.Value = false;
             var bob = H.Join("Bob", BobId);
