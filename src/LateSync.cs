@@ -220,13 +220,13 @@ namespace LobbyWarden
                 }
             }
             if (_mapWanted == null || _mapWanted.Count == 0 || Time.unscaledTime > _mapUntil) return;
-            int done = 0; int fail = 0;
+            int done = 0;
             foreach (var r in UnityEngine.Object.FindObjectsByType<RoomVolume>(FindObjectsSortMode.None))
             {
                 // Rooms already explored are skipped.
                 if (r == null || Game.Get(r, "Explored", false) || !_mapWanted.Contains(RoomKey(r))) continue;
                 try { if (r.SetExplored()) done++; } // the game's own uncover on the local volume
-                catch { fail++; }
+                catch { }
             }
             if (done > 0) Plugin.Log.LogInfo("[LATE] map: uncovered " + done + " room(s)");
         }

@@ -21,7 +21,7 @@ namespace LobbyWarden
         /// Room's max players as last read; 0 when not in a room.
         internal static int Max;
         internal static string Status = ""; // shown on the menu's Multiplayer row
-        private static float _at;           // last enforcement tick
+        private static float _tickAt;       // last enforcement tick
         private static float _retryAt;      // last size re-push
         private static float _steamPushAt;  // last Steam joinable re-push
         private static bool _wasLocked;     // lock state at the last tick
@@ -202,7 +202,7 @@ namespace LobbyWarden
                 Max = RoomMax(room);
                 string steam = "";
                 object id = LobbyId();
-                if (id != null) { object sm = SteamInvoke("GetLobbyMemberLimit", id); if (sm != null) steam = ", Steam limit " + sm; }
+                if (id != null) { object limit = SteamInvoke("GetLobbyMemberLimit", id); if (limit != null) steam = ", Steam limit " + limit; }
                 // For example: "open, 3 in, room limit 6, Steam limit 6".
                 Status = (room.IsOpen ? "open" : "closed") + ", " + room.PlayerCount + " in, room limit " + Max + steam;
             }
@@ -216,8 +216,8 @@ namespace LobbyWarden
                 if (!PhotonNetwork.InRoom) { Status = ""; Max = 0; return; }
                 if (!Game.IsHost()) return;
                 // Enforcement runs at most once per second of unscaled time.
-                if (Time.unscaledTime - _at < 1f) return;
-                _at = Time.unscaledTime;
+                if (Time.unscaledTime - _tickAt < 1f) return;
+                _tickAt = Time.unscaledTime;
                 bool wantLocked = Cfg.LobbyLock.Value;
                 bool wantOpen = Cfg.LobbyKeepOpen.Value;
                 // Lock wins over keep-open, which is switched off in the config entry itself, not

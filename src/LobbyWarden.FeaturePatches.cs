@@ -21,17 +21,17 @@ namespace LobbyWarden
             try
             {
             var target = AccessTools.Method(typeof(CosmeticShopMachine), "Update");
-            if (target == null) LobbyWarden.Plugin.Log.LogWarning("Patch skipped (method not found): CosmeticShopMachine.Update");
+            if (target == null) Plugin.Log.LogWarning("Patch skipped (method not found): CosmeticShopMachine.Update");
             else h.Patch(target, postfix: new HarmonyMethod(typeof(FeaturePatches), nameof(TokenPost)));
             }
-            catch (Exception e) { LobbyWarden.Plugin.Log.LogWarning("Patch FAILED: CosmeticShopMachine.Update -> " + e.Message); }
+            catch (Exception e) { Plugin.Log.LogWarning("Patch FAILED: CosmeticShopMachine.Update -> " + e.Message); }
             try
             {
             var target = AccessTools.Method(typeof(ValueScreen), "UpdateValue");
-            if (target == null) LobbyWarden.Plugin.Log.LogWarning("Patch skipped (method not found): ValueScreen.UpdateValue");
+            if (target == null) Plugin.Log.LogWarning("Patch skipped (method not found): ValueScreen.UpdateValue");
             else h.Patch(target, prefix: new HarmonyMethod(typeof(FeaturePatches), nameof(CartScreenPre)));
             }
-            catch (Exception e) { LobbyWarden.Plugin.Log.LogWarning("Patch FAILED: ValueScreen.UpdateValue -> " + e.Message); }
+            catch (Exception e) { Plugin.Log.LogWarning("Patch FAILED: ValueScreen.UpdateValue -> " + e.Message); }
             // The ignored players are taken out wherever enemies ask "who is near?" — before Sight,
             // before the reaction. One place for both the patrol and the chase sets the chase items off:
             // the player's who he ignores is removed from both lists, then he's never on the AI's side.
@@ -65,7 +65,7 @@ namespace LobbyWarden
                 }
                 Plugin.Log.LogInfo("Monster scripts covered by 'Enemies ignore': " + covered);
             }
-            catch (Exception e) { LobbyWarden.Plugin.Log.LogWarning("Patch FAILED: monster scripts -> " + e.Message); }
+            catch (Exception e) { Plugin.Log.LogWarning("Patch FAILED: monster scripts -> " + e.Message); }
             // The last word: whatever still got through to the player — the AI logic didn't ask a list,
             // or asked a different one — is taken away when the damage is applied.
             PatchOne(h, typeof(HurtCollider), "PlayerHurt", nameof(HurtPre), null);

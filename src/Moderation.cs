@@ -41,7 +41,7 @@ namespace LobbyWarden
         internal static readonly List<BanEntry> Bans = new List<BanEntry>();
         internal static readonly List<HistoryEntry> History = new List<HistoryEntry>();
         static readonly Dictionary<string, float> _lastKick = new Dictionary<string, float>();
-        static float _at;
+        static float _tickAt;
         static bool _loaded;
 
         static string FolderPath { get { return Path.Combine(Paths.ConfigPath, "LobbyWarden"); } }
@@ -90,9 +90,9 @@ namespace LobbyWarden
                         // part of the name.
                         var p = (raw ?? "").Split('|');
                         if (p.Length < 2 || string.IsNullOrWhiteSpace(p[0])) continue;
-                        long ex = 0;
-                        if (p.Length >= 3) long.TryParse(p[p.Length - 1], out ex);
-                        Bans.Add(new BanEntry { Id = p[0], Name = p.Length >= 3 ? string.Join("|", p, 1, p.Length - 2) : p[1], ExpiresUtcTicks = ex });
+                        long expires = 0;
+                        if (p.Length >= 3) long.TryParse(p[p.Length - 1], out expires);
+                        Bans.Add(new BanEntry { Id = p[0], Name = p.Length >= 3 ? string.Join("|", p, 1, p.Length - 2) : p[1], ExpiresUtcTicks = expires });
                     }
                     // Expired bans are dropped from memory here. The file is not rewritten until
                     // the next save.
@@ -104,12 +104,11 @@ namespace LobbyWarden
                     foreach (var raw in File.ReadAllLines(HistoryPath))
                     {
                         var p = (raw ?? "").Split('|');
-                        long t; DateTime when;
+                        long t;
                         // The line format is ticks|action|name|id|by with an optional |note. Lines
                         // with fewer than five fields or unparsable ticks are skipped.
                         if (p.Length < 5 || !long.TryParse(p[0], out t)) continue;
-                        when = new DateTime(t, DateTimeKind.Utc);
-                        History.Add(new HistoryEntry { WhenUtc = when, Action = p[1], Name = p[2], Id = p[3], By = p[4], Note = p.Length > 5 ? p[5] : "" });
+                        History.Add(new HistoryEntry { WhenUtc = new DateTime(t, DateTimeKind.Utc), Action = p[1], Name = p[2], Id = p[3], By = p[4], Note = p.Length > 5 ? p[5] : "" });
                     }
                     // Only the newest 500 entries are kept in memory. The file itself is not
                     // trimmed.
@@ -263,8 +262,8 @@ namespace LobbyWarden
             EnsureLoaded();
             try
             {
-                if (Time.unscaledTime - _at < 1.0f) return;
-                _at = Time.unscaledTime;
+                if (Time.unscaledTime - _tickAt < 1.0f) return;
+                _tickAt = Time.unscaledTime;
 
                 // Expired bans are pruned and saved every second, even when not hosting or not in
                 // a room.

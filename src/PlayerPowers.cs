@@ -28,7 +28,7 @@ internal static class PlayerPowers
 
             var d = EnemyDirector.instance;
             if (d == null) return;
-            var list = Game.Get<System.Collections.Generic.List<string>>(d, "debugNoVision", null);
+            var list = Game.Get<List<string>>(d, "debugNoVision", null);
             if (list == null) return;
 
             // Only names this class puts in the list are recorded, so the next passes know which
@@ -67,11 +67,11 @@ internal static class PlayerPowers
             if (Time.unscaledTime - _lastIgnore < 0.5f) return;
             _lastIgnore = Time.unscaledTime;
 
-            var spawns = EnemyDirector.instance;
-            if (spawns == null || spawns.enemiesSpawned == null) return;
+            var director = EnemyDirector.instance;
+            if (director == null || director.enemiesSpawned == null) return;
 
             // Iterate a snapshot, since modifying a List during foreach throws.
-            foreach (var parent in spawns.enemiesSpawned.ToList())
+            foreach (var parent in director.enemiesSpawned.ToList())
             {
                 if (parent == null || !Game.Get<bool>(parent, "Spawned", true)) continue;
                 var e = Game.Get<Enemy>(parent, "Enemy", null);
@@ -238,8 +238,7 @@ internal class FeatureRunner : MonoBehaviour
 
             if (Cfg.SaveInPublicLobbies.Value && StatsManager.instance != null)
             {
-                var M = StatsManager.instance;
-                var lobbies = M.savedLobbyTypes;
+                var lobbies = StatsManager.instance.savedLobbyTypes;
                 if (lobbies != null)
                     foreach (GameManager.LobbyTypes lt in Enum.GetValues(typeof(GameManager.LobbyTypes)))
                         if (!lobbies.Contains(lt)) lobbies.Add(lt);

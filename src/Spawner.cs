@@ -32,7 +32,7 @@ internal static class Spawner
         /// <summary>
         /// Debug-only and scan-found enemies default to 2.
         /// </summary>
-        public int Tier; // difficulty band, 1..3 (monsters, valuables) - 0 when unknown
+        public int Tier; // difficulty band, 1..3 (monsters, valuables) - 0 for items and crates
     }
 
     internal class Tracked
@@ -183,7 +183,7 @@ internal static class Spawner
     {
         // A null name is treated as empty.
         var s = Regex.Replace(raw ?? "", @"^Item ", "");
-        // The queue commands are item prefabs too - name them the menu's way, not by their code names.
+        // The upgrades that Extras gives are item prefabs too - name them the menu's way, not by their code names.
         var code = s.Replace(" ", "").ToLowerInvariant();
         // Matches ignore spaces and case.
         foreach (var kv in Extras.Methods)
@@ -234,13 +234,13 @@ internal static class Spawner
     /// <summary>The prefab for a given crate rarity, straight off the level's own cosmetic-object setups.</summary>
     internal static PrefabRef CratePrefab(SemiFunc.Rarity rarity)
     {
-        var vdx = ValuableDirector.instance;
-        if (vdx == null || vdx.cosmeticWorldObjectSetups == null) return null;
+        var vd = ValuableDirector.instance;
+        if (vd == null || vd.cosmeticWorldObjectSetups == null) return null;
         var i = (int)rarity;
         // The rarity's enum value is used as an index into the setups list, so the two orders must
         // match. An index out of range gives null instead of throwing.
-        if (i < 0 || i >= vdx.cosmeticWorldObjectSetups.Count) return null;
-        return vdx.cosmeticWorldObjectSetups[i].prefab;
+        if (i < 0 || i >= vd.cosmeticWorldObjectSetups.Count) return null;
+        return vd.cosmeticWorldObjectSetups[i].prefab;
     }
 
     /// <summary>Spawns one crate of the given rarity and tracks it.</summary>
@@ -492,7 +492,7 @@ internal static class Spawner
         catch { }
     }
 
-    private static System.Collections.IEnumerator RetireRoutine(EnemyParent ep, float delay)
+    private static IEnumerator RetireRoutine(EnemyParent ep, float delay)
     {
         yield return new WaitForSeconds(delay);
         // The enemy may have been destroyed during the wait. Unity's null check catches that.
