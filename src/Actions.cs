@@ -71,13 +71,13 @@ namespace LobbyWarden
             catch (Exception e) { Plugin.Log.LogWarning("[ACT] revive: " + e.Message); return false; }
         }
 
-        internal static bool ToTruck(PlayerAvatar p, int n = 0)
+        internal static bool ToTruck(PlayerAvatar p, int slot = 0)
         {
             if (!Game.IsHost()) return Fail("only the host can move players");
             if (p == null) return Fail("no player");
             if (!Game.TruckSpot(out Vector3 pos, out Quaternion rot)) return Fail("no truck here");
-            // Slot n: a grid of 0.8 m steps, 4 across, so several players don't stack.
-            pos += new Vector3((n % 4 - 1.5f) * 0.8f, 0.3f, (n / 4 % 4) * 0.8f);
+            // Each slot is a place on a grid of 0.8 m steps, 4 across, so several players don't stack.
+            pos += new Vector3((slot % 4 - 1.5f) * 0.8f, 0.3f, (slot / 4 % 4) * 0.8f);
             return Game.TeleportPlayer(p, pos, rot, "truck", true);
         }
 

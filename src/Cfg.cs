@@ -32,11 +32,11 @@ namespace LobbyWarden
 
         static ConfigEntry<string> _shareExcluded;
         static readonly Dictionary<string, ConfigEntry<int>> _limits = new Dictionary<string, ConfigEntry<int>>(StringComparer.OrdinalIgnoreCase);
-        static ConfigFile _c;
+        static ConfigFile _file;
 
         internal static void Bind(ConfigFile c)
         {
-            _c = c;
+            _file = c;
             Language = L("Menu", "Language", "English", Lang.Names, "Menu language.");
             Theme = L("Menu", "Theme", "Violet", new[] { "Violet", "Neon", "Gold", "Ice", "Crimson", "Mono", "Dark" }, "Colour theme of the menu.");
             ThemePastel = F("Menu", "ThemePastel", 0.5f, 0f, 1f, "Pastel (0 = strong colours, 1 = soft).");
@@ -141,14 +141,14 @@ namespace LobbyWarden
             KeyCartSelect = K("CartRunner", "KeyCartSelect", "Switch to the next cart.");
         }
 
-        static ConfigEntry<bool> B(string s, string k, string d) => _c.Bind(s, k, false, d);
-        static ConfigEntry<KeyCode> K(string s, string k, string d) => _c.Bind(s, k, KeyCode.None, d);
+        static ConfigEntry<bool> B(string s, string k, string d) => _file.Bind(s, k, false, d);
+        static ConfigEntry<KeyCode> K(string s, string k, string d) => _file.Bind(s, k, KeyCode.None, d);
         static ConfigEntry<float> F(string s, string k, float v, float lo, float hi, string d) =>
-            _c.Bind(s, k, v, new ConfigDescription(d, new AcceptableValueRange<float>(lo, hi)));
+            _file.Bind(s, k, v, new ConfigDescription(d, new AcceptableValueRange<float>(lo, hi)));
         static ConfigEntry<int> I(string s, string k, int v, int lo, int hi, string d) =>
-            _c.Bind(s, k, v, new ConfigDescription(d, new AcceptableValueRange<int>(lo, hi)));
+            _file.Bind(s, k, v, new ConfigDescription(d, new AcceptableValueRange<int>(lo, hi)));
         static ConfigEntry<string> L(string s, string k, string v, string[] list, string d) =>
-            _c.Bind(s, k, v, new ConfigDescription(d, new AcceptableValueList<string>(list)));
+            _file.Bind(s, k, v, new ConfigDescription(d, new AcceptableValueList<string>(list)));
 
         /// <summary>Comma (or semicolon) list to a new list: trimmed, no empties, no duplicates, case kept.</summary>
         internal static List<string> Split(string csv)

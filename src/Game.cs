@@ -157,10 +157,10 @@ namespace LobbyWarden
         }
 
         /// <summary>
-        /// Host moves a player. check: refuse a dead player; without it a dead target (just revived)
+        /// Host moves a player. refuseDead: refuse a dead player; without it a dead target (just revived)
         /// is tried again a second later.
         /// </summary>
-        internal static bool TeleportPlayer(PlayerAvatar p, Vector3 pos, Quaternion rot, string why, bool check = false)
+        internal static bool TeleportPlayer(PlayerAvatar p, Vector3 pos, Quaternion rot, string why, bool refuseDead = false)
         {
             if (!IsHost()) { LastError = "only the host can move players"; return false; }
             if (p == null) { LastError = "no such player"; return false; }
@@ -168,7 +168,7 @@ namespace LobbyWarden
             {
                 if (IsDead(p))
                 {
-                    if (check) { LastError = NameOf(p) + " is dead"; return false; }
+                    if (refuseDead) { LastError = NameOf(p) + " is dead"; return false; }
                     return Later(Retry(p, pos, rot, why));
                 }
                 Plugin.Log.LogInfo("[TP] " + why + " " + NameOf(p));

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using BepInEx;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using Photon.Pun;
 using Photon.Realtime;

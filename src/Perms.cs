@@ -93,7 +93,7 @@ namespace LobbyWarden
         internal static bool AmAllowedOtherPlayers() { string f = MyFlags(); return f.Contains('A') && (f.Contains('O') || f.Contains('F')); }
         internal static bool AmAllowedExtraction() { string f = MyFlags(); return f.Contains('A') && (f.Contains('X') || f.Contains('F')); }
 
-        /// Guest: asks the host to carry out action 0-8 (see Run). False: not allowed, or too soon
+        /// Guest: asks the host to carry out action 0-8 (see Handle). False: not allowed, or too soon
         /// after the last one (the host reads every 0.2 s, so a quicker write could hide one).
         internal static bool Request(int action, string targetSteamId, int exNumber)
         {
@@ -141,24 +141,24 @@ namespace LobbyWarden
         static void Handle(Player from, string v)
         {
             var f = v.Split('|');
-            PlayerAvatar req = Game.Players().FirstOrDefault(p => { try { return p.photonView.Owner.ActorNumber == from.ActorNumber; } catch { return false; } });
-            string name = req != null ? Game.NameOf(req) : from.NickName;
+            PlayerAvatar requester = Game.Players().FirstOrDefault(p => { try { return p.photonView.Owner.ActorNumber == from.ActorNumber; } catch { return false; } });
+            string name = requester != null ? Game.NameOf(requester) : from.NickName;
             if (f.Length < 4 || !int.TryParse(f[1], out int action) || !int.TryParse(f[3], out int ex)) { Refuse(name, "?", "unreadable request"); return; }
-            PlayerAvatar t = f[2].Length == 0 ? null : Game.Players().FirstOrDefault(p => Extras.SteamId(p) == f[2]);
-            string tn = t != null ? Game.NameOf(t) : "?";
+            PlayerAvatar target = f[2].Length == 0 ? null : Game.Players().FirstOrDefault(p => Extras.SteamId(p) == f[2]);
+            string targetName = target != null ? Game.NameOf(target) : "?";
             string text = action switch
             {
-                0 => "me to the truck", 1 => "me to extraction", 2 => "me to " + tn, 3 => tn + " to me",
-                4 => tn + " to the truck", 5 => tn + " to extraction", 6 => "valuables to me",
+                0 => "me to the truck", 1 => "me to extraction", 2 => "me to " + targetName, 3 => targetName + " to me",
+                4 => targetName + " to the truck", 5 => targetName + " to extraction", 6 => "valuables to me",
                 7 => "open extraction", 8 => "finish extraction (no money)", _ => "action " + action
             };
-            string sid = Extras.SteamId(req);
-            if (req == null || string.IsNullOrEmpty(sid) || !Allowed.Contains(sid)) { Refuse(name, text, "not allowed"); return; }
+            string sid = Extras.SteamId(requester);
+            if (requester == null || string.IsNullOrEmpty(sid) || !Allowed.Contains(sid)) { Refuse(name, text, "not allowed"); return; }
             var scope = action >= 3 && action <= 5 ? AllowOtherPlayers : action == 6 ? AllowValuables : action >= 7 && action <= 8 ? AllowExtraction : null;
             if (action < 0 || action > 8) { Refuse(name, text, "unknown action"); return; }
             if (scope != null && !scope.Contains(sid) && !AllowFull.Contains(sid)) { Refuse(name, text, "not allowed for this"); return; }
-            if (action >= 2 && action <= 5 && t == null) { Refuse(name, text, "no such player"); return; }
-            if (action >= 3 && action <= 5 && (Game.IsLocal(t) || t.photonView.Owner.IsMasterClient)) { Refuse(name, text, "not the host"); return; }
+            if (action >= 2 && action <= 5 && target == null) { Refuse(name, text, "no such player"); return; }
+            if (action >= 3 && action <= 5 && (Game.IsLocal(target) || target.photonView.Owner.IsMasterClient)) { Refuse(name, text, "not the host"); return; }
             ExtractionPoint point = null;
             if ((action == 1 || action == 5 || action >= 7) && ex > 0)
             {
@@ -168,16 +168,16 @@ namespace LobbyWarden
             bool ok; string why = "";
             switch (action)
             {
-                case 0: ok = Actions.ToTruck(req); break;
-                case 1: ok = Actions.ToExtraction(req, point); break;
-                case 2: ok = Game.TeleportPlayer(req, t.transform.position + t.transform.right * 1f + Vector3.up * 0.3f, t.transform.rotation, "to player", true); break;
-                case 3: ok = Game.TeleportPlayer(t, req.transform.position + req.transform.forward * 1.5f, req.transform.rotation, "bring", true); break;
-                case 4: ok = Actions.ToTruck(t); break;
-                case 5: ok = Actions.ToExtraction(t, point); break;
+                case 0: ok = Actions.ToTruck(requester); break;
+                case 1: ok = Actions.ToExtraction(requester, point); break;
+                case 2: ok = Game.TeleportPlayer(requester, target.transform.position + target.transform.right * 1f + Vector3.up * 0.3f, target.transform.rotation, "to player", true); break;
+                case 3: ok = Game.TeleportPlayer(target, requester.transform.position + requester.transform.forward * 1.5f, requester.transform.rotation, "bring", true); break;
+                case 4: ok = Actions.ToTruck(target); break;
+                case 5: ok = Actions.ToExtraction(target, point); break;
                 case 6:
                     var tp = UnityEngine.Object.FindObjectsByType<Teleporter>(FindObjectsSortMode.None).FirstOrDefault();
                     ok = tp != null && !tp.Busy;
-                    if (ok) tp.BringValuables(req); else why = "the teleporter is busy";
+                    if (ok) tp.BringValuables(requester); else why = "the teleporter is busy";
                     break;
                 case 7: ok = Round.Open(point, out why); break;
                 default:

@@ -59,8 +59,7 @@ namespace LobbyWarden
         // The point to open next: idle ones by distance from the truck, the nearest (or farthest).
         internal static Ex NextIdle(List<Ex> list, bool farthest)
         {
-            Vector3 truck = Vector3.zero;
-            Game.TruckSpot(out truck, out _);
+            Game.TruckSpot(out Vector3 truck, out _);
             var idle = list.Where(x => !x.Current && !IsDoneState(x.State))
                 .OrderBy(x => Vector3.Distance(x.Point.transform.position, truck)).ToList();
             return idle.Count == 0 ? null : farthest ? idle[idle.Count - 1] : idle[0];

@@ -80,54 +80,54 @@ namespace LobbyWarden
         public void BringValuables(PlayerAvatar to = null)
         {
             if (!CanStart()) return;
-            var me = to ?? Game.Me();
-            if (!Game.InLevel() || me == null) { Status = "Only inside a level, with your own player."; return; }
-            var from = me.transform.position;
+            var receiver = to ?? Game.Me();
+            if (!Game.InLevel() || receiver == null) { Status = "Only inside a level, with your own player."; return; }
+            var from = receiver.transform.position;
             var list = Game.FindValuables(Plugin.ValuableFilter.Value).Where(v => v != null && !Held(v))
                 .OrderBy(v => (v.transform.position - from).sqrMagnitude).ToList();
             int amount = Plugin.ValuableAmount.Value;
             if (amount > 0 && list.Count > amount) list = list.GetRange(0, amount);
             if (list.Count == 0) { Status = "No valuables to bring."; return; }
             float shield = Shield();
-            Begin("Bringing valuables", list.Count, i => Put(list[i], Spawner.FrontSpot(me, i, list.Count), shield),
+            Begin("Bringing valuables", list.Count, i => Put(list[i], Spawner.FrontSpot(receiver, i, list.Count), shield),
                 n => "Brought " + n + " valuable(s) to " + (to == null ? "you" : Game.NameOf(to)));
         }
 
-        public void BringCategories(IEnumerable<string> cats, int n = 0)
+        public void BringCategories(IEnumerable<string> cats, int dest = 0)
         {
             if (!CanStart()) return;
             var groups = cats.ToList();
             var list = groups.SelectMany(Extras.FindGroup).Where(o => o != null && !Held(o)).Distinct().ToList();
             // Never put a cart into a cart.
-            if (n == 1) list.RemoveAll(o => o.GetComponent<PhysGrabCart>() != null);
+            if (dest == 1) list.RemoveAll(o => o.GetComponent<PhysGrabCart>() != null);
             if (list.Count == 0) { Status = "Nothing to move."; return; }
-            Func<int, Vector3> spot = Dest(n, list.Count);
+            Func<int, Vector3> spot = Dest(dest, list.Count);
             if (spot == null) return;
             float shield = Shield();
             Begin("Sending " + string.Join(", ", groups), list.Count, i => Put(list[i], spot(i), shield),
-                k => "Sent " + k + " object(s) to " + DestNames[n]);
+                k => "Sent " + k + " object(s) to " + DestNames[dest]);
         }
 
-        // Where object i goes for the "Send to" chip n (Me, Cart, Extraction, Scatter, Truck); null sets Status.
-        Func<int, Vector3> Dest(int n, int count)
+        // Where object i goes for the "Send to" chip dest (Me, Cart, Extraction, Scatter, Truck); null sets Status.
+        Func<int, Vector3> Dest(int dest, int count)
         {
             var me = Game.Me();
             Vector3 Near(Vector3 c, float r) => c + UnityEngine.Random.insideUnitSphere * r + Vector3.up * 0.6f;
-            if (n == 0 || n == 1)
+            if (dest == 0 || dest == 1)
             {
                 if (me == null) { Status = "No local player."; return null; }
-                if (n == 0) return i => Spawner.FrontSpot(me, i, count);
+                if (dest == 0) return i => Spawner.FrontSpot(me, i, count);
                 var cart = FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None)
                     .OrderBy(c => (c.transform.position - me.transform.position).sqrMagnitude).FirstOrDefault();
                 if (cart == null) { Status = "No cart here."; return null; }
                 return i => Near(cart.transform.position, 0.3f);
             }
-            if (n == 2)
+            if (dest == 2)
             {
                 if (!Actions.ExSpot(null, out Vector3 ex)) { Status = "No extraction point is open."; return null; }
                 return i => Near(ex, 0.6f);
             }
-            if (n == 3)
+            if (dest == 3)
             {
                 var points = SemiFunc.LevelPointsGetAll();
                 if (points == null || points.Count == 0) { Status = "No level points here."; return null; }
