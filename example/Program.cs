@@ -1,5 +1,5 @@
 // The host's part: does what BepInEx, Unity and the player's hands do, reading one typed command a line
-// from standard input. Usage: dotnet run --project example -- [DATA_FOLDER] [--guest] [--new-input] [--mod GUID:NAME:VERSION]...
+// from standard input. Usage: dotnet run --project example -- [DATA_FOLDER] [--guest] [--new-input] [--mod GUID:NAME:VERSION]... [--seed N]
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -174,7 +174,7 @@ namespace BepInEx.Configuration
         }
         public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() =>
-            "# Acceptable value range: From " + TomlConv.ToText(MinValue, typeof(T)) + " to " + TomlConv.ToText(MaxValue, typeof(T));
+            "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
     }
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
@@ -188,7 +188,7 @@ namespace BepInEx.Configuration
         public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
         public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
         public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => TomlConv.ToText(x, typeof(T))));
+            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => TomlTypeConverter.ConvertToString(x, typeof(T))));
     }
 
     public abstract class ConfigEntryBase
@@ -206,13 +206,13 @@ namespace BepInEx.Configuration
             Description = desc ?? new ConfigDescription("");
         }
 
-        public string GetSerializedValue() => TomlConv.ToText(BoxedValue, SettingType);
+        public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
 
         /// Sets the value from its .cfg text; text that does not convert is ignored with a warning.
         public void SetSerializedValue(string value)
         {
             object v;
-            try { v = TomlConv.FromText(value, SettingType); }
+            try { v = TomlTypeConverter.ConvertToValue(value, SettingType); }
             catch (Exception e) { ConfigFile.Log.LogWarning("Config value of setting \"" + Definition + "\" could not be parsed and will be ignored (" + e.Message + "): " + value); return; }
             BoxedValue = v;
         }
@@ -233,7 +233,7 @@ namespace BepInEx.Configuration
             if (Description.Description.Length > 0)
                 foreach (var l in Description.Description.Split('\n')) sb.Append("## ").Append(l.TrimEnd('\r')).Append('\n');
             sb.Append("# Setting type: ").Append(SettingType.Name).Append('\n');
-            sb.Append("# Default value: ").Append(TomlConv.ToText(DefaultValue, SettingType)).Append('\n');
+            sb.Append("# Default value: ").Append(TomlTypeConverter.ConvertToString(DefaultValue, SettingType)).Append('\n');
             if (Description.AcceptableValues != null) sb.Append(Description.AcceptableValues.ToDescriptionString()).Append('\n');
             sb.Append(Definition.Key).Append(" = ").Append(GetSerializedValue()).Append('\n');
         }
@@ -255,9 +255,9 @@ namespace BepInEx.Configuration
             get => _value;
             set
             {
-                object ok = value;
-                if (!Check(ref ok)) return;
-                T v = (T)ok;
+                object boxed = value;
+                if (!Check(ref boxed)) return;
+                T v = (T)boxed;
                 if (EqualityComparer<T>.Default.Equals(v, _value)) return;
                 _value = v;
                 ConfigFile.OnSettingChanged();
@@ -362,9 +362,9 @@ namespace BepInEx.Configuration
     }
 
     /// Value <-> .cfg text: bool, numbers (invariant culture), string (escaped), enums by name.
-    internal static class TomlConv
+    internal static class TomlTypeConverter
     {
-        internal static string ToText(object v, Type t)
+        internal static string ConvertToString(object v, Type t)
         {
             if (v == null) return "";
             if (t == typeof(bool)) return (bool)v ? "true" : "false";
@@ -373,7 +373,7 @@ namespace BepInEx.Configuration
             return Convert.ToString(v, CultureInfo.InvariantCulture);
         }
 
-        internal static object FromText(string s, Type t)
+        internal static object ConvertToValue(string s, Type t)
         {
             if (t == typeof(string))
             {

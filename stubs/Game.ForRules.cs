@@ -113,11 +113,11 @@ public static partial class GameWorld
         r.Add("physics: sleep threshold " + Physics.sleepThreshold + ", solver " + Physics.defaultSolverIterations + "/" + Physics.defaultSolverVelocityIterations
               + ", fixed step " + Time.fixedDeltaTime.ToString("0.0000") + ", max catch-up " + Time.maximumDeltaTime.ToString("0.000"));
         foreach (var c in Object.FindObjectsByType<ChargingStation>(FindObjectsSortMode.None))
-            r.Add("charging station: charge " + c.charge.ToString("0") + "/" + c.chargeMax.ToString("0") + " at " + P(c.transform.position));
+            r.Add("charging station: charge " + c.charge.ToString("0") + "/" + c.chargeMax.ToString("0") + " at " + Pos(c.transform.position));
         foreach (var m in Object.FindObjectsByType<CosmeticShopMachine>(FindObjectsSortMode.None))
             r.Add("token machine: next token in " + m.stateTimer.ToString("0.0") + " s, tokens " + m.tokens);
         foreach (var h in Object.FindObjectsByType<ItemVehicle>(FindObjectsSortMode.None))
-            r.Add("vehicle: " + h.name + " at " + P(h.transform.position) + " loot " + h.stored.Count(x => x != null)
+            r.Add("vehicle: " + h.name + " at " + Pos(h.transform.position) + " loot " + h.stored.Count(x => x != null)
                   + " value $" + h.stored.Where(x => x != null).Sum(x => x.dollarValueCurrent) + (h.screen != "" ? " screen " + h.screen : ""));
     }
 }

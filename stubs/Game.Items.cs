@@ -25,7 +25,7 @@ public partial class ItemAttributes : MonoBehaviour
     public Item item;
 }
 
-// 0..100; drains while in use.
+// 0..100; drains by drainPerSecond while that is above 0.
 public partial class ItemBattery : MonoBehaviour
 {
     public float batteryLife = 100f;

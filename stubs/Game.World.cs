@@ -332,7 +332,7 @@ public static partial class GameWorld
 
     // ---------------------------------------------------------------- state
 
-    static string P(Vector3 v) => "(" + v.x.ToString("0.0") + ", " + v.y.ToString("0.0") + ", " + v.z.ToString("0.0") + ")";
+    static string Pos(Vector3 v) => "(" + v.x.ToString("0.0") + ", " + v.y.ToString("0.0") + ", " + v.z.ToString("0.0") + ")";
 
     public static List<string> State()
     {
@@ -350,8 +350,8 @@ public static partial class GameWorld
         {
             var ups = StatsManager.Upgrades.Select(u => (u, StatsManager.instance.Upgrade(u).TryGetValue(a.steamID ?? "", out int l) ? l : 0)).Where(x => x.Item2 != 0);
             r.Add("player: " + a.playerName + " [" + a.steamID + "] " + a.playerHealth.health + "/" + a.playerHealth.maxHealth + " " + (a.deadSet ? "DEAD" : "alive")
-                  + (a.tumble.isTumbling ? " tumbling" : "") + " at " + P(a.transform.position)
-                  + (a.deadSet && a.playerDeathHead != null ? " head at " + P(a.playerDeathHead.transform.position) : "")
+                  + (a.tumble.isTumbling ? " tumbling" : "") + " at " + Pos(a.transform.position)
+                  + (a.deadSet && a.playerDeathHead != null ? " head at " + Pos(a.playerDeathHead.transform.position) : "")
                   + " upgrades {" + string.Join(", ", ups.Select(x => x.u + " " + x.Item2)) + "}");
         }
         var pc = PlayerController.instance;
@@ -364,19 +364,19 @@ public static partial class GameWorld
             var e = ep.Enemy; var h = e != null ? e.GetComponent<EnemyHealth>() : null;
             r.Add("monster: " + ep.name + " " + (ep.Spawned ? "spawned" : "despawned") + " " + (e != null ? e.CurrentState.ToString() : "-")
                   + (e != null && e.TargetPlayerAvatar != null ? " -> " + e.TargetPlayerAvatar.playerName : "") + " hp " + (h != null ? h.health : 0)
-                  + (e != null ? " at " + P(e.transform.position) : ""));
+                  + (e != null ? " at " + Pos(e.transform.position) : ""));
         }
         foreach (var v in Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None))
         {
             var pgo = v.GetComponent<PhysGrabObject>();
-            r.Add("valuable: " + v.name + " " + v.volumeType + " $" + v.dollarValueCurrent + " at " + P(v.transform.position)
+            r.Add("valuable: " + v.name + " " + v.volumeType + " $" + v.dollarValueCurrent + " at " + Pos(v.transform.position)
                   + (pgo != null && pgo.Indestructible ? " unbreakable" : "") + (pgo?.rb != null && pgo.rb.IsSleeping() ? " asleep" : ""));
         }
         foreach (var c in Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None))
-            r.Add("cart: " + c.name + " at " + P(c.transform.position) + " items " + c.itemsInCart.Count(x => x != null) + " value $" + c.haulCurrent
+            r.Add("cart: " + c.name + " at " + Pos(c.transform.position) + " items " + c.itemsInCart.Count(x => x != null) + " value $" + c.haulCurrent
                   + " screen $" + (c.GetComponentInChildren<ValueScreen>()?.valueShown ?? 0));
         foreach (var ep in Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None))
-            r.Add("extraction: " + ep.name + " " + ep.currentState + " haul $" + ep.haulCurrent + " goal $" + ep.haulGoal + " at " + P(ep.transform.position));
+            r.Add("extraction: " + ep.name + " " + ep.currentState + " haul $" + ep.haulCurrent + " goal $" + ep.haulGoal + " at " + Pos(ep.transform.position));
         RuleState(r);
         var items = Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None);
         if (items.Length > 0) r.Add("items: " + string.Join(", ", items.Select(i => i.name

@@ -181,7 +181,6 @@ namespace Photon.Pun
 
         // ---- host side ----
         public static event Action<Player> PlayerEntered, PlayerLeft;
-        public static event Action<string> Sent;
         public static Func<string, GameObject> PrefabLookup;
 
         /// A fresh room with the local player in it (no PlayerLeft for the old room's players).
@@ -281,7 +280,6 @@ namespace Photon.Pun
         internal static void Send(string line)
         {
             Console.WriteLine("[Photon] " + line);
-            Sent?.Invoke(line);
         }
 
         internal static string ShowArgs(object[] args) => string.Join(", ", args.Select(Show));

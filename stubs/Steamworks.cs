@@ -23,7 +23,7 @@ namespace Steamworks
             return l;
         }
         // Only the lobby owner (the room's master client here) may change the lobby.
-        static bool Owner(CSteamID id) => id.m_SteamID != 0 && (!PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient);
+        static bool IsOwner(CSteamID id) => id.m_SteamID != 0 && (!PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient);
 
         /// The players in the room; 0 for no lobby.
         public static int GetNumLobbyMembers(CSteamID steamIDLobby) =>
@@ -34,14 +34,14 @@ namespace Steamworks
 
         public static bool SetLobbyMemberLimit(CSteamID steamIDLobby, int cMaxMembers)
         {
-            if (!Owner(steamIDLobby) || cMaxMembers < 1) return false;
+            if (!IsOwner(steamIDLobby) || cMaxMembers < 1) return false;
             Get(steamIDLobby).Limit = cMaxMembers;
             return true;
         }
 
         public static bool SetLobbyJoinable(CSteamID steamIDLobby, bool bLobbyJoinable)
         {
-            if (!Owner(steamIDLobby)) return false;
+            if (!IsOwner(steamIDLobby)) return false;
             Get(steamIDLobby).Joinable = bLobbyJoinable;
             return true;
         }

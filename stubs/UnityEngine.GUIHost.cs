@@ -8,9 +8,9 @@ namespace UnityEngine
 {
     public static class GUIHost
     {
-        enum K { Text, Field, Slider, Window }
-        class Item { public K k; public string text, name, label, mark = ""; public Rect sr; public int scope, serial; public float scale; }
-        class Btn { public Rect sr; public int scope; public bool on; }
+        enum ItemKind { Text, Field, Slider, Window }
+        class Item { public ItemKind kind; public string text, name, label, mark = ""; public Rect screenRect; public int scope, serial; public float scale; }
+        class Btn { public Rect screenRect; public int scope; public bool on; }
         class Group
         {
             public bool horiz, area; public float x, y, w, cx, cy, h, outerW; public int serial, child;
@@ -40,7 +40,7 @@ namespace UnityEngine
             _items = new List<Item>(); _btns.Clear();
             Pass(EventType.Repaint, Away, 0, callAll);
             // A button with no text over it (a bare tick box) is listed as "o", so it can be clicked too.
-            _items.RemoveAll(b => b.text == null && b.k == K.Text && _items.Any(i => i.text != null && i.k == K.Text && i.scope == b.scope && b.sr.Contains(i.sr.center)));
+            _items.RemoveAll(b => b.text == null && b.kind == ItemKind.Text && _items.Any(i => i.text != null && i.kind == ItemKind.Text && i.scope == b.scope && b.screenRect.Contains(i.screenRect.center)));
             foreach (var it in _items) { it.text ??= "o"; it.mark = Mark(it); }
             _shown = _items;
         }
@@ -48,16 +48,16 @@ namespace UnityEngine
         // Exact text first, then ignoring case, then contains (case-sensitive, then not). Texts over a button win.
         public static bool Click(string text, int nth = 1)
         {
-            var it = Find(_shown.Where(i => i.k == K.Text).ToList(), i => i.text, text, nth);
+            var it = Find(_shown.Where(i => i.kind == ItemKind.Text).ToList(), i => i.text, text, nth);
             if (it == null) return false;
-            Press(it.sr.center, it.scope);
+            Press(it.screenRect.center, it.scope);
             return true;
         }
 
         // Next frame, the field named `label` (SetNextControlName) or drawn right after the text `label` returns `text`.
         public static bool Type(string label, string text)
         {
-            var fields = _shown.Where(i => i.k == K.Field).ToList();
+            var fields = _shown.Where(i => i.kind == ItemKind.Field).ToList();
             var it = fields.FirstOrDefault(i => i.name == label) ?? Find(fields, i => i.label, label, 1);
             if (it == null) return false;
             _typing = (it.scope, it.serial, text ?? "");
@@ -67,20 +67,20 @@ namespace UnityEngine
         // Presses the slider drawn after the text `label` at `fraction` of its track (13 px thumb inset at each end).
         public static bool Slide(string label, float fraction)
         {
-            var it = Find(_shown.Where(i => i.k == K.Slider).ToList(), i => i.label, label, 1);
+            var it = Find(_shown.Where(i => i.kind == ItemKind.Slider).ToList(), i => i.label, label, 1);
             if (it == null) return false;
             float inset = 13f * it.scale;
-            Press(new Vector2(it.sr.x + inset + Mathf.Clamp01(fraction) * (it.sr.width - 2 * inset), it.sr.center.y), it.scope);
+            Press(new Vector2(it.screenRect.x + inset + Mathf.Clamp01(fraction) * (it.screenRect.width - 2 * inset), it.screenRect.center.y), it.scope);
             return true;
         }
 
         // What the last Repaint drew, in order: "== Title ==", "[btn] text" (over an enabled button), "[off] text"
         // (over a disabled one only), "text", "[field LABEL: text]", "[slider]".
-        public static List<string> ScreenLines() => _shown.Select(i => i.k switch
+        public static List<string> ScreenLines() => _shown.Select(i => i.kind switch
         {
-            K.Window => "== " + i.text + " ==",
-            K.Field => "[field " + (i.name ?? i.label) + ": " + i.text + "]",
-            K.Slider => "[slider]",
+            ItemKind.Window => "== " + i.text + " ==",
+            ItemKind.Field => "[field " + (i.name ?? i.label) + ": " + i.text + "]",
+            ItemKind.Slider => "[slider]",
             _ => i.mark + i.text.Replace("\r", "").Replace("\n", " / "),
         }).ToList();
 
@@ -108,9 +108,9 @@ namespace UnityEngine
 
         static string Mark(Item it)
         {
-            if (it.k != K.Text) return "";
-            var c = it.sr.center;
-            var hit = _btns.Where(b => b.scope == it.scope && b.sr.Contains(c)).ToList();
+            if (it.kind != ItemKind.Text) return "";
+            var c = it.screenRect.center;
+            var hit = _btns.Where(b => b.scope == it.scope && b.screenRect.Contains(c)).ToList();
             return hit.Any(b => b.on) ? "[btn] " : hit.Count > 0 ? "[off] " : "";
         }
 
@@ -145,30 +145,30 @@ namespace UnityEngine
 
         static bool Repaint => Event.current?.type == EventType.Repaint;
 
-        static void Add(K k, Rect r, string text)
+        static void Add(ItemKind kind, Rect r, string text)
         {
             string label = null;
-            if (k == K.Field || k == K.Slider)
-                label = _items.LastOrDefault(i => i.k == K.Text && i.text != null && i.scope == _sc.key)?.text ?? "";
-            _items.Add(new Item { k = k, text = text, label = label, sr = ToScreen(r), scope = _sc.key, scale = Sx });
+            if (kind == ItemKind.Field || kind == ItemKind.Slider)
+                label = _items.LastOrDefault(i => i.kind == ItemKind.Text && i.text != null && i.scope == _sc.key)?.text ?? "";
+            _items.Add(new Item { kind = kind, text = text, label = label, screenRect = ToScreen(r), scope = _sc.key, scale = Sx });
         }
 
         internal static void DrawText(Rect r, string text)
         {
             if (!Repaint || string.IsNullOrWhiteSpace(text)) return;
             var last = _items.Count > 0 ? _items[^1] : null;
-            var sr = ToScreen(r);
+            var screenRect = ToScreen(r);
             // a faux-bold second draw of the same text a pixel or two aside is one item
-            if (last != null && last.k == K.Text && last.text == text && last.scope == _sc.key
-                && Math.Abs(last.sr.x - sr.x) < 2f && Math.Abs(last.sr.y - sr.y) < 2f) return;
-            Add(K.Text, r, text);
+            if (last != null && last.kind == ItemKind.Text && last.text == text && last.scope == _sc.key
+                && Math.Abs(last.screenRect.x - screenRect.x) < 2f && Math.Abs(last.screenRect.y - screenRect.y) < 2f) return;
+            Add(ItemKind.Text, r, text);
         }
 
         internal static int ControlID(bool slider)
         {
             NextName = null;
             int id = unchecked(_sc.key * 31 + ++_sc.ids);
-            if (slider && Repaint) Add(K.Slider, _sc.last, null);
+            if (slider && Repaint) Add(ItemKind.Slider, _sc.last, null);
             return id == 0 ? 1 : id;
         }
 
@@ -180,8 +180,8 @@ namespace UnityEngine
             if (e.type == EventType.Repaint)
             {
                 DrawText(r, text);
-                if (string.IsNullOrEmpty(text)) _items.Add(new Item { k = K.Text, sr = ToScreen(r), scope = _sc.key, scale = Sx });
-                _btns.Add(new Btn { sr = ToScreen(r), scope = _sc.key, on = GUI.enabled });
+                if (string.IsNullOrEmpty(text)) _items.Add(new Item { kind = ItemKind.Text, screenRect = ToScreen(r), scope = _sc.key, scale = Sx });
+                _btns.Add(new Btn { screenRect = ToScreen(r), scope = _sc.key, on = GUI.enabled });
             }
             else if (e.type == EventType.MouseDown && GUI.enabled && r.Contains(e.mousePosition))
             { GUIUtility.hotControl = id; e.Use(); }
@@ -205,7 +205,7 @@ namespace UnityEngine
             if (e.type == EventType.MouseDown && GUI.enabled && r.Contains(e.mousePosition)) { Focus = name ?? ""; e.Use(); }
             if (e.type == EventType.Repaint)
             {
-                Add(K.Field, r, text);
+                Add(ItemKind.Field, r, text);
                 _items[^1].name = name; _items[^1].serial = serial;
             }
             return text;
@@ -218,7 +218,7 @@ namespace UnityEngine
             bool mask = e.target != 0 && e.target != id && saved is EventType.MouseDown or EventType.MouseUp or EventType.MouseDrag;
             if (mask) e.type = EventType.Ignore;
             _sc = NewScope(id, r.position, r, style?.padding);
-            if (e.type == EventType.Repaint) Add(K.Window, new Rect(0, 0, r.width, r.height), string.IsNullOrEmpty(title) ? "window " + id : title);
+            if (e.type == EventType.Repaint) Add(ItemKind.Window, new Rect(0, 0, r.width, r.height), string.IsNullOrEmpty(title) ? "window " + id : title);
             try { func(id); }
             finally { _sc = prev; if (mask && e.type == EventType.Ignore) e.type = saved; }
             return r;

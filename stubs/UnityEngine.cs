@@ -262,10 +262,10 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random _r = new System.Random(1);
-        public static void InitState(int seed) => _r = new System.Random(seed);
-        public static float value => (float)_r.NextDouble();
-        public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : _r.Next(minInclusive, maxExclusive);
+        static System.Random _rng = new System.Random(1);
+        public static void InitState(int seed) => _rng = new System.Random(seed);
+        public static float value => (float)_rng.NextDouble();
+        public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : _rng.Next(minInclusive, maxExclusive);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
         public static Vector3 insideUnitSphere
         {
