@@ -220,7 +220,7 @@ namespace LobbyWarden
             }
 
             // Returns true on a click, not the new state. The caller flips the value itself,
-            // unlike Check and Tick22.
+            // unlike Check and Tick.
             return GUI.Button(body, GUIContent.none, GUIStyle.none);
         }
 
@@ -330,7 +330,7 @@ namespace LobbyWarden
                     // The click that opened the menu also reaches the game, which
                     // sets its own cursor and keeps it locked. Keep ours while
                     // this menu is up, but let the game have it back on the title.
-                    bool mainMenu = (bool)GameDirector.instance && GameDirector.instance.currentState == GameDirector.gameState.Menu;
+                    bool mainMenu = GameDirector.instance && GameDirector.instance.currentState == GameDirector.gameState.Menu;
                     if (!mainMenu)
                     {
                         // Holding this timer at 0.1 s every frame keeps the game's player input
@@ -339,7 +339,7 @@ namespace LobbyWarden
                         // skipped.
                         FieldInfo timer = AccessTools.Field(typeof(PlayerController), "InputDisableTimer");
 
-                        if (timer != null && (bool)PlayerController.instance)
+                        if (timer != null && PlayerController.instance)
                             timer.SetValue(PlayerController.instance, 0.1f);
 
                         Cursor.lockState = CursorLockMode.None;
@@ -369,7 +369,7 @@ namespace LobbyWarden
         {
             bool wasAny = _open || _modPanelOpen;
             _open = !_open;
-            IsOpen = _open;    // public so other code can see the menu is up
+            IsOpen = _open;    // static so other code can see the menu is up
 
             if (_open)
             {

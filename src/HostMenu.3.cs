@@ -138,8 +138,8 @@ namespace LobbyWarden
                 {
                     // The game's own flag is the source of truth. Powers.NoTumble is set to the
                     // same new value.
-                    bool noT = Game.Get<bool>(PlayerController.instance, "DebugNoTumble", false);
-                    if (Tog("No tumbling", noT, 100)) { Game.Set(PlayerController.instance, "DebugNoTumble", !noT); Powers.NoTumble = !noT; } TipLast("You stay on your feet whatever hits you.");
+                    bool noTumble = Game.Get<bool>(PlayerController.instance, "DebugNoTumble", false);
+                    if (Tog("No tumbling", noTumble, 100)) { Game.Set(PlayerController.instance, "DebugNoTumble", !noTumble); Powers.NoTumble = !noTumble; } TipLast("You stay on your feet whatever hits you.");
                 }
                 GUILayout.FlexibleSpace();
                 GUILayout.EndHorizontal();

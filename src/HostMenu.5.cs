@@ -263,9 +263,9 @@ namespace LobbyWarden
                 TipLast("Kills and revives this player again and again until you switch it off.");
                 // The game's own field is read each frame. A click writes both that field and
                 // Powers.NoTumble, so the two stay in step.
-                bool tumble = Game.Get(PlayerController.instance, "DebugNoTumble", false);
-                if (Tog("No tumbling", tumble, 128))
-                { Game.Set(PlayerController.instance, "DebugNoTumble", !tumble); Powers.NoTumble = !tumble; }
+                bool noTumble = Game.Get(PlayerController.instance, "DebugNoTumble", false);
+                if (Tog("No tumbling", noTumble, 128))
+                { Game.Set(PlayerController.instance, "DebugNoTumble", !noTumble); Powers.NoTumble = !noTumble; }
             }
             else
             {
@@ -290,8 +290,7 @@ namespace LobbyWarden
                 // carry in their slots.
                 if (Button("Sync items", Kind.Info, GUILayout.Width(110)))
                 {
-                    int n = LateSync.SyncItems(p);
-                    Say(n + " carried item(s) sent to " + Game.NameOf(p));
+                    Say(LateSync.SyncItems(p) + " carried item(s) sent to " + Game.NameOf(p));
                 }
                 TipLast("Sends this player the items the others carry in their slots. For a player who just joined.");
             }
@@ -383,7 +382,7 @@ namespace LobbyWarden
         void DrawFlags()
         {
             // Parsed once here, not once per mod.
-            var aw = Cfg.Split(Rules.FlagWords.Value);
+            var flagWords = Cfg.Split(Rules.FlagWords.Value);
 
             Card("Mods per player", () =>
             {
@@ -407,9 +406,9 @@ namespace LobbyWarden
                         {
                             // A mod is marked only while Anti-cheat is on, and only when one of
                             // the words appears anywhere in its name, ignoring case.
-                            bool flag = Rules.Anticheat.Value && aw.Any(w => x.Name.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0);
+                            bool flagged = Rules.Anticheat.Value && flagWords.Any(w => x.Name.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0);
                             // The version is left out when empty.
-                            names += (flag ? "[!] " : "") + x.Name + (x.Version.Length > 0 ? " " + x.Version : "") + "    ";
+                            names += (flagged ? "[!] " : "") + x.Name + (x.Version.Length > 0 ? " " + x.Version : "") + "    ";
                         }
                         GUILayout.Label(names, _hint);
                     }

@@ -35,16 +35,15 @@ namespace LobbyWarden
                 _search = GUILayout.TextField(_search, _field, GUILayout.Width(300f));
                 GUILayout.Space(10);
                 string[] kinds = { "All", "Items", "Valuables", "Enemies", "Crates" };
-                // -1 means every kind. 1 and 2 are compared directly with (int)x.Kind, so they
-                // must equal the Item and Valuable enum values.
-                int[] kindValues = { -1, 1, 2, (int)Spawner.Kind.Enemy, (int)Spawner.Kind.Crate };
+                // -1 means every kind.
+                int[] kindValues = { -1, (int)Spawner.Kind.Item, (int)Spawner.Kind.Valuable, (int)Spawner.Kind.Enemy, (int)Spawner.Kind.Crate };
                 Color[] kindColours = { _th.Accent, Col(0.82f, 0.84f, 0.9f, 1f), _th.Accent, _th.Bad, _th.Warn };
                 for (var q = 0; q < kinds.Length; q++)
                     if (ChipCol(kinds[q], _spawnKind == kindValues[q], kindColours[q], GUILayout.Width(100f))) _spawnKind = kindValues[q];
                 if (Button("Reload list", Kind.Normal, GUILayout.Width(110))) _spawnList = null;
                 GUILayout.EndHorizontal();
 
-                if (_spawnKind == 1 || _spawnKind == -1)
+                if (_spawnKind == (int)Spawner.Kind.Item || _spawnKind == -1)
                 {
                     // Item type: a chip per sort, so the list can be cut down to melee, the void
                     // staffs, the orbs ...  "All types" puts them back.
@@ -57,7 +56,7 @@ namespace LobbyWarden
                         if (i == 7) { GUILayout.EndHorizontal(); GUILayout.BeginHorizontal(); i = 0; }
                         // The category filter only narrows items. Picking one while on "All"
                         // therefore switches the kind to Items.
-                        if (ChipCol(cat, _itemCat == cat, ColourFor(cat))) { _itemCat = cat; if (_spawnKind == -1) _spawnKind = 1; }
+                        if (ChipCol(cat, _itemCat == cat, ColourFor(cat))) { _itemCat = cat; if (_spawnKind == -1) _spawnKind = (int)Spawner.Kind.Item; }
                         i++;
                     }
                     GUILayout.EndHorizontal();
@@ -89,8 +88,7 @@ namespace LobbyWarden
                         // Entries are matched by a key of kind number and label, for example
                         // "1|Box". Entries that share both kind and label are all spawned
                         // together.
-                        var many = _spawnList.Where(x => _spawnSel.Contains(((int)x.Kind) + "|" + x.Label)).ToList();
-                        StartCoroutine(SpawnMany(many));
+                        StartCoroutine(SpawnMany(_spawnList.Where(x => _spawnSel.Contains(((int)x.Kind) + "|" + x.Label)).ToList()));
                     }
                     if (Button("Clear selection", Kind.Normal, GUILayout.Width(170))) _spawnSel.Clear();
                 }
@@ -166,7 +164,7 @@ namespace LobbyWarden
             Card("Spawned from this menu (" + Spawner.SpawnedCount() + ")", () =>
             {
                 // what is still there, grouped by name with a count each
-                var groups = Spawner.Spawned.Where(t => t != null && (UnityEngine.Object)t.Go != (UnityEngine.Object)null)
+                var groups = Spawner.Spawned.Where(t => t != null && t.Go != null)
                     .GroupBy(t => t.Label).OrderBy(g => g.Key).ToList();
                 if (groups.Count == 0) Hint("Nothing spawned yet.");
                 else GUILayout.Label(string.Join("    ", groups.Select(g => g.Count() + "x " + g.Key).ToArray()), _hint);

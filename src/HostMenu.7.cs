@@ -388,10 +388,10 @@ namespace LobbyWarden
                                 : "Could not change it - see the log");
                     // Read from the game's own field every frame, with false as the default when
                     // it cannot be read.
-                    bool k = Game.Get<bool>(PlayerController.instance, "DebugNoTumble", false);
-                    bool nt = SwVar("No tumbling", "Nothing can make you tumble.", k);
+                    bool noTumble = Game.Get<bool>(PlayerController.instance, "DebugNoTumble", false);
+                    bool nt = SwVar("No tumbling", "Nothing can make you tumble.", noTumble);
                     // Both the game field and Powers.NoTumble are updated to keep them in step.
-                    if (nt != k) { Game.Set(PlayerController.instance, "DebugNoTumble", nt); Powers.NoTumble = nt; }
+                    if (nt != noTumble) { Game.Set(PlayerController.instance, "DebugNoTumble", nt); Powers.NoTumble = nt; }
                     Powers.OneShot = SwVar("Every hit kills", "Any hit on a monster kills it (also on " + Cfg.OneShotKey.Value + ").", Powers.OneShot);
                     bool fly = SwVar("Fly", "Space up, Ctrl down, Shift faster (" + Rules.FlyKey.Value + ").", Powers.Fly);
                     if (fly != Powers.Fly) Powers.SetFly(fly);

@@ -45,12 +45,12 @@ internal partial class HostMenu : MonoBehaviour {
             // selected.
             foreach (var t in Themes) if (Chip(t.Name, string.Equals(Cfg.Theme.Value, t.Name, StringComparison.OrdinalIgnoreCase), GUILayout.Width(110))) { Cfg.Theme.Value = t.Name; _win = null; }
             GUILayout.EndHorizontal();
-            float p = Slide("Pastel  (0 = strong, 1 = soft)", Cfg.ThemePastel.Value, 0f, 1f, "0.00");
+            float pastel = Slide("Pastel  (0 = strong, 1 = soft)", Cfg.ThemePastel.Value, 0f, 1f, "0.00");
             // Writes only when the slider really moved, so the setting and _win are not reset on
             // every frame.
-            if (!Mathf.Approximately(p, Cfg.ThemePastel.Value)) { Cfg.ThemePastel.Value = p; _win = null; }
-            float l2 = Slide("Background lightness", Cfg.ThemeLight.Value, 0f, 1f, "0.00");
-            if (!Mathf.Approximately(l2, Cfg.ThemeLight.Value)) { Cfg.ThemeLight.Value = l2; _win = null; }
+            if (!Mathf.Approximately(pastel, Cfg.ThemePastel.Value)) { Cfg.ThemePastel.Value = pastel; _win = null; }
+            float light = Slide("Background lightness", Cfg.ThemeLight.Value, 0f, 1f, "0.00");
+            if (!Mathf.Approximately(light, Cfg.ThemeLight.Value)) { Cfg.ThemeLight.Value = light; _win = null; }
             GUILayout.BeginHorizontal();
             if (Button("Default look", Kind.Accent, GUILayout.Width(130))) { Cfg.ThemePastel.Value = (float)Cfg.ThemePastel.DefaultValue; Cfg.ThemeLight.Value = (float)Cfg.ThemeLight.DefaultValue; Cfg.Theme.Value = (string)Cfg.Theme.DefaultValue; _win = null; }
             // Leaves the chosen theme name as it is and changes only the two sliders.
@@ -60,8 +60,6 @@ internal partial class HostMenu : MonoBehaviour {
         });
 
         Card("Size and look", () => {
-            // typing into a number box must not snap back mid-click, so the box keeps working
-            // until it is released
             float shown = _scaleTmp > 0f ? _scaleTmp : Plugin.UiScale.Value;
             float s = Slide("Text and buttons size", shown, 0.75f, 3f, "0.00");
             // A real move writes the scale and sets _scaleTmp back to -1, meaning no pending
@@ -90,7 +88,7 @@ internal partial class HostMenu : MonoBehaviour {
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
         });
-        GUILayout.Label("Lobby Warden 2.4.5", _hint);
+        GUILayout.Label("Lobby Warden " + Plugin.Version, _hint);
     }
 
     // The mods installed on this PC.
@@ -246,17 +244,16 @@ internal partial class HostMenu : MonoBehaviour {
 
     // -------------------------------------------------------------- Valuables
 
-    // ------ Valuables
     void DrawValuables() {
         Hint("Everything about loot and items. Items move a few at a time so the game never stutters (Esc cancels).");
         Card("Bring valuables to me", () => {
             GUILayout.BeginHorizontal();
             GUILayout.Label("Which?", _lbl, GUILayout.Width(100));
-            string[] fl = { "All", "Small items", "Big items" };
+            string[] filterNames = { "All", "Small items", "Big items" };
             for (int i = 0; i < 3; i++) {
-                // The index matches fl: 0 all, 1 small (red), 2 big (green).
-                if (i == 0 ? Chip(fl[i], Plugin.ValuableFilter.Value == 0, GUILayout.Width(130))
-                           : ChipCol(Lang.T(fl[i]), Plugin.ValuableFilter.Value == i,
+                // The index matches filterNames: 0 all, 1 small (red), 2 big (green).
+                if (i == 0 ? Chip(filterNames[i], Plugin.ValuableFilter.Value == 0, GUILayout.Width(130))
+                           : ChipCol(Lang.T(filterNames[i]), Plugin.ValuableFilter.Value == i,
                                  i == 1 ? new Color(0.95f, 0.35f, 0.32f) : new Color(0.35f, 0.85f, 0.45f), GUILayout.Width(130))) Plugin.ValuableFilter.Value = i;
             }
             GUILayout.FlexibleSpace();
@@ -265,8 +262,8 @@ internal partial class HostMenu : MonoBehaviour {
             GUILayout.BeginHorizontal();
             GUILayout.Label("How many?", _lbl, GUILayout.Width(100));
             // 0 stands for "Max".
-            int[] am = { 5, 10, 15, 20, 25, 30, 50, 0 };
-            foreach (int a in am) if (Chip(a == 0 ? "Max" : a.ToString(), Plugin.ValuableAmount.Value == a, GUILayout.Width(60))) Plugin.ValuableAmount.Value = a;
+            int[] amounts = { 5, 10, 15, 20, 25, 30, 50, 0 };
+            foreach (int a in amounts) if (Chip(a == 0 ? "Max" : a.ToString(), Plugin.ValuableAmount.Value == a, GUILayout.Width(60))) Plugin.ValuableAmount.Value = a;
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
 
@@ -289,9 +286,9 @@ internal partial class HostMenu : MonoBehaviour {
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
             GUILayout.Label("Send to", _lbl, GUILayout.Width(100));
-            string[] ds = { "Me", "Cart", "Extraction", "Scatter", "Truck" };
-            // _tpDest is the index into ds, so this order is the value passed to BringCategories.
-            for (int i = 0; i < ds.Length; i++) if (Chip(ds[i], _tpDest == i, GUILayout.Width(100))) _tpDest = i;
+            string[] destNames = { "Me", "Cart", "Extraction", "Scatter", "Truck" };
+            // _tpDest is the index into destNames, so this order is the value passed to BringCategories.
+            for (int i = 0; i < destNames.Length; i++) if (Chip(destNames[i], _tpDest == i, GUILayout.Width(100))) _tpDest = i;
             GUI.enabled = !_tp.Busy && Game.InLevel();
             // ToList passes a copy of the chosen groups, so later toggles do not change what was
             // sent.

@@ -101,7 +101,7 @@ namespace LobbyWarden
             new ThemeBase { Name = n, Bg = bg, Accent = a, Alt = alt };
 
         // Round texture rendered on the CPU with a 1 px antialiased edge,
-        // so the corners have soft edges. Cached per radius.
+        // so the corners have soft edges.
         private static Texture2D RoundTexture(int r, Color c)
         {
             // The 2 px middle is the only part a style border of r stretches, so any size keeps
@@ -275,11 +275,11 @@ namespace LobbyWarden
             return t;
         }
 
-        // Label button: full fill in the kind-colour (like Action buttons).
+        // Label button: tinted in the kind's colour.
         private bool Button(string label, Kind kind = Kind.Normal, params GUILayoutOption[] o)
             => ButtonCore(label, KindColor(kind), kind == Kind.Normal, o);
 
-        // Button with explicit colour (gradient buttons, e.g. company).
+        // Button with an explicit colour (e.g. upgrade and spawn entries).
         private bool ButtonCol(string label, Color c, params GUILayoutOption[] o)
             => ButtonCore(label, c, false, o);
 
@@ -321,7 +321,7 @@ namespace LobbyWarden
             bool hover = GUI.enabled && r.Contains(Event.current.mousePosition);
             if (Event.current.type == EventType.Repaint)
             {
-                float t = normal ? 0.06f : 0.20f; // Normal buttons barely tinted; Danger/Action tinted
+                float t = normal ? 0.06f : 0.20f; // Normal buttons barely tinted; the other kinds more
                 Color fill = Color.Lerp(_th.Row, c, hover ? t + 0.16f : t);
                 Color line = normal ? _th.Line : Color.Lerp(_th.Row, c, 0.7f);
                 // Disabled buttons halve fill and outline alpha and cut the kind colour to 40
@@ -356,7 +356,7 @@ namespace LobbyWarden
             return GUI.Button(r, GUIContent.none, GUIStyle.none);
         }
 
-        // Filter button with its own ON colour (e.g. roles).
+        // Filter button with its own ON colour (e.g. categories).
         private bool ChipCol(string label, bool on, Color c, params GUILayoutOption[] o)
         {
             Rect r = GUILayoutUtility.GetRect(new GUIContent(label), _btnText, o);
@@ -419,7 +419,7 @@ namespace LobbyWarden
             GUILayout.Space(2);
         }
 
-        // Independent switch (own bool, e.g. Controllers per module)
+        // Independent switch (own bool, e.g. Actions.GodMe)
         private bool SwVar(string title, string desc, bool v)
         {
             bool next = Switch(title, desc, v);
