@@ -69,8 +69,8 @@ namespace LobbyWarden
                 // edge shows round the card.
                 RFill(full, new Color(0.70f, 0.12f, 0.12f, 0.97f), 12);
 
-                // The title sits 10 px below the card top. The rows start 38 px lower, which
-                // leaves the 54 px reserved above them.
+                // The title sits 10 px below the card top. The rows start 38 px lower, 48 px below
+                // the card top, within the 54 px reserved above them.
                 float y = full.y + 10f;
                 GUI.Label(new Rect(full.x, y, full.width, 36f), "MOD CONFLICTS FOUND", title);
                 y += 38f;
@@ -82,9 +82,9 @@ namespace LobbyWarden
                     row.normal.textColor = Color.white;
                     // The name column takes 58% of the width. The risk column starts at 62% and
                     // takes 36%, which leaves a gap between them.
-                    GUI.Label(new Rect(full.x + 24f, y, full.width * 0.58f, 28f), c.Mod, row);
+                    GUI.Label(new Rect(full.x + 24f, y, full.width * 0.58f, rowH), c.Mod, row);
                     row.normal.textColor = RiskColor(c.Risk);
-                    GUI.Label(new Rect(full.x + full.width * 0.62f, y, full.width * 0.36f, 28f),
+                    GUI.Label(new Rect(full.x + full.width * 0.62f, y, full.width * 0.36f, rowH),
                         Mods.RiskLabel(c.Risk), row);
                     y += rowH;
                 }
@@ -99,7 +99,7 @@ namespace LobbyWarden
         /// <summary>
         /// The starting theme uses the same three colours as the "Violet" entry in Themes.
         /// </summary>
-        private HostMenu.Theme _th = MakeTheme("Violet",
+        private Theme _th = MakeTheme("Violet",
             Col(0.06f, 0.035f, 0.09f, 1f), Col(0.78f, 0.52f, 1.00f, 1f),
             Col(1.00f, 0.70f, 0.95f, 1f), 0.50f, 0.30f);
         private string _tipText = "";
@@ -110,9 +110,9 @@ namespace LobbyWarden
         /// <summary>
         /// These match the size of _rect below, so the window starts at 1100 x 700.
         /// </summary>
-        private float _winW = 1100f, _winH = 700f;
+        private float _winW = FixedW, _winH = FixedH;
 
-        private Rect _rect = new Rect(24f, 24f, 1100f, 700f);
+        private Rect _rect = new Rect(24f, 24f, FixedW, FixedH);
         private string _tabName = "Home";
 
         // ---- players panel window ----
@@ -186,7 +186,7 @@ namespace LobbyWarden
         /// </summary>
         private static readonly Dictionary<int, Texture2D> _roundTex = new Dictionary<int, Texture2D>();
         private static readonly Dictionary<int, GUIStyle> _roundSt = new Dictionary<int, GUIStyle>();
-        // Guests see a small fixed tab set.
+        // The tabs the host sees.
         private static readonly string[] HostTabs =
         {
             "Me",
@@ -215,8 +215,6 @@ namespace LobbyWarden
             { "Mod profiles", "▤" }, { "Guest", "☆" },
         };
 
-        // ---- Search index ----
-        // Each entry names a setting, where it lives and what it does.
         private static readonly string[] UpgradeGroupNames = { "Body", "Tumble", "Hands", "Other" };
         /// <summary>
         /// Parallel to UpgradeGroupNames: row i holds the upgrades of group i. Both arrays must
@@ -241,6 +239,8 @@ namespace LobbyWarden
             public string What;    // what it does
         }
 
+        // ---- Search index ----
+        // Each entry names a setting, where it lives and what it does.
         /// <summary>
         /// Entries that leave out Sub keep it null rather than an empty string. Code reading Sub
         /// has to treat both as "no sub tab".
@@ -364,7 +364,7 @@ namespace LobbyWarden
         private string _optSearch = "";
 
         /// <summary>
-        /// Colour roles for buttons. Good marks unbanning, and Warn marks the bulk unban.
+        /// Colour roles for buttons.
         /// </summary>
         private enum Kind { Normal, Good, Info, Warn, Bad, Accent }
 

@@ -342,15 +342,15 @@ internal partial class HostMenu : MonoBehaviour
         // cap, and the name gets the width minus 150 px.
         var minus = new Rect(r.xMax - 128f, r.y + 5f, 34f, 28f);
         var plus = new Rect(r.xMax - 44f, r.y + 5f, 34f, 28f);
-        var h1 = GUI.enabled && minus.Contains(Event.current.mousePosition);
-        var h2 = GUI.enabled && plus.Contains(Event.current.mousePosition);
+        var minusHot = GUI.enabled && minus.Contains(Event.current.mousePosition);
+        var plusHot = GUI.enabled && plus.Contains(Event.current.mousePosition);
         if (Event.current.type == EventType.Repaint)
         {
             ROutline(r, Color.Lerp(_th.Row, c, 0.14f), Color.Lerp(_th.Row, c, 0.6f), 17);
             _strong.normal.textColor = c;
             GUI.Label(new Rect(r.x + 14f, r.y, r.width - 150f, r.height), Extras.Pretty(key), _strong);
-            ROutline(minus, Color.Lerp(_th.Row, c, h1 ? 0.4f : 0.2f), Color.Lerp(_th.Row, c, 0.7f), 14);
-            ROutline(plus, Color.Lerp(_th.Row, c, h2 ? 0.4f : 0.2f), Color.Lerp(_th.Row, c, 0.7f), 14);
+            ROutline(minus, Color.Lerp(_th.Row, c, minusHot ? 0.4f : 0.2f), Color.Lerp(_th.Row, c, 0.7f), 14);
+            ROutline(plus, Color.Lerp(_th.Row, c, plusHot ? 0.4f : 0.2f), Color.Lerp(_th.Row, c, 0.7f), 14);
             _btnText.normal.textColor = c;
             _btnText.Draw(minus, new GUIContent("-"), false, false, false, false);
             _btnText.Draw(plus, new GUIContent("+"), false, false, false, false);

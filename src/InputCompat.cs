@@ -47,10 +47,10 @@ namespace LobbyWarden
                         + "). Switching to the new Input System.");
                 }
             }
-            return NewInputGetKeyDown(key, held);
+            return NewInputCheck(key, held);
         }
 
-        private static bool NewInputGetKeyDown(KeyCode key, bool held)
+        private static bool NewInputCheck(KeyCode key, bool held)
         {
             try
             {

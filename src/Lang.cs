@@ -32,11 +32,11 @@ namespace LobbyWarden
             foreach (string row in Rows)
             {
                 string[] p = row.Split('|');
-                // A row is kept only if it splits into exactly 8 parts. A stray '|' inside a
+                // A row is kept only if it splits into one part per name in Names. A stray '|' inside a
                 // translation, or a missing column, drops the whole row, and that label stays
-                // English in every language. Adding a language means raising this 8, adding a name
-                // at the end of Names and adding a column to every row.
-                if (p.Length == 8) d[p[0]] = p; // en|nl|de|fr|es|ru|pl|bg
+                // English in every language. Adding a language means adding a name at the end of
+                // Names and adding a column to every row.
+                if (p.Length == Names.Length) d[p[0]] = p; // en|nl|de|fr|es|ru|pl|bg
             }
             return d;
         }
@@ -144,7 +144,7 @@ namespace LobbyWarden
             "Protection|Bescherming|Schutz|Protection|Proteccion|Защита|Ochrona|Защита",
             "Hauler caps|Hauler-aanpassingen|Hauler-Anpassungen|Reglages du Hauler|Ajustes del Hauler|Настройки Hauler|Ustawienia Haulera|Настройки на Hauler",
             "Cart runner|Kar-runner|Wagen-Runner|Chariot runner|Carrito runner|Раннер тележки|Runner wózka|Ранър на количката",
-            // Players tab extras (upgrade detail)
+            // Team upgrades tab extras (upgrade detail)
             "Give upgrades|Upgrades geven|Upgrades geben|Donner des ameliorations|Dar mejoras|Выдать улучшения|Daj ulepszenia|Дай ъпгрейди",
             "Hide details|Details verbergen|Details ausblenden|Masquer|Ocultar|Скрыть детали|Ukryj szczegóły|Скрий детайлите",
             "Show details|Details tonen|Details zeigen|Afficher|Mostrar|Показать детали|Pokaż szczegóły|Покажи детайлите"
